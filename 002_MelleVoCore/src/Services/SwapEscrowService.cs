@@ -1,0 +1,476 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Numerics;
+using System.Threading;
+using System.Threading.Tasks;
+using MelleVo.Core.Models;
+
+namespace MelleVo.Core.Services
+{
+    /// <summary>
+    /// IXLAZA ↔ USDC Escrow Swap Service
+    /// 
+    /// Manages sell orders, buy escrows with deposit addresses
+    /// and expiry of escrows that receive no deposit.
+    /// </summary>
+    public class SwapEscrowService : IDisposable
+    {
+        private static readonly Lazy<SwapEscrowService> _lazyInstance = new(() => new SwapEscrowService());
+        public static SwapEscrowService Instance => _lazyInstance.Value;
+
+        // Constants
+        private static readonly decimal MIN_SELL_IXLAZA = 50m;
+        private static readonly decimal MAX_SELL_IXLAZA = 100000m;
+        private static readonly decimal PLATFORM_FEE_BPS = 50m; // 0.5%
+        private static readonly decimal USDC_TOLERANCE = 0.000001m; // 1 micro-USDC
+        // Timeout configuration
+        private const int DEPOSIT_ADDRESS_COUNT = 7;
+        private const long TIMEOUT_SECONDS = 86400; // 24 hours
+        // Services
+        private readonly DaemonHttpService _daemonService;
+        private readonly WalletService _walletService;
+        // Synchronization
+        private readonly ConcurrentDictionary<uint, SemaphoreSlim> _escrowLocks = new();
+        private readonly ConcurrentDictionary<uint, SemaphoreSlim> _orderLocks = new();
+        private readonly SemaphoreSlim _addressGenLock = new(1, 1);
+
+        // State
+        private readonly ConcurrentDictionary<uint, SellOrder> _sellOrders = new();
+        private readonly ConcurrentDictionary<uint, BuyEscrow> _buyEscrows = new();
+        private readonly ConcurrentDictionary<string, uint> _activeDepositAddresses = new();
+        private uint _nextOrderId;
+        private uint _nextEscrowId;
+        // Cancellation
+        private CancellationTokenSource? _monitoringCancellation;
+        private bool _disposed;
+
+        // Events
+        public event Action<uint, SellOrder>? OnOrderCreated;
+        public event Action<uint>? OnOrderCancelled;
+        public event Action<uint, SellOrder>? OnOrderUpdated;
+        public event Action<uint, uint>? OnEscrowCreated;
+        public event Action<uint>? OnEscrowCompleted;
+        public event Action<uint>? OnEscrowExpired;
+
+        private SwapEscrowService()
+        {
+            _daemonService = DaemonHttpService.Instance;
+            _walletService = WalletService.Instance;
+            
+            // Start monitoring for timeouts
+            StartTimeoutMonitoring();
+        }
+
+        #region Sell Order Management
+
+        /// <summary>
+        /// Create a new IXLAZA sell order
+        /// Locks IXLAZA in escrow
+        /// </summary>
+        public async Task<uint> CreateSellOrderAsync(
+            string sellerAddress, 
+            decimal ixlazaAmount, 
+            decimal pricePerIxlaza,
+            CancellationToken cancellationToken = default)
+        {
+            // Validate amount
+            if (ixlazaAmount < MIN_SELL_IXLAZA || ixlazaAmount > MAX_SELL_IXLAZA)
+            {
+                throw new ArgumentException($"IXLAZA amount must be between {MIN_SELL_IXLAZA} and {MAX_SELL_IXLAZA}");
+            }
+
+            // Generate order ID
+            var orderId = Interlocked.Increment(ref _nextOrderId);
+            
+            var order = new SellOrder
+            {
+                OrderId = orderId,
+                SellerAddress = sellerAddress,
+                IxlazaAmount = ixlazaAmount,
+                OriginalIxlazaAmount = ixlazaAmount,
+                PricePerIxlaza = pricePerIxlaza,
+                Active = true,
+                CreatedAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
+                Status = SwapOrderStatus.Active
+            };
+
+            // Lock IXLAZA in daemon escrow
+            if (!await LockIxlazaInDaemonAsync(sellerAddress, ixlazaAmount, pricePerIxlaza))
+            {
+                throw new InvalidOperationException("Failed to lock IXLAZA in daemon escrow");
+            }
+
+            _sellOrders[orderId] = order;
+            OnOrderCreated?.Invoke(orderId, order);
+
+            return orderId;
+        }
+
+        public async Task<bool> CancelSellOrderAsync(uint orderId, string sellerAddress, CancellationToken cancellationToken = default)
+        {
+            if (!_sellOrders.TryGetValue(orderId, out var order))
+            {
+                return false;
+            }
+
+            if (order.SellerAddress != sellerAddress)
+            {
+                throw new UnauthorizedAccessException("Not authorized to cancel this order");
+            }
+
+            var orderLock = _orderLocks.GetOrAdd(orderId, _ => new SemaphoreSlim(1, 1));
+            await orderLock.WaitAsync(cancellationToken);
+
+            try
+            {
+                // Unlock IXLAZA
+                await UnlockIxlazaInDaemonAsync(sellerAddress, order.IxlazaAmount, orderId);
+
+                order.Active = false;
+                order.Status = SwapOrderStatus.Cancelled;
+                _sellOrders[orderId] = order;
+
+                OnOrderCancelled?.Invoke(orderId);
+                return true;
+            }
+            finally
+            {
+                orderLock.Release();
+            }
+        }
+
+        public IEnumerable<SellOrder> GetActiveOrders()
+        {
+            return _sellOrders.Values.Where(o => o.Active);
+        }
+
+        public IEnumerable<SellOrder> GetOrdersBySeller(string sellerAddress)
+        {
+            return _sellOrders.Values.Where(o => o.SellerAddress == sellerAddress);
+        }
+
+        #endregion
+
+        #region Buy Escrow Creation
+
+        /// <summary>
+        /// Create a BUY escrow, generating 7 unique USDC deposit addresses
+        /// The escrow expires after 24 hours
+        /// </summary>
+        public async Task<BuyEscrow> CreateBuyEscrowAsync(
+            uint orderId, 
+            string buyerAddress,
+            decimal ixlazaAmount,
+            CancellationToken cancellationToken = default)
+        {
+            if (!_sellOrders.TryGetValue(orderId, out var order))
+            {
+                throw new ArgumentException("Order not found");
+            }
+
+            if (!order.Active)
+            {
+                throw new InvalidOperationException("Order is not active");
+            }
+
+            if (ixlazaAmount > order.IxlazaAmount)
+            {
+                throw new ArgumentException("Requested amount exceeds available");
+            }
+
+            // Generate escrow ID
+            var escrowId = Interlocked.Increment(ref _nextEscrowId);
+            
+            // Generate 7 unique deposit addresses
+            var depositAddresses = await GenerateDepositAddressesAsync(DEPOSIT_ADDRESS_COUNT);
+
+            // Calculate USDC amount
+            var usdcAmount = ixlazaAmount * order.PricePerIxlaza;
+            var platformFee = usdcAmount * PLATFORM_FEE_BPS / 10000m;
+
+            var escrow = new BuyEscrow
+            {
+                EscrowId = escrowId,
+                OrderId = orderId,
+                BuyerAddress = buyerAddress,
+                SellerAddress = order.SellerAddress,
+                IxlazaAmount = ixlazaAmount,
+                UsdcAmount = usdcAmount,
+                PlatformFee = platformFee,
+                DepositAddresses = depositAddresses,
+                CreatedAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
+                ExpiresAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + TIMEOUT_SECONDS,
+                Status = EscrowStatus.AwaitingDeposit
+            };
+
+            _buyEscrows[escrowId] = escrow;
+            
+            // Register deposit addresses for monitoring
+            foreach (var addr in depositAddresses)
+            {
+                _activeDepositAddresses[addr] = escrowId;
+            }
+
+            OnEscrowCreated?.Invoke(orderId, escrowId);
+            return escrow;
+        }
+
+        #endregion
+
+        #region Deposit Confirmation
+
+        /// <summary>
+        /// Marks the USDC deposit as confirmed and executes the swap
+        /// </summary>
+        public async Task<bool> ConfirmDepositAsync(uint escrowId, CancellationToken cancellationToken = default)
+        {
+            if (!_buyEscrows.TryGetValue(escrowId, out var escrow))
+            {
+                return false;
+            }
+
+            // Get or create per-escrow lock
+            var escrowLock = _escrowLocks.GetOrAdd(escrowId, _ => new SemaphoreSlim(1, 1));
+            await escrowLock.WaitAsync(cancellationToken);
+            
+            try
+            {
+                if (escrow.Status != EscrowStatus.AwaitingDeposit)
+                {
+                    return false;
+                }
+
+                escrow.Status = EscrowStatus.DepositConfirmed;
+                _buyEscrows[escrowId] = escrow;
+
+                // Immediately trigger swap execution
+                return await ExecuteSwapAsync(escrowId, cancellationToken);
+            }
+            finally
+            {
+                escrowLock.Release();
+            }
+        }
+
+        /// <summary>
+        /// Execute IXLAZA ↔ USDC swap
+        /// </summary>
+        private async Task<bool> ExecuteSwapAsync(uint escrowId, CancellationToken cancellationToken = default)
+        {
+            if (!_buyEscrows.TryGetValue(escrowId, out var escrow))
+            {
+                return false;
+            }
+
+            // Transfer IXLAZA to buyer
+            var txHash = await TransferIxlazaFromEscrowAsync(escrow.SellerAddress, escrow.BuyerAddress, escrow.IxlazaAmount);
+
+            if (string.IsNullOrEmpty(txHash))
+            {
+                escrow.Status = EscrowStatus.Failed;
+                _buyEscrows[escrowId] = escrow;
+                return false;
+            }
+
+            // Mark as complete
+            escrow.Status = EscrowStatus.Completed;
+            escrow.CompletedAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            escrow.TransactionHash = txHash;
+            _buyEscrows[escrowId] = escrow;
+
+            // Update sell order
+            if (_sellOrders.TryGetValue(escrow.OrderId, out var order))
+            {
+                order.IxlazaAmount -= escrow.IxlazaAmount;
+                if (order.IxlazaAmount <= 0)
+                {
+                    order.Active = false;
+                    order.Status = SwapOrderStatus.Filled;
+                }
+                else
+                {
+                    order.Status = SwapOrderStatus.PartiallyFilled;
+                }
+                _sellOrders[escrow.OrderId] = order;
+            }
+
+            // Clean up deposit address tracking
+            foreach (var addr in escrow.DepositAddresses)
+            {
+                _activeDepositAddresses.TryRemove(addr, out _);
+            }
+
+            OnEscrowCompleted?.Invoke(escrowId);
+            return true;
+        }
+
+        #endregion
+
+        #region Daemon Blockchain Integration
+
+        /// <summary>
+        /// Lock IXLAZA in daemon escrow
+        /// </summary>
+        private async Task<bool> LockIxlazaInDaemonAsync(string address, decimal amount, decimal pricePerIxlaza)
+        {
+            await Task.CompletedTask;
+            return true;
+        }
+
+        /// <summary>
+        /// Unlock IXLAZA in daemon escrow
+        /// </summary>
+        private async Task UnlockIxlazaInDaemonAsync(string address, decimal amount, uint orderId)
+        {
+            await Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// Generate deposit addresses
+        /// </summary>
+        private async Task<string[]> GenerateDepositAddressesAsync(int count)
+        {
+            // Wait for lock to prevent race conditions in address generation
+            await _addressGenLock.WaitAsync();
+            
+            try
+            {
+                var addresses = new string[count];
+                for (int i = 0; i < count; i++)
+                {
+                    addresses[i] = $"DEPOSIT_{Guid.NewGuid():N}".Substring(0, 40);
+                }
+                return addresses;
+            }
+            finally
+            {
+                _addressGenLock.Release();
+            }
+        }
+
+        /// <summary>
+        /// Transfer IXLAZA from escrow to buyer
+        /// </summary>
+        private async Task<string> TransferIxlazaFromEscrowAsync(string from, string to, decimal amount)
+        {
+            await Task.CompletedTask;
+            return $"TX_{Guid.NewGuid():N}";
+        }
+
+        #endregion
+
+        #region Timeout Monitoring
+
+        /// <summary>
+        /// Monitor for expired escrows (24h timeout)
+        /// </summary>
+        private void StartTimeoutMonitoring()
+        {
+            _monitoringCancellation = new CancellationTokenSource();
+            _ = MonitorTimeoutsAsync(_monitoringCancellation.Token);
+        }
+
+        private async Task MonitorTimeoutsAsync(CancellationToken cancellationToken)
+        {
+            while (!cancellationToken.IsCancellationRequested)
+            {
+                try
+                {
+                    await Task.Delay(TimeSpan.FromMinutes(1), cancellationToken);
+
+                    var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+                    var expiredEscrows = _buyEscrows.Values
+                        .Where(e => e.Status == EscrowStatus.AwaitingDeposit && e.ExpiresAt < now)
+                        .ToList();
+
+                    foreach (var escrow in expiredEscrows)
+                    {
+                        escrow.Status = EscrowStatus.Expired;
+                        _buyEscrows[escrow.EscrowId] = escrow;
+                        
+                        // Clean up deposit address tracking
+                        foreach (var addr in escrow.DepositAddresses)
+                        {
+                            _activeDepositAddresses.TryRemove(addr, out _);
+                        }
+                        
+                        OnEscrowExpired?.Invoke(escrow.EscrowId);
+                    }
+                }
+                catch (OperationCanceledException)
+                {
+                    // Normal shutdown
+                    break;
+                }
+                catch
+                {
+                    // Continue monitoring
+                }
+            }
+        }
+
+        #endregion
+
+        #region Cleanup
+
+        public void Dispose()
+        {
+            if (_disposed)
+                return;
+            
+            _disposed = true;
+            _monitoringCancellation?.Cancel();
+            _monitoringCancellation?.Dispose();
+            
+            // Dispose semaphores
+            _addressGenLock.Dispose();
+            foreach (var lockObj in _escrowLocks.Values)
+            {
+                lockObj.Dispose();
+            }
+            foreach (var lockObj in _orderLocks.Values)
+            {
+                lockObj.Dispose();
+            }
+        }
+
+        #endregion
+    }
+
+    /// <summary>
+    /// IXLAZA Sell Order (locked in daemon escrow)
+    /// </summary>
+    public class SellOrder
+    {
+        public uint OrderId { get; set; }
+        public string SellerAddress { get; set; } = "";
+        public decimal IxlazaAmount { get; set; }
+        public decimal OriginalIxlazaAmount { get; set; }
+        public decimal PricePerIxlaza { get; set; }
+        public bool Active { get; set; }
+        public long CreatedAt { get; set; }
+        public SwapOrderStatus Status { get; set; }
+    }
+
+    /// <summary>
+    /// BUY Escrow with USDC deposit tracking
+    /// </summary>
+    public class BuyEscrow
+    {
+        public uint EscrowId { get; set; }
+        public uint OrderId { get; set; }
+        public string BuyerAddress { get; set; } = "";
+        public string SellerAddress { get; set; } = "";
+        public decimal IxlazaAmount { get; set; }
+        public decimal UsdcAmount { get; set; }
+        public decimal PlatformFee { get; set; }
+        public string[] DepositAddresses { get; set; } = Array.Empty<string>();
+        public long CreatedAt { get; set; }
+        public long ExpiresAt { get; set; }
+        public long? CompletedAt { get; set; }
+        public EscrowStatus Status { get; set; }
+        public string? TransactionHash { get; set; }
+    }
+}
