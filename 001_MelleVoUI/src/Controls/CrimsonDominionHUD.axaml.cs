@@ -7,7 +7,7 @@ using Avalonia.Markup.Xaml;
 /// Crimson Dominion HUD overlay.
 /// Decorative circuit traces along the top and left edges, with a hexagon cluster at the bottom left.
 /// </summary>
-public class CrimsonDominionHUD : UserControl
+public partial class CrimsonDominionHUD : UserControl
 {
     /// <summary>
     /// Loads the paired markup, whose root grid lets clicks pass through.

@@ -29,6 +29,9 @@ namespace MelleVo.Core.Models
         /// <summary>Standard send transaction</summary>
         Send = 0,
 
+        /// <summary>Standard send transaction</summary>
+        Sent = 0,
+
         /// <summary>Incoming transaction</summary>
         Receive = 1,
 
@@ -45,7 +48,16 @@ namespace MelleVo.Core.Models
         Unstake = 5,
 
         /// <summary>Mining reward transaction</summary>
-        Mining = 6
+        Mining = 6,
+
+        /// <summary>Mining reward transaction (block reward)</summary>
+        Coinbase = 6,
+
+        /// <summary>Synergy cell entry</summary>
+        SynergyCell = 7,
+
+        /// <summary>Matrix point entry</summary>
+        MatrixPoint = 8
     }
 
     /// <summary>
@@ -127,6 +139,12 @@ namespace MelleVo.Core.Models
     {
         /// <summary>Standard transparent transaction</summary>
         Visible = 0,
+
+        /// <summary>Standard transparent transaction</summary>
+        Public = 0,
+
+        /// <summary>Standard transparent transaction</summary>
+        Transparent = 0,
 
         /// <summary>Invisible transaction - metadata hidden</summary>
         Invisible = 1,

@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using MelleVo.Core.Interfaces;
-using MelleVo.Core.Services.Hydra;
 
 namespace MelleVo.Core.Services;
 

@@ -13,6 +13,11 @@ namespace MelleVo.Core.ViewModels
         RestoreInput,
         RestorePassword,
         ImportKey,
-        Complete
+        Complete,
+        Loading,
+        Creating,
+        Restore,
+        RestoreAndOverwrite,
+        ImportControlFileManual
     }
 }
