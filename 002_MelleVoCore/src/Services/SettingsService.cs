@@ -20,6 +20,9 @@ public sealed class AppSettings
     public string DaemonUrl { get; set; } = "http://127.0.0.1:18650";
     public string AIEndpoint { get; set; } = "http://127.0.0.1:18651/v1/chat/completions";
     public string UpdateManifestUrl { get; set; } = "http://127.0.0.1:18652/manifest.json";
+
+    // The start: minutes without mouse or keyboard activity after which the wallet locks.
+    public double IdleLockMinutes { get; set; } = 10;
 }
 
 /// <summary>
