@@ -1,5 +1,6 @@
 using System.Text.RegularExpressions;
 using MelleVo.Core.Services;
+using MelleVo.Tests.Start;
 using Xunit;
 
 namespace MelleVo.Tests.Core;
@@ -37,7 +38,7 @@ public class LanguageAndSettingsTests
     {
         var pattern = new Regex(@"\.Get\(""([a-z0-9_]+)""|(?:Translate|LocalizedBinding) (?:Key=)?([a-z0-9_]+)|L\.([a-z0-9_]+)");
         var keys = new SortedSet<string>();
-        foreach (string dir in Directory.GetDirectories(SolutionRoot(), "00*"))
+        foreach (string dir in Directory.GetDirectories(RepositoryPaths.Root, "00*"))
         foreach (string file in Directory.EnumerateFiles(dir, "*.*", SearchOption.AllDirectories))
         {
             if (!(file.EndsWith(".cs") || file.EndsWith(".axaml"))) continue;
@@ -119,13 +120,5 @@ public class LanguageAndSettingsTests
         {
             Environment.SetEnvironmentVariable("MELLEVO_DAEMON_URL", before);
         }
-    }
-
-    /// <summary>The folder with MelleVo.sln, found by walking up from the test binaries.</summary>
-    private static string SolutionRoot()
-    {
-        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
-            if (File.Exists(Path.Combine(dir.FullName, "MelleVo.sln"))) return dir.FullName;
-        throw new DirectoryNotFoundException("MelleVo.sln not found above " + AppContext.BaseDirectory);
     }
 }
