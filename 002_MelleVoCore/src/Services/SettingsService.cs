@@ -23,6 +23,9 @@ public sealed class AppSettings
 
     // The start: minutes without mouse or keyboard activity after which the wallet locks.
     public double IdleLockMinutes { get; set; } = 10;
+
+    // Wallet engine: the wallet the pages show and send from.
+    public string? SelectedAddress { get; set; }
 }
 
 /// <summary>

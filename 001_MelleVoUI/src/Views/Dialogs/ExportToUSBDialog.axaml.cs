@@ -575,46 +575,9 @@ namespace MelleVo.UI.Views.Dialogs
         /// </summary>
         private byte[] EncryptWithAES256(string plainText, string passphrase)
         {
-            // Salt and nonce are drawn fresh on every call, so exporting twice with the same
-            // passphrase never reuses a key and nonce pair.
-            var salt = new byte[32];
-            var nonce = new byte[12];
-
-            using (var rng = RandomNumberGenerator.Create())
-            {
-                rng.GetBytes(salt);
-                rng.GetBytes(nonce);
-            }
-
-            // The key is derived with PBKDF2 using 310,000 iterations of SHA-512, and the 32
-            // output bytes make an AES-256 key. The iteration count and the hash must match on
-            // decryption.
-            using var pbkdf2 = new Rfc2898DeriveBytes(passphrase, salt, 310000, HashAlgorithmName.SHA512);
-            var key = pbkdf2.GetBytes(32);
-
-            var plainBytes = Encoding.UTF8.GetBytes(plainText);
-            // GCM adds no padding, so the ciphertext is exactly as long as the plaintext and the
-            // tag is stored separately.
-            var cipherText = new byte[plainBytes.Length];
-            var tag = new byte[16];
-
-            // The tag size given here must equal the length of the tag buffer passed to Encrypt.
-            using (var aesGcm = new AesGcm(key, 16))
-            {
-                aesGcm.Encrypt(nonce, plainBytes, cipherText, tag);
-            }
-
-            var combined = new byte[salt.Length + nonce.Length + tag.Length + cipherText.Length];
-            Buffer.BlockCopy(salt, 0, combined, 0, salt.Length);
-            Buffer.BlockCopy(nonce, 0, combined, salt.Length, nonce.Length);
-            Buffer.BlockCopy(tag, 0, combined, salt.Length + nonce.Length, tag.Length);
-            Buffer.BlockCopy(cipherText, 0, combined, salt.Length + nonce.Length + tag.Length, cipherText.Length);
-
-            // The derived key is zeroed once the blob is assembled. The plaintext byte arrays are
-            // not cleared.
-            Array.Clear(key, 0, key.Length);
-
-            return combined;
+            // salt(32) | nonce(12) | tag(16) | AES-256-GCM ciphertext, key from PBKDF2-SHA512 with
+            // 310,000 iterations: the wallet files use the same helper.
+            return MelleVo.Core.Security.PassphraseCipher.Encrypt(Encoding.UTF8.GetBytes(plainText), passphrase);
         }
 
         private string GetOSHint()
