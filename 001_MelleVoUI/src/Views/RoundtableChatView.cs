@@ -38,7 +38,7 @@ public partial class RoundtableChatView : UserControl
             long timestamp = DateTimeOffset.UtcNow.Ticks;
             // Field order and the decimal text of amount make up the signed message; changing
             // either changes every signature.
-            string payload = $"{fromAddress}:{BurnAddress}:{amount}:{timestamp}";
+            string payload = $"{fromAddress}:{BurnAddress}:{amount.ToString(System.Globalization.CultureInfo.InvariantCulture)}:{timestamp}";
             byte[] payloadBytes = System.Text.Encoding.UTF8.GetBytes(payload);
             var (signature, runesSignature) = wallet.SignTxWithRunes(payloadBytes, fromAddress);
             if (string.IsNullOrEmpty(signature) || string.IsNullOrEmpty(runesSignature))

@@ -462,7 +462,7 @@ namespace MelleVo.UI.Views.Dialogs
                 long timestamp = DateTimeOffset.UtcNow.Ticks;
 
                 // Build TX string — includes timestamp for uniqueness across burns
-                var bindingData = $"{fromAddress}:{funeralPyreAddress}:{amountIxlaza}:{timestamp}";
+                var bindingData = $"{fromAddress}:{funeralPyreAddress}:{amountIxlaza.ToString(System.Globalization.CultureInfo.InvariantCulture)}:{timestamp}";
                 var bindingBytes = Encoding.UTF8.GetBytes(bindingData);
                 var (signature, runeScent) = _walletService.SignTxWithRunes(bindingBytes, fromAddress);
 
