@@ -26,6 +26,12 @@ public sealed class AppSettings
 
     // Wallet engine: the wallet the pages show and send from.
     public string? SelectedAddress { get; set; }
+
+    // UI foundation: the theme flags ThemeService restores at start.
+    public bool IsQuantumBlueEnabled { get; set; } = true;
+    public bool IsCrimsonDominionEnabled { get; set; }
+    public bool IsGlassmorphismEnabled { get; set; }
+    public bool IsChromeEnabled { get; set; }
 }
 
 /// <summary>
