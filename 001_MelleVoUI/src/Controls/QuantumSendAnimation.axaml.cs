@@ -14,7 +14,6 @@ using System.Threading.Tasks;
 using MelleVo.Core.Helpers;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
-using MelleVo.Core.Enums;
 using Avalonia.Input;
 using System.Linq;
 
