@@ -137,7 +137,7 @@ namespace MelleVo.UI.Controls
             // named controls exist.
             if (IxlazaPlatform.IsMobile)
             {
-                AttachedToVisualTree += (_, _) => ApplyMobileFit();
+                ApplyMobileFit();
             }
         }
 
@@ -950,7 +950,7 @@ namespace MelleVo.UI.Controls
                         // The label reverts after 1.5 s. A second click in that window starts its
                         // own timer.
                         await Task.Delay(1500);
-                        _copyButtonText.Text = "📋 Copy TX";
+                        _copyButtonText.Text = "📋 " + LanguageService.Instance.Get("transaction_copy_tx");
                     }
                 }
             }
@@ -974,7 +974,7 @@ namespace MelleVo.UI.Controls
                     {
                         _copyProofButtonText.Text = "✓ Copied!";
                         await Task.Delay(1500);
-                        _copyProofButtonText.Text = "📋 Copy Proof";
+                        _copyProofButtonText.Text = "📋 " + LanguageService.Instance.Get("transaction_copy_proof");
                     }
                 }
             }
