@@ -479,7 +479,7 @@ namespace MelleVo.UI.Views.Dialogs
                 }
 
                 // SphincsPrivateKeyHex is always written empty, and Version is a fixed string.
-                var exportData = new WalletExportData
+                var exportData = new ImportedWalletData
                 {
                     WalletName = walletToExport.Name ?? "Wallet",
                     Address = walletToExport.Address ?? "",
