@@ -59,8 +59,6 @@ public static class CoreEndpoints
 
         app.MapPost("/privacy/register", (PrivacyPost body) =>
         {
-            if (ledger.KeyHexOf(body.Address) == null)
-                return Answer("Register the wallet before its privacy mode.");
             if (string.IsNullOrEmpty(body.ViewKeyHash))
                 return Answer("No view key hash.");
             ledger.SetPrivacy(body.Address, body.ViewKeyHash);

@@ -14,7 +14,9 @@ internal sealed class StandInDaemon : IDisposable
 
     private StandInDaemon(IDictionary<string, decimal> funds)
     {
-        _daemon = DaemonStandIn.Start(FreePort(), funds);
+        // Off the calling thread: the stand-in's start and stop block on tasks, which would deadlock
+        // on the Avalonia test dispatcher.
+        _daemon = Task.Run(() => DaemonStandIn.Start(FreePort(), funds)).GetAwaiter().GetResult();
         Environment.SetEnvironmentVariable("MELLEVO_DAEMON_URL", _daemon.Url);
     }
 
@@ -36,6 +38,6 @@ internal sealed class StandInDaemon : IDisposable
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("MELLEVO_DAEMON_URL", null);
-        _daemon.Dispose();
+        Task.Run(_daemon.Dispose).GetAwaiter().GetResult();
     }
 }
