@@ -32,6 +32,10 @@ public sealed class AppSettings
     public bool IsCrimsonDominionEnabled { get; set; }
     public bool IsGlassmorphismEnabled { get; set; }
     public bool IsChromeEnabled { get; set; }
+
+    // Mining console: the Hydra host program (empty: the stand-in's build in a dev checkout) and the user's consent to run it.
+    public string HydraHostPath { get; set; } = "";
+    public bool HydraConsent { get; set; }
 }
 
 /// <summary>
