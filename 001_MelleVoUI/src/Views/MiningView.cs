@@ -108,7 +108,7 @@ namespace MelleVo.UI.Views
                             tcs.TrySetResult(accepted);
                         };
 
-                        if (FindControl<Grid>("RootGrid") is { } root)
+                        if (this.FindControl<Grid>("RootGrid") is { } root)
                         {
                             // Spans every row so the overlay covers the whole view. With the four
                             // rows in RootGrid the span is 4. Math.Max keeps it at least 1 when
@@ -161,7 +161,7 @@ namespace MelleVo.UI.Views
             if (_hydraConsentOverlay == null)
                 return;
 
-            if (FindControl<Grid>("RootGrid") is { } root)
+            if (this.FindControl<Grid>("RootGrid") is { } root)
                 root.Children.Remove(_hydraConsentOverlay);
             else if (Content is Grid contentGrid)
                 contentGrid.Children.Remove(_hydraConsentOverlay);
@@ -208,8 +208,9 @@ namespace MelleVo.UI.Views
                             tcs.TrySetResult(accepted);
                         };
 
-                        if (FindControl<Grid>("RootGrid") is { } root)
+                        if (this.FindControl<Grid>("RootGrid") is { } root)
                         {
+                            Grid.SetRowSpan(_faithProofOverlay, Math.Max(1, root.RowDefinitions.Count));
                             root.Children.Add(_faithProofOverlay);
                         }
                         else
@@ -246,7 +247,7 @@ namespace MelleVo.UI.Views
             if (_faithProofOverlay == null)
                 return;
 
-            if (FindControl<Grid>("RootGrid") is { } root)
+            if (this.FindControl<Grid>("RootGrid") is { } root)
                 root.Children.Remove(_faithProofOverlay);
             else if (Content is Grid contentGrid)
                 contentGrid.Children.Remove(_faithProofOverlay);
@@ -291,8 +292,9 @@ namespace MelleVo.UI.Views
                             tcs.TrySetResult(proceed);
                         };
 
-                        if (FindControl<Grid>("RootGrid") is { } root)
+                        if (this.FindControl<Grid>("RootGrid") is { } root)
                         {
+                            Grid.SetRowSpan(_hardwareWarningOverlay, Math.Max(1, root.RowDefinitions.Count));
                             root.Children.Add(_hardwareWarningOverlay);
                         }
                         else
@@ -326,7 +328,7 @@ namespace MelleVo.UI.Views
             if (_hardwareWarningOverlay == null)
                 return;
 
-            if (FindControl<Grid>("RootGrid") is { } root)
+            if (this.FindControl<Grid>("RootGrid") is { } root)
                 root.Children.Remove(_hardwareWarningOverlay);
             else if (Content is Grid contentGrid)
                 contentGrid.Children.Remove(_hardwareWarningOverlay);

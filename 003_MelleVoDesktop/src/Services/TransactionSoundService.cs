@@ -81,6 +81,8 @@ namespace MelleVo.Desktop.Services
                 PlayDepositVerifiedSound();
             };
 
+            TransactionSoundEvents.OnBlockMined += (height, reward) => PlayMiningSound();
+
             Console.WriteLine("[SOUND] 🔔 Subscribed to transaction events");
         }
 
