@@ -32,9 +32,8 @@ public partial class KyberKeyDialog : UserControl
         _kyberKeyHex = "";
     }
 
-    public KyberKeyDialog(string kyberKeyHex)
+    public KyberKeyDialog(string kyberKeyHex) : this()
     {
-        InitializeComponent();
         _kyberKeyHex = kyberKeyHex;
         KeyTextBox.Text = kyberKeyHex;
     }

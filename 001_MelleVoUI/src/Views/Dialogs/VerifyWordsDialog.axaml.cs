@@ -50,9 +50,8 @@ public partial class VerifyWordsDialog : UserControl
         _words = Array.Empty<string>();
     }
 
-    public VerifyWordsDialog(string[] words)
+    public VerifyWordsDialog(string[] words) : this()
     {
-        InitializeComponent();
         _words = words;
         PopulateWordColumns();
     }
