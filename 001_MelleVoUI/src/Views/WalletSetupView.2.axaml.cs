@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Avalonia;
 using Avalonia.Collections;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
@@ -20,29 +21,11 @@ namespace MelleVo.UI.Views;
 
 public partial class WalletSetupView : UserControl
 {
-    public WalletSetupView()
+    /// <summary>
+    /// With a view model of its own (MainWindowViewModel's fallback when no setup view was built).
+    /// </summary>
+    public WalletSetupView() : this(new WalletSetupViewModel())
     {
-        // Must run before anything below, since the named controls are only assigned here.
-        InitializeComponent();
-
-        // Once the view is attached, a watchdog reasserts the welcome screen's
-        // button visibility.
-        AttachedToVisualTree += (_, _) => ArmWelcomeVisibilityWatchdog();
-
-        // Mobile: restack the seed screen and the success screen for a phone. Runs
-        // after InitializeComponent so every named element is populated.
-        if (MelleVo.Core.Helpers.IxlazaPlatform.IsMobile)
-        {
-            // "Show Welcome Text" is a desktop-only button.
-            WelcomeBtn4.IsVisible = false;
-            // The seed layout runs before the generating layout, which later looks up the seed
-            // action button and the scroll host of the seed grid.
-            ApplyMobileSeedLayout();
-
-            // The success screen becomes a single column sized to the phone width
-            // and kept clear of the safe area.
-            ApplyMobileGeneratingLayout();
-        }
     }
 
     protected override void OnDetachedFromVisualTree(VisualTreeAttachmentEventArgs e)

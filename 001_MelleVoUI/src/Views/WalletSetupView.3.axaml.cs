@@ -358,6 +358,8 @@ namespace MelleVo.UI.Views
                     // import leaves the view model untouched.
                     if (result && _viewModel != null)
                     {
+                        if (dialog.ImportedWallet is { } file)
+                            _viewModel.LoadControlFile(file.WalletName, file.Address, file.PrivateKeyHex, file.SeedPhrase);
                         _viewModel.IsRecovery = true;
                         _viewModel.CurrentMode = MelleVo.Core.ViewModels.SetupMode.ImportControlFileManual;
                     }

@@ -30,30 +30,14 @@ namespace MelleVo.UI.Views
 {
     public partial class WalletSetupView : UserControl
     {
-        public WalletSetupView()
+        /// <summary>
+        /// The controls' own wiring: run once by the constructor, after InitializeComponent.
+        /// </summary>
+        private void WireSetupControls()
         {
-            AvaloniaXamlLoader.Load(this);
             // The watchdog is armed again on every attach to the visual tree.
             AttachedToVisualTree += (s, a) => ArmWelcomeVisibilityWatchdog();
             
-            // The view builds its own view model, replacing any DataContext set from outside.
-            var viewModel = new WalletSetupViewModel();
-            
-            DataContext = viewModel;
-            _viewModel = viewModel;
-            
-            viewModel.PropertyChanged += (s, e) =>
-            {
-                // Any non-empty error hides the saving overlay, so a failed save does not leave it
-                // covering the screen. Posting keeps the call on the UI thread.
-                if (e.PropertyName == nameof(viewModel.ErrorMessage) && !string.IsNullOrEmpty(viewModel.ErrorMessage))
-                {
-                    Dispatcher.UIThread.Post(() => {
-                        try { MelleVo.UI.Controls.QuantumLoadingOverlay.Hide(); }
-                        catch (Exception hideEx) { LogService.Instance.LogError("SETUP", "Hiding the saving overlay on error failed", hideEx); }
-                    });
-                }
-            };
             // Both boxes feed the same feedback, so an edit to either one re-checks the pair.
             ConfirmPasswordBox.TextChanged += (_, __) => UpdatePasswordFeedback();
             PasswordBox.TextChanged += (_, __) => UpdatePasswordFeedback();
@@ -63,52 +47,86 @@ namespace MelleVo.UI.Views
             // state only while the password box is in use.
             PasswordBox.GotFocus += (_, __) => UpdateCapsLockHint();
             PasswordBox.LostFocus += (_, __) => UpdateCapsLockHint();
+            // A TextBox marks the text it takes as handled, so the Caps Lock guess listens on the
+            // tunnel.
+            PasswordBox.AddHandler(TextInputEvent, PasswordTextInput, RoutingStrategies.Tunnel);
+            ConfirmPasswordBox.AddHandler(TextInputEvent, PasswordTextInput, RoutingStrategies.Tunnel);
             
+            PopulateLanguageSelector();
+            Loaded += (_, __) => LanguageService.Instance.OnLanguageChanged += OnLanguageChangedExternally;
             Unloaded += (_, __) => LanguageService.Instance.OnLanguageChanged -= OnLanguageChangedExternally;
             
             LoadWhatIsItContent(); // Load "What is it?" explanation content
-            
-            viewModel.PropertyChanged += (_, e) =>
-            {
-                if (e.PropertyName == nameof(WalletSetupViewModel.CurrentMode))
-                {
-                    // Use Dispatcher.Post to ensure proper timing after UI update
-                    Dispatcher.UIThread.Post(() => {
-                        // Every mode change other than Creating runs the stop calls, including a
-                        // switch between two non-Creating modes.
-                        if (viewModel.CurrentMode == SetupMode.Creating)
-                        {
-                            StartCosmicTextScroll();
-                            StartTechDetailsAnimation();
-                            StartDivineTigerAnimation();
-                            SoundService.StartCreationSoundLoop();
-                        }
-                        else
-                        {
-                            StopCosmicTextScroll();
-                            StopDivineTigerAnimation();
-                            // Stop creation sound kada se iziđe iz creating moda
-                            SoundService.StopCreationSoundLoop();
-                        }
+        }
 
-                        if (viewModel.CurrentMode == SetupMode.Welcome)
-                        {
-                            // Start logo pulse animation when welcome mode becomes active
-                            StartWelcomeAnimations();
-                        }
-                        else
-                        {
-                            // Stop logo pulse animation when leaving welcome mode
-                            StopLogoPulse();
-                        }
-                    });
-                }
-                else if (e.PropertyName == nameof(WalletSetupViewModel.TosAccepted))
+        private void OnViewModelPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            var viewModel = _viewModel;
+            if (viewModel == null) return;
+
+            // Any non-empty error hides the saving overlay, so a failed save does not leave it
+            // covering the screen. Posting keeps the call on the UI thread.
+            if (e.PropertyName == nameof(viewModel.ErrorMessage) && !string.IsNullOrEmpty(viewModel.ErrorMessage))
+            {
+                Dispatcher.UIThread.Post(() => {
+                    try { MelleVo.UI.Controls.QuantumLoadingOverlay.Hide(); }
+                    catch (Exception hideEx) { LogService.Instance.LogError("SETUP", "Hiding the saving overlay on error failed", hideEx); }
+                });
+            }
+            else if (e.PropertyName == nameof(WalletSetupViewModel.CurrentMode))
+            {
+                // Use Dispatcher.Post to ensure proper timing after UI update
+                Dispatcher.UIThread.Post(() => {
+                    // Every mode change other than Creating runs the stop calls, including a
+                    // switch between two non-Creating modes.
+                    if (viewModel.CurrentMode == SetupMode.Creating)
+                    {
+                        StartCosmicTextScroll();
+                        StartTechDetailsAnimation();
+                        StartDivineTigerAnimation();
+                        SoundService.StartCreationSoundLoop();
+                    }
+                    else
+                    {
+                        StopCosmicTextScroll();
+                        StopDivineTigerAnimation();
+                        // Stop creation sound kada se iziđe iz creating moda
+                        SoundService.StopCreationSoundLoop();
+                    }
+
+                    if (viewModel.CurrentMode == SetupMode.Welcome)
+                    {
+                        // Start logo pulse animation when welcome mode becomes active
+                        StartWelcomeAnimations();
+                    }
+                    else
+                    {
+                        // Stop logo pulse animation when leaving welcome mode
+                        StopLogoPulse();
+                    }
+                });
+            }
+            else if (e.PropertyName == nameof(WalletSetupViewModel.TosAccepted))
+            {
+                // Azuriraj create wallet button glow kada se promeni TOS checkbox
+                Dispatcher.UIThread.Post(() => UpdateCreateWalletGlow(viewModel.TosAccepted));
+            }
+        }
+
+        /// <summary>Fills the "What is it?" panel of the welcome screen.</summary>
+        private void LoadWhatIsItContent()
+        {
+            WhatIsItPanel.Children.Clear();
+            foreach (var key in new[] { "setup_what_is_it_1", "setup_what_is_it_2", "setup_what_is_it_3" })
+            {
+                WhatIsItPanel.Children.Add(new TextBlock
                 {
-                    // Azuriraj create wallet button glow kada se promeni TOS checkbox
-                    Dispatcher.UIThread.Post(() => UpdateCreateWalletGlow(viewModel.TosAccepted));
-                }
-            };
+                    Text = LanguageService.Instance.Get(key),
+                    TextWrapping = TextWrapping.Wrap,
+                    FontSize = 13,
+                    Foreground = new SolidColorBrush(Color.Parse("#B8C7D9"))
+                });
+            }
         }
         
         private async void OnCreateWalletClick(object? sender, RoutedEventArgs e)
@@ -267,7 +285,7 @@ try
             }
         }
 
-        private async Task DecodeQrAsync(Func<Task<SKBitmap?>> loadBitmap)
+        private async Task DecodeAndApplyQrAsync(Func<Task<SKBitmap?>> loadBitmap)
         {
             var li = LanguageService.Instance;
             try

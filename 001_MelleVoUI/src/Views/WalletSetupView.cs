@@ -26,6 +26,7 @@ public partial class WalletSetupView : UserControl
         
         DataContext = viewModel;
         _viewModel = viewModel;
+        WireSetupControls();
 
         // ── MOBILE SEED GRID FIX ──────────────────────────────────────
         if (IxlazaPlatform.IsMobile)
@@ -186,9 +187,9 @@ public partial class WalletSetupView : UserControl
         
         techTimer.Tick += (s, e) =>
         {
-            // The timer stops itself once the mode leaves Loading. Every progress change starts
-            // another one, so several of these timers can run together until then.
-            if (_viewModel == null || _viewModel.CurrentMode != MelleVo.Core.ViewModels.SetupMode.Loading)
+            // The timer stops itself once the mode leaves Loading or Creating. Every progress change
+            // starts another one, so several of these timers can run together until then.
+            if (_viewModel == null || _viewModel.CurrentMode is not (MelleVo.Core.ViewModels.SetupMode.Loading or MelleVo.Core.ViewModels.SetupMode.Creating))
             {
                 techTimer.Stop();
                 return;
@@ -289,7 +290,9 @@ public partial class WalletSetupView : UserControl
             _barTargetsB[i] = 10;
         }
         
-        // A 33ms interval gives about 30 frames per second.
+        // A 33ms interval gives about 30 frames per second. A timer still running from an earlier
+        // start is stopped, so only one drives the canvas.
+        _divineTigerTimer?.Stop();
         _divineTigerTimer = new DispatcherTimer
         {
             Interval = TimeSpan.FromMilliseconds(33)
