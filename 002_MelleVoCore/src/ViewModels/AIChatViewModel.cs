@@ -900,5 +900,5 @@ public class AIChatViewModel : ViewModelBase
         OnCloseRequested?.Invoke();
     }
 
-    private static readonly string ChatHistoryPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MelleVo", "chat_history.json");
+    internal static readonly string ChatHistoryPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MelleVo", "chat_history.json");
 }
