@@ -558,6 +558,7 @@ public class AIChatViewModel : ViewModelBase
             if (!sttStarted)
             {
                 // Microphone start failed - update UI and inform the user
+                StopLoadingAnimation();
                 _isMicrophoneMuted = true;
                 OnPropertyChanged(nameof(IsMicrophoneMuted));
                 OnPropertyChanged(nameof(MicrophoneIcon));
@@ -573,6 +574,7 @@ public class AIChatViewModel : ViewModelBase
         {
             Console.WriteLine($"[CHAT] Voice init error: {ex.Message}");
             MelleVo.Core.Services.LogService.Instance.LogError("CHAT", "Voice engine initialization failed", ex);
+            StopLoadingAnimation();
             _isMicrophoneMuted = true;
             OnPropertyChanged(nameof(IsMicrophoneMuted));
         }

@@ -40,7 +40,7 @@ public partial class OracleBurnDialog : UserControl
         _declineTime = declineTime;
         string amount = BurnAmount.ToString(CultureInfo.InvariantCulture);
         BurnButtonText.Text = $"BURN {amount} IXLAZA";
-        BodyText.Text = $"Ten questions asked. Burn {amount} IXLAZA to the Funeral Pyre and the Oracle answers for 24 hours more.";
+        BodyText.Text = $"The Oracle's free questions are spent. Burn {amount} IXLAZA to the Funeral Pyre and it answers for 24 hours more.";
 
         if (declineTime != DateTime.MinValue)
         {
