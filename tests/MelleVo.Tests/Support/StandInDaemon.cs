@@ -16,7 +16,7 @@ internal sealed class StandInDaemon : IDisposable
     {
         // Off the calling thread: the stand-in's start and stop block on tasks, which would deadlock
         // on the Avalonia test dispatcher.
-        _daemon = Task.Run(() => DaemonStandIn.Start(FreePort(), funds)).GetAwaiter().GetResult();
+        _daemon = OnOwnThread(() => DaemonStandIn.Start(FreePort(), funds));
         Environment.SetEnvironmentVariable("MELLEVO_DAEMON_URL", _daemon.Url);
     }
 
@@ -38,6 +38,13 @@ internal sealed class StandInDaemon : IDisposable
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("MELLEVO_DAEMON_URL", null);
-        Task.Run(_daemon.Dispose).GetAwaiter().GetResult();
+        OnOwnThread(() => { _daemon.Dispose(); return 0; });
     }
+
+    /// <summary>
+    /// Runs the call on a thread of its own and waits for it. (Task.Run(...).GetAwaiter().GetResult()
+    /// may run the call inline on the waiting thread, the dispatcher's own, and hang there.)
+    /// </summary>
+    public static T OnOwnThread<T>(Func<T> call) =>
+        Task.Factory.StartNew(call, CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default).GetAwaiter().GetResult();
 }
