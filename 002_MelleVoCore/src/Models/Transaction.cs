@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace MelleVo.Core.Models;
 
 /// <summary>One entry of a wallet's transaction history.</summary>
@@ -17,4 +19,7 @@ public class Transaction
     public long BlockHeight { get; set; }
     public int Confirmations { get; set; }
     public byte[]? Extra { get; set; }
+    /// <summary>BlockHeight, or null while the transaction is in no block (wallet pages).</summary>
+    [JsonIgnore]
+    public long? BlockHeightNullable => BlockHeight > 0 ? BlockHeight : null;
 }

@@ -110,6 +110,8 @@ public class TransactionDisplayItem : ViewModelBase
     // Public properties for XAML binding
     public bool IsExpanded { get => _isExpanded; set { if (SetProperty(ref _isExpanded, value)) OnPropertyChanged(nameof(ExpandArrow)); } }
     public string ExpandArrow => IsExpanded ? "▼" : ">";
+    /// <summary>The recorded transaction, for the details dialog (wallet pages).</summary>
+    public Transaction Transaction => _transaction;
     public string TxHash => _transaction.TxHash ?? "";
     public string TxId => _transaction.TxId;
     public DateTime Timestamp => _transaction.Timestamp;
@@ -245,15 +247,18 @@ public class TransactionDisplayItem : ViewModelBase
         _ => "#00FF88"
     };
     
-    public string StatusDisplay => _transaction.Status == TransactionStatus.Completed
+    // A receipt is recorded as Confirmed, a send the daemon settled as Completed: both are done.
+    private bool IsSettled => _transaction.Status is TransactionStatus.Completed or TransactionStatus.Confirmed;
+
+    public string StatusDisplay => IsSettled
         ? _languageService.Get("tx_status_complete")
         : _languageService.Get("pending");
 
-    public string StatusColor => _transaction.Status == TransactionStatus.Completed
+    public string StatusColor => IsSettled
         ? "#00FF88"
         : "#FFD700";
 
-    public string StatusBackground => _transaction.Status == TransactionStatus.Completed
+    public string StatusBackground => IsSettled
         ? "#00FF8822"
         : "#FFD70022";
     
