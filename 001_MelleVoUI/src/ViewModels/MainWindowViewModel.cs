@@ -526,7 +526,7 @@ namespace MelleVo.UI.ViewModels
 
         // Lazy-loaded views - only created when first accessed
         private readonly Lazy<DashboardView> _dashboardView = new(() => new DashboardView());
-        private readonly Lazy<QuantumBlueDashboardView> _quantumBlueDashboardView = new(() => new QuantumBlueDashboardView());
+        private Lazy<DashboardView> _quantumBlueDashboardView => _dashboardView; // DashboardView applies the Quantum Blue theme itself
         private readonly Lazy<SendView> _sendView = new(() => new SendView());
         private readonly Lazy<ReceiveView> _receiveView = new(() => new ReceiveView());
         private readonly Lazy<MiningView> _miningView = new(() => new MiningView());

@@ -72,9 +72,9 @@ public partial class DashboardView : UserControl
         // These converters are added as deferred resources, so they are created on first lookup
         // rather than here. They are keyed so that the transaction item template can resolve them
         // by name from the view's resources.
-        resources.AddDeferred("TxAmountColorConverter", XamlClosure_10.Build_1);
-        resources.AddDeferred("TxTypeIconConverter", XamlClosure_10.Build_2);
-        resources.AddDeferred("TxTypeLocalizedConverter", XamlClosure_10.Build_3);
+        resources.AddDeferred("TxAmountColorConverter", _ => new Converters.TxAmountColorConverter());
+        resources.AddDeferred("TxTypeIconConverter", _ => new Converters.TxTypeIconConverter());
+        resources.AddDeferred("TxTypeLocalizedConverter", _ => new Converters.TxTypeLocalizedConverter());
 
         // Shared card look for the balance, info and history cards. A local value on an element,
         // such as the balance card's HeroPlate background binding, takes precedence over this
@@ -698,11 +698,8 @@ public partial class DashboardView : UserControl
                     Named(new ItemsControl
                     {
                         [!ItemsControl.ItemsSourceProperty] = new Binding("RecentTransactions"),
-                        ItemTemplate = new DataTemplate
-                        {
-                            DataType = typeof(Transaction),
-                            Content = new Func<IServiceProvider, object>(XamlClosure_10.BuildContent),
-                        },
+                        ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<Transaction>(
+                            (_, _) => (Control)TransactionItemTemplate.BuildContent(serviceProvider)),
                     }, "TransactionsItemsControl"),
                     new Border
                     {

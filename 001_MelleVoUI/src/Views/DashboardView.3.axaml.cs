@@ -11,10 +11,12 @@ namespace MelleVo.UI.Views
 {
     public partial class DashboardView : UserControl
     {
+#if DUPLICATE // Left out: DashboardView.axaml.cs holds the constructor built, which also sets the view model.
         public DashboardView()
         {
             InitializeComponent();
         }
+#endif
 
         public string? PreloadedAddress    { get; set; }
         public string? PreloadedFingerprint { get; set; }

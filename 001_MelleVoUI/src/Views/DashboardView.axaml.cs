@@ -55,6 +55,7 @@ namespace MelleVo.UI.Views
             MelleVo.UI.Services.ThemeService.OnThemeChanged += OnThemeChanged;
         }
 
+#if DUPLICATE // Left out: DashboardView.xaml.cs holds the fuller copy built, which also loads the view model.
         /// <summary>
         /// The control lookups run here rather than in the constructor, and the theme is applied
         /// only after they have run, because every Apply method skips any field that is still null.
@@ -75,6 +76,7 @@ namespace MelleVo.UI.Views
             
             Console.WriteLine($"✅ [DASHBOARD] Controls found: MainScrollViewer={_mainScrollViewer != null}");
         }
+#endif
         
         /// <summary>
         /// Each lookup returns null if no control with that name exists in the XAML, and every

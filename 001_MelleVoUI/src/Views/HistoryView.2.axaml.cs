@@ -17,6 +17,7 @@ namespace MelleVo.UI.Views;
 
 public partial class HistoryView : UserControl
 {
+#if DUPLICATE // Left out: HistoryView.3.axaml.cs holds the copy built; this one asks for services that exist nowhere.
     /// <summary>
     /// Runs on every attach to the visual tree, so detaching and reattaching the view repeats this
     /// method; the type check below keeps an existing view model instead of replacing it.
@@ -44,6 +45,7 @@ public partial class HistoryView : UserControl
             }
         }
     }
+#endif
 
     /// <summary>
     /// Builds the whole visual tree in code. Each named element is registered in one NameScope,
@@ -154,7 +156,7 @@ public partial class HistoryView : UserControl
         BindResource(filterCombo, TemplatedControl.ForegroundProperty, "TextWhite");
         // The template ignores the item it is given, so any per-option text must come from the
         // built control's own bindings against the item DataContext.
-        filterCombo.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_16.Build_1(serviceProvider));
+        filterCombo.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)HistoryViewBuilder.BuildTextBlock(serviceProvider));
         filterPanel.Children.Add(filterCombo);
 
         // Transaction table
@@ -305,7 +307,7 @@ public partial class HistoryView : UserControl
         transactionList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Transactions"));
         // The factory receives the service provider so each row can resolve its services. Every
         // row template is built fresh for each item.
-        transactionList.ItemTemplate = new FuncDataTemplate<TransactionDisplayItem>((_, _) => (Control)XamlClosure_16.BuildContent(serviceProvider));
+        transactionList.ItemTemplate = new FuncDataTemplate<TransactionDisplayItem>((_, _) => (Control)HistoryViewBuilder.BuildContent(serviceProvider));
         transactionScroller.Content = transactionList;
 
         // Footer

@@ -13,7 +13,6 @@ using QRCoder;
 using SkiaSharp;
 
 using MelleVo.UI.Services;
-using MelleVo.UI.Models;
 using MelleVo.UI.Markup;
 using Avalonia.Data;
 
@@ -131,11 +130,9 @@ namespace MelleVo.UI.Views
                 // negation. Exactly one of every pair is visible, so a row never shows both
                 // styles.
                 typeDot.Bind(Visual.IsVisibleProperty, CreateBinding("!IsMiningTransaction"));
-                var typeBrush = new SolidColorBrush();
-                // A brush is not a control and has no DataContext of its own. Passing typeDot as
-                // the anchor makes "TypeColor" resolve against the dot's row item.
-                typeBrush.Bind(SolidColorBrush.ColorProperty, CreateBinding("TypeColor"), typeDot);
-                typeDot.Background = typeBrush;
+                // TypeColor is colour text ("#FF4444"), which a Background takes and a brush's Color
+                // does not.
+                typeDot.Bind(Border.BackgroundProperty, CreateBinding("TypeColor"));
                 typePanel.Children.Add(typeDot);
 
                 var miningDot = new Border

@@ -19,6 +19,7 @@ public partial class HistoryView : UserControl
         DataContext = new HistoryViewModel();
     }
 
+#if DUPLICATE // Left out: HistoryView.3.axaml.cs holds the fuller copy built, which also loads the view model.
     /// <summary>
     /// async void: the delay and theme application run after base attach returns; exceptions here
     /// are not observable by callers. Subscriptions added here run on every attach, so a reattach
@@ -38,6 +39,7 @@ public partial class HistoryView : UserControl
         // Subscribe to theme changes
         ThemeService.Instance.PropertyChanged += OnThemeChanged;
     }
+#endif
 
     /// <summary>
     /// These fields are never assigned in the shown code, so every styling step below is guarded by

@@ -126,6 +126,7 @@ namespace MelleVo.UI.Views
             }
         }
 
+#if DUPLICATE // Left out: ReceiveView.3.axaml.cs holds the fuller copy built, which also loads the view model.
         protected override async void OnAttachedToVisualTree(VisualTreeAttachmentEventArgs e)
         {
             base.OnAttachedToVisualTree(e);
@@ -143,6 +144,7 @@ namespace MelleVo.UI.Views
             // Trigger quantum materialization animation
             _ = StartQuantumMaterializationAsync();
         }
+#endif
 
         private async Task StartQuantumMaterializationAsync()
         {

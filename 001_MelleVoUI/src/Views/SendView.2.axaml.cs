@@ -46,6 +46,7 @@ public partial class SendView : UserControl
     {
         Console.WriteLine("[SENDVIEW] ConfirmSend_Click called!");
         if (DataContext is SendViewModel vm) {
+            if (!await AuthorizeSendAsync()) return;
             QuantumParticleHUD.SetExcited(true);
             var confirmBtn = this.FindControl<Button>("ConfirmBtn");
             var overlay = this.FindControl<Border>("SealFlashOverlay");

@@ -4,7 +4,9 @@ using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Threading;
+#if VAULT_GATE // Left out: the send's password step is the overlay of SendView.2 (WalletService.VerifyPasswordAsync); this one needs a native vault gate that does not exist.
 using MelleVo.Core.Interop;
+#endif
 using MelleVo.Core.Services;
 using MelleVo.Core.ViewModels;
 using MelleVo.UI.Services;
@@ -130,6 +132,7 @@ public partial class SendView : UserControl
         }
     }
 
+#if VAULT_GATE // Left out: the send's password step is the overlay of SendView.2 (WalletService.VerifyPasswordAsync); this one needs a native vault gate that does not exist.
     /// <summary>
     /// Demands the live wallet password before any signing. Shows the inline
     /// overlay inside this view; when the overlay is unavailable, falls back
@@ -194,6 +197,7 @@ public partial class SendView : UserControl
         // implement IVaultPasswordGate.
         return !string.IsNullOrEmpty(password);
     }
+#endif
 
     // Cancel overlay
     private void OverlayCancel_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => _pwTcs?.TrySetResult(false);
@@ -205,6 +209,7 @@ public partial class SendView : UserControl
         else if (e.Key == Key.Escape) _pwTcs?.TrySetResult(false);
     }
 
+#if VAULT_GATE // Left out: the send's password step is the overlay of SendView.2 (WalletService.VerifyPasswordAsync); this one needs a native vault gate that does not exist.
     // Authorizes by running the native vault re-authentication,
     // not merely "non-empty ⇒ Success".
     private async void OverlayAuthorize_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
@@ -242,6 +247,7 @@ public partial class SendView : UserControl
             _ => lang.Get("pw_err_unreachable")
         }, "#FFEF4444");
     }
+#endif
 
     private void SetOverlayStatus(string text, string hex)
     {
