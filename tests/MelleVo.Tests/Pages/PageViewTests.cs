@@ -27,26 +27,19 @@ public class PageViewTests
     public async Task Dashboard_ShowsTheBalance_AndTheLatestTransactions_NeverAStandInFigure()
     {
         var me = await HistoryTests.WalletWithHistoryAsync();
-        var daemon = StandInDaemon.Start((me, 42.5m));
-        try
-        {
-            var view = new DashboardView();
-            var window = Show(view);
-            var balance = view.FindControl<TextBlock>("BalanceValue")!;
-            await Eventually.True(() => balance.Text == 42.5m.ToString("N8"), "the balance");
-            await Eventually.True(() => view.FindControl<ItemsControl>("TransactionsItemsControl")!.ItemCount == 4, "the transactions");
-            Dispatcher.UIThread.RunJobs();
+        using var daemon = StandInDaemon.Start((me, 42.5m));
+        var view = new DashboardView();
+        var window = Show(view);
+        var balance = view.FindControl<TextBlock>("BalanceValue")!;
+        await Eventually.True(() => balance.Text == 42.5m.ToString("N8"), "the balance");
+        await Eventually.True(() => view.FindControl<ItemsControl>("TransactionsItemsControl")!.ItemCount == 4, "the transactions");
+        Dispatcher.UIThread.RunJobs();
 
-            var texts = Texts(view);
-            Assert.Contains("3.0000 IXLAZA", texts);
-            Assert.Contains("mining-block-7", texts);
-            Assert.DoesNotContain(texts, t => t.Contains("125,847") || t.Contains("1,234.56") || t.Contains("8.50%") || t.Contains("25,848"));
-            window.Close();
-        }
-        finally
-        {
-            await Task.Run(daemon.Dispose);
-        }
+        var texts = Texts(view);
+        Assert.Contains("3.0000 IXLAZA", texts);
+        Assert.Contains("mining-block-7", texts);
+        Assert.DoesNotContain(texts, t => t.Contains("125,847") || t.Contains("1,234.56") || t.Contains("8.50%") || t.Contains("25,848"));
+        window.Close();
     }
 
     [AvaloniaFact]
@@ -54,23 +47,16 @@ public class PageViewTests
     {
         await TestWallets.StartFreshAsync();
         var wallet = await TestWallets.CreateAsync("Ark");
-        var daemon = StandInDaemon.Start((wallet.Address, 12m));
-        try
-        {
-            var view = new ReceiveView();
-            var window = Show(view);
-            await Eventually.True(() => view.FindControl<TextBlock>("CurrentAddressText")!.Text == wallet.Address, "the address");
-            await Eventually.True(() => Texts(view).Contains("12.00000000 IXLAZA"), "the balance");
+        using var daemon = StandInDaemon.Start((wallet.Address, 12m));
+        var view = new ReceiveView();
+        var window = Show(view);
+        await Eventually.True(() => view.FindControl<TextBlock>("CurrentAddressText")!.Text == wallet.Address, "the address");
+        await Eventually.True(() => Texts(view).Contains("12.00000000 IXLAZA"), "the balance");
 
-            Assert.NotNull(view.FindControl<Image>("QrCodeImage")!.Source);
-            Assert.Contains(LanguageService.Instance.Get("receive_address_count", 1, 5), Texts(view));
-            Assert.Contains(wallet.Address, Texts(view.FindControl<ItemsControl>("AddressList")!));
-            window.Close();
-        }
-        finally
-        {
-            await Task.Run(daemon.Dispose);
-        }
+        Assert.NotNull(view.FindControl<Image>("QrCodeImage")!.Source);
+        Assert.Contains(LanguageService.Instance.Get("receive_address_count", 1, 5), Texts(view));
+        Assert.Contains(wallet.Address, Texts(view.FindControl<ItemsControl>("AddressList")!));
+        window.Close();
     }
 
     [AvaloniaFact]

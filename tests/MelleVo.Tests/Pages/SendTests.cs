@@ -21,46 +21,38 @@ public class SendTests
     {
         await TestWallets.StartFreshAsync();
         var sender = await TestWallets.CreateAsync("Sender");
-        // Stopped off the UI thread: the stand-in's stop waits for work it would post there.
-        var daemon = StandInDaemon.Start((sender.Address, 100m));
-        try
-        {
-            var view = new SendView();
-            var window = new Window { Content = view, Width = 1000, Height = 900 };
-            window.Show();
-            var vm = (SendViewModel)view.DataContext!;
-            await Eventually.True(() => vm.AvailableBalance == 100m, "the balance");
+        using var daemon = StandInDaemon.Start((sender.Address, 100m));
+        var view = new SendView();
+        var window = new Window { Content = view, Width = 1000, Height = 900 };
+        window.Show();
+        var vm = (SendViewModel)view.DataContext!;
+        await Eventually.True(() => vm.AvailableBalance == 100m, "the balance");
 
-            Eventually.Type(window, view.FindControl<TextBox>("RecipientBox")!, Recipient);
-            Eventually.Type(window, view.FindControl<TextBox>("AmountBox")!, "25.5");
-            Assert.Equal(LanguageService.Instance.Get("send_fineprint_ready"), view.FindControl<TextBlock>("SendFineprint")!.Text);
-            Eventually.Click(window, view.FindControl<Button>("SendButton")!);
-            Eventually.Click(window, view.FindControl<Button>("ConfirmBtn")!);
-            var passwordBox = view.FindControl<TextBox>("OverlayPasswordBox")!;
-            Assert.True(view.FindControl<Panel>("PasswordOverlay")!.IsVisible);
+        Eventually.Type(window, view.FindControl<TextBox>("RecipientBox")!, Recipient);
+        Eventually.Type(window, view.FindControl<TextBox>("AmountBox")!, "25.5");
+        Assert.Equal(LanguageService.Instance.Get("send_fineprint_ready"), view.FindControl<TextBlock>("SendFineprint")!.Text);
+        Eventually.Click(window, view.FindControl<Button>("SendButton")!);
+        Eventually.Click(window, view.FindControl<Button>("ConfirmBtn")!);
+        var passwordBox = view.FindControl<TextBox>("OverlayPasswordBox")!;
+        Assert.True(view.FindControl<Panel>("PasswordOverlay")!.IsVisible);
 
-            Eventually.Type(window, passwordBox, "not the password");
-            window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
-            var status = view.FindControl<TextBlock>("OverlayStatus")!;
-            string wrong = LanguageService.Instance.Get("unlock_err_incorrect_attempts", 2);
-            await Eventually.True(() => status.Text == wrong, "the wrong password's message");
-            Assert.Empty(daemon.Ledger.Transactions);
+        Eventually.Type(window, passwordBox, "not the password");
+        window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        var status = view.FindControl<TextBlock>("OverlayStatus")!;
+        string wrong = LanguageService.Instance.Get("unlock_err_incorrect_attempts", 2);
+        await Eventually.True(() => status.Text == wrong, "the wrong password's message");
+        Assert.Empty(daemon.Ledger.Transactions);
 
-            Eventually.Type(window, passwordBox, TestWallets.Password);
-            window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
-            await Eventually.True(() => daemon.Ledger.BalanceOf(sender.Address) == 74.5m, "the send");
+        Eventually.Type(window, passwordBox, TestWallets.Password);
+        window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        await Eventually.True(() => daemon.Ledger.BalanceOf(sender.Address) == 74.5m, "the send");
 
-            var sent = daemon.Ledger.Transactions.Single();
-            Assert.Equal((Recipient, 25.5m), (sent.To, sent.Amount));
-            await Eventually.True(() => vm.TxHash != null, "the history row");
-            var row = (await PersistentDataService.Instance.GetTransactionsAsync(sender.Address)).Single();
-            Assert.Equal((TransactionType.Send, Recipient, 25.5m, sent.TxHash), (row.Type, row.ToAddress, row.Amount, row.TxHash));
-            window.Close();
-        }
-        finally
-        {
-            await Task.Run(daemon.Dispose);
-        }
+        var sent = daemon.Ledger.Transactions.Single();
+        Assert.Equal((Recipient, 25.5m), (sent.To, sent.Amount));
+        await Eventually.True(() => vm.TxHash != null, "the history row");
+        var row = (await PersistentDataService.Instance.GetTransactionsAsync(sender.Address)).Single();
+        Assert.Equal((TransactionType.Send, Recipient, 25.5m, sent.TxHash), (row.Type, row.ToAddress, row.Amount, row.TxHash));
+        window.Close();
     }
 
     [Fact]
