@@ -20,6 +20,7 @@ public static class DaemonStandIn
         var app = builder.Build();
         app.MapCoreEndpoints(ledger);
         app.MapMiningEndpoints(ledger);
+        app.MapStakingEndpoints(ledger);
 
         app.StartAsync().GetAwaiter().GetResult();
         return new RunningDaemon(app, ledger, $"http://127.0.0.1:{port}");
