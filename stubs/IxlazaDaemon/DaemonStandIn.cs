@@ -21,6 +21,7 @@ public static class DaemonStandIn
         app.MapCoreEndpoints(ledger);
         app.MapMiningEndpoints(ledger);
         app.MapStakingEndpoints(ledger);
+        app.MapRoundtableEndpoints(ledger);
 
         app.StartAsync().GetAwaiter().GetResult();
         return new RunningDaemon(app, ledger, $"http://127.0.0.1:{port}");

@@ -30,7 +30,7 @@ namespace MelleVo.UI.Views
 
             // One font family is read once and shared by most text in the view. The same instance
             // is also exposed as the "RiseInside" resource.
-            var riseInside = (FontFamily)XamlClosure_26.BuildFontFamily(serviceProvider);
+            var riseInside = InscriptionFont;
             view.Resources["RiseInside"] = riseInside;
 
             // With 1.8 s and a frame at (0.4, 0.15), the message is at opacity 0.15 after 0.72 s.
@@ -126,7 +126,6 @@ namespace MelleVo.UI.Views
                 Stretch = Stretch.Uniform,
                 Width = 85,
                 Height = 85,
-                [RenderOptions.BitmapInterpolationModeProperty] = BitmapInterpolationMode.HighQuality,
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center
             });
@@ -163,7 +162,7 @@ namespace MelleVo.UI.Views
                 Name = "FlameScoreBorder",
                 [Grid.ColumnProperty] = 2,
                 [!Border.BackgroundProperty] = new DynamicResourceExtension("CardDark"),
-                BorderBrush = new ImmutableSolidColorBrush(0xFFD70044),
+                BorderBrush = new ImmutableSolidColorBrush(0x44FFD700),
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(6),
                 Padding = new Thickness(10, 4, 10, 4),
@@ -190,7 +189,7 @@ namespace MelleVo.UI.Views
                         Name = "FlameScoreText",
                         Text = "0 IXLAZA burned",
                         FontSize = 10,
-                        Foreground = new ImmutableSolidColorBrush(0xFFD70099),
+                        Foreground = new ImmutableSolidColorBrush(0x99FFD700),
                         FontFamily = riseInside,
                         VerticalAlignment = VerticalAlignment.Center
                     })
@@ -681,7 +680,7 @@ namespace MelleVo.UI.Views
             var returnToVaultButton = new Button
             {
                 Background = new ImmutableSolidColorBrush(0x00FFFFFF),
-                BorderBrush = new ImmutableSolidColorBrush(0xDC143C66),
+                BorderBrush = new ImmutableSolidColorBrush(0x66DC143C),
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(6),
                 Padding = new Thickness(16, 6, 16, 6),
@@ -781,7 +780,7 @@ namespace MelleVo.UI.Views
                         {
                             Text = "♥ pulse",
                             FontSize = 9,
-                            Foreground = new ImmutableSolidColorBrush(0xFFD70088),
+                            Foreground = new ImmutableSolidColorBrush(0x88FFD700),
                             FontFamily = riseInside
                         }
                     })

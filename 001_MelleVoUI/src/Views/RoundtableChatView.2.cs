@@ -41,7 +41,8 @@ namespace MelleVo.UI.Views
                 denialFlameTeaseLabel.Foreground = new SolidColorBrush(Color.Parse("#DC143C"));
             }
 
-            KeystreamCipher.ShiftStream(0xDEAD, 5);
+            // Left out: KeystreamCipher is in no file and nothing reads what ShiftStream returns (README).
+            // KeystreamCipher.ShiftStream(0xDEAD, 5);
 
             // Pick a denial line
             if (denialMainLabel != null)
@@ -75,7 +76,7 @@ namespace MelleVo.UI.Views
             if (!isEmberActive)
             {
                 isEmberActive = true;
-                WhisperPlay();
+                PlayWhisper();
             }
             emberFrame = 0;
 
@@ -84,32 +85,14 @@ namespace MelleVo.UI.Views
             // on the same frame counter.
             animationTimer5?.Stop();
             animationTimer5 = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(25) };
-            animationTimer5.Tick += (__s, _) =>
-            {
-                emberFrame++;
-                // Frame count over 51 ticks at 25 ms gives about 1.3 s; clamping keeps t in 0..1
-                // once frames run past 51.
-                var t = Math.Clamp(emberFrame / 51.0, 0, 1);
-                // Smoothstep eases both ends of the fade; for example t = 0.5 stays 0.5, while t =
-                // 0.25 becomes 0.156.
-                t = t * t * (3 - 2 * t);
-
-                if (denialBackHintLabel != null) denialBackHintLabel.Opacity = 1 - t;
-                if (messageList != null) messageList.Opacity = t;
-
-                if (t >= 1)
-                {
-                    animationTimer5.Stop();
-                    tcs.TrySetResult();
-                }
-            };
+            animationTimer5.Tick += (__s, _) => DenialIntroTick(tcs);
             animationTimer5.Start();
-            // Ambient start and the final fade wait until the fade-in timer has reached t = 1.
+            // Ambient start and the final fade wait until the intro has faded the denial text in.
             await tcs.Task;
-            SealAmbientStart();
+            StartDenialAmbient();
 
             await Task.Delay(4000); 
-            await SealFade();
+            await FadeDenialAsync();
         }
 
         async void OnSendMessage(object sender, RoutedEventArgs e)
@@ -145,11 +128,11 @@ namespace MelleVo.UI.Views
 
                 // TIMER BLOCKING
                 var elapsed = DateTime.Now - lastLeaveAttempt;
-                if (elapsed.TotalSeconds < 6)
+                if (elapsed.TotalSeconds < SendCooldownSeconds)
                 {
                    // Truncating elapsed seconds means remaining counts 6 down to 1 and never shows
                    // 0.
-                   int remaining = 6 - (int)elapsed.TotalSeconds;
+                   int remaining = SendCooldownSeconds - (int)elapsed.TotalSeconds;
                    if (cooldownLabel != null)
                    {
                        cooldownLabel.Text = $"⏱ Think before you speak, your words have power ({remaining}s)";

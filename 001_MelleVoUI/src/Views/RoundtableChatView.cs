@@ -63,6 +63,7 @@ public partial class RoundtableChatView : UserControl
                 ShowError(result.Error ?? "Unknown daemon error");
                 return false;
             }
+            lastBurnTxHash = result.TxHash;
             // The burn is already accepted by the daemon here, so a failure to record it locally
             // is swallowed and the method still reports success.
             try
@@ -189,12 +190,12 @@ public partial class RoundtableChatView : UserControl
         {
             // Marking the key handled stops Enter from also reaching the input box.
             e.Handled = true;
-            SendMessage();
+            OnSendMessage(sender, e);
         }
     }
     private void SendButton_Click(object sender, RoutedEventArgs e)
     {
-        SendMessage();
+        OnSendMessage(sender, e);
     }
     private void RenderMessage(string text, bool isOwnMessage, string senderAddress = "", int seatRank = 0, DateTime? timestamp = null)
     {
@@ -244,7 +245,7 @@ public partial class RoundtableChatView : UserControl
             string ownTitle = seatRank >= 1 && seatRank <= 7 ? rankTitles[seatRank - 1] : "YOU";
             var ownBadge = new Border
             {
-                Background = new SolidColorBrush(Color.Parse(ownColor + "33")),
+                Background = new SolidColorBrush(Color.Parse("#33" + ownColor[1..])),
                 BorderBrush = new SolidColorBrush(Color.Parse(ownColor)),
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(3),
@@ -273,7 +274,7 @@ public partial class RoundtableChatView : UserControl
         {
             var rankBadge = new Border
             {
-                Background = new SolidColorBrush(Color.Parse(rankColor + "33")),
+                Background = new SolidColorBrush(Color.Parse("#33" + rankColor[1..])),
                 BorderBrush = new SolidColorBrush(Color.Parse(rankColor)),
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(3),
@@ -379,7 +380,7 @@ public partial class RoundtableChatView : UserControl
         var elapsed = DateTime.Now - lastLeaveAttempt;
         // Whole seconds are truncated. With 2.7 s elapsed, remaining is 6 − 2 = 4, so the label
         // counts 6 down to 1 before re-enabling send.
-        int remaining = 6 - (int)elapsed.TotalSeconds;
+        int remaining = SendCooldownSeconds - (int)elapsed.TotalSeconds;
         if (remaining <= 0)
         {
             animationTimer7?.Stop();
@@ -427,7 +428,7 @@ public partial class RoundtableChatView : UserControl
                 // Marking the id as seen before caching keeps a later cache load or poll from
                 // drawing it a second time.
                 seenMessageIds.Add(whisper.MsgId);
-                SaveCachedMessages(new List<WhisperMessage> { whisper });
+                SaveWhisperCache(new List<WhisperMessage> { whisper });
             }
             catch { }
         }
@@ -503,7 +504,8 @@ public partial class RoundtableChatView : UserControl
                     if (!isOwn || item.MsgId.StartsWith("local_"))
                     {
                         // Only seats 1 to 7 are drawn, but every new message is still cached
-                        // below, whatever its rank.
+                        // below, whatever its rank, except the echo of our own (its local_ copy
+                        // is cached already, and a second copy would be drawn after a reload).
                         if (item.SeatRank >= 1 && item.SeatRank <= 7)
                         {
                             var sentAt = DateTimeOffset.FromUnixTimeSeconds((long)item.Timestamp).LocalDateTime;
@@ -515,7 +517,7 @@ public partial class RoundtableChatView : UserControl
             });
             if (rendered > 0)
                 ScrollToEnd();
-            SaveCachedMessages(newMessages);
+            SaveWhisperCache(newMessages.FindAll(m => !m.SenderAddress.Equals(address, StringComparison.OrdinalIgnoreCase)));
         }
         catch { }
         finally

@@ -22,7 +22,7 @@ namespace MelleVo.UI.Views
             await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(RefreshVaultStatsAsync);
         }
 
-        private async Task PlayLockSuccessAnimation()
+        private async Task AnimateLockButtonAppear()
         {
             if (_lockSuccessButton == null) return;
 
@@ -190,12 +190,16 @@ namespace MelleVo.UI.Views
         public StakeVaultView()
         {
             InitializeComponent();
+            // Subscribe to ThemeService for theme switching
+            MelleVo.UI.Services.ThemeService.OnThemeChanged += ApplyThemeStyles;
             _viewModel = new StakeVaultViewModel();
             DataContext = _viewModel;
+            Focusable = true;
+            BuildVaultContent();
 
             this.PropertyChanged += (s, args) =>
             {
-                if (args.PropertyName == nameof(IsVisible) && IsVisible)
+                if (args.Property == IsVisibleProperty && IsVisible)
                 {
                     // The delay runs off the UI thread; the animation itself must go back through
                     // the dispatcher. It replays each time the view becomes visible.
@@ -256,7 +260,7 @@ namespace MelleVo.UI.Views
                     {
                         Avalonia.Threading.Dispatcher.UIThread.Post(() =>
                         {
-                            _ = PlayLockSuccessAnimation();
+                            PlayLockSuccessAnimation();
                         });
                     }
                 }

@@ -79,22 +79,6 @@ public partial class StakeVaultView : UserControl
     private System.ComponentModel.PropertyChangedEventHandler? _vmPropertyChangedHandler;
     private CancellationTokenSource? _glowCts;
     
-    public StakeVaultView()
-    {
-        System.Console.WriteLine("[StakeVaultView] Constructor starting...");
-        InitializeComponent();
-        
-        // Subscribe to ThemeService for theme switching
-        MelleVo.UI.Services.ThemeService.OnThemeChanged += ApplyThemeStyles;
-        
-        System.Console.WriteLine("[StakeVaultView] InitializeComponent done");
-        // The view creates its own view model, so any DataContext set from outside is replaced
-        // here.
-        DataContext = new StakeVaultViewModel();
-        Focusable = true;
-        System.Console.WriteLine("[StakeVaultView] DataContext set - Constructor complete");
-    }
-    
     protected override void OnAttachedToVisualTree(Avalonia.VisualTreeAttachmentEventArgs e)
     {
         System.Console.WriteLine("[StakeVaultView] OnAttachedToVisualTree called!");

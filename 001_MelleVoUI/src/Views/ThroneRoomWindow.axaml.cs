@@ -31,6 +31,7 @@ namespace MelleVo.UI.Views
         private StackPanel? _messagesPanel;
         private ScrollViewer? _chatScrollViewer;
         private TextBox? _messageInput;
+        private Button? _sendButton;
         private TextBlock? _cooldownText;
 
         private DateTime _lastMessageTime = DateTime.MinValue;
