@@ -89,7 +89,7 @@ public class RoundtableTests
     {
         await TestWallets.StartFreshAsync();
         var a = await TestWallets.CreateAsync("A");
-        await using var daemon = new UiStandInDaemon((a.Address, 10m));
+        using var daemon = StandInDaemon.Start((a.Address, 10m));
         var (window, view) = Open();
         var gate = Named<Border>(view, "EntryGateOverlay");
         await WaitUntil(() => gate.IsVisible, "the entry gate");
@@ -112,7 +112,7 @@ public class RoundtableTests
         await TestWallets.StartFreshAsync();
         var a = await TestWallets.CreateAsync("A");
         var b = await Wallets.CreateWalletAsync("B");
-        await using var daemon = new UiStandInDaemon((a.Address, 10m));
+        using var daemon = StandInDaemon.Start((a.Address, 10m));
         await PayEntryAsync(a.Address);
         await Wallets.EnsureWalletRegisteredAsync(b.Address);
         var (window, view) = Open();
@@ -135,7 +135,7 @@ public class RoundtableTests
     {
         await TestWallets.StartFreshAsync();
         var a = await TestWallets.CreateAsync("A");
-        await using var daemon = new UiStandInDaemon((a.Address, 10m));
+        using var daemon = StandInDaemon.Start((a.Address, 10m));
         await PayEntryAsync(a.Address);
         var (window, view) = Open();
         var chat = Named<Border>(view, "ChatLayer");
@@ -163,7 +163,7 @@ public class RoundtableTests
     {
         await TestWallets.StartFreshAsync();
         var a = await TestWallets.CreateAsync("A");
-        await using var daemon = new UiStandInDaemon((a.Address, 10m));
+        using var daemon = StandInDaemon.Start((a.Address, 10m));
         await PayEntryAsync(a.Address);
         var (window, view) = Open();
         await WaitUntil(() => Named<Border>(view, "ChatLayer").IsVisible, "the chat");
@@ -196,7 +196,7 @@ public class RoundtableTests
         await TestWallets.StartFreshAsync();
         var a = await TestWallets.CreateAsync("A");
         Console.Error.WriteLine("step 3");
-        await using var daemon = new UiStandInDaemon((a.Address, 10m));
+        using var daemon = StandInDaemon.Start((a.Address, 10m));
         Console.Error.WriteLine("step 4");
         // Seven other wallets burn more than A's entry.
         for (int i = 0; i < 7; i++)
@@ -253,7 +253,7 @@ public class RoundtableTests
     {
         await TestWallets.StartFreshAsync();
         var a = await TestWallets.CreateAsync("A");
-        await using var daemon = new UiStandInDaemon((a.Address, 10m));
+        using var daemon = StandInDaemon.Start((a.Address, 10m));
         await PayEntryAsync(a.Address);
         var (window, view) = Open();
         bool back = false;

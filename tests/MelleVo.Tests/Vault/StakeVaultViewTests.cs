@@ -40,7 +40,7 @@ public class StakeVaultViewTests
     {
         await TestWallets.StartFreshAsync();
         var wallet = await TestWallets.CreateAsync();
-        await using var daemon = new UiStandInDaemon((wallet.Address, 100m));
+        using var daemon = StandInDaemon.Start((wallet.Address, 100m));
         var view = new StakeVaultView();
         var window = new Window { Width = 1200, Height = 900, Content = view };
         window.Show();
