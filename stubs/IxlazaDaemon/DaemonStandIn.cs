@@ -22,6 +22,7 @@ public static class DaemonStandIn
         app.MapMiningEndpoints(ledger);
         app.MapStakingEndpoints(ledger);
         app.MapRoundtableEndpoints(ledger);
+        app.MapEscrowEndpoints(ledger);
 
         app.StartAsync().GetAwaiter().GetResult();
         return new RunningDaemon(app, ledger, $"http://127.0.0.1:{port}");

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using MelleVo.Core.Models;
@@ -81,9 +82,9 @@ namespace MelleVo.Core.Services
                 throw new ArgumentException($"IXLAZA amount must be between {MIN_SELL_IXLAZA} and {MAX_SELL_IXLAZA}");
             }
 
-            // Generate order ID
-            var orderId = Interlocked.Increment(ref _nextOrderId);
-            
+            // Lock IXLAZA in daemon escrow; the daemon names the order
+            var orderId = await LockIxlazaInDaemonAsync(sellerAddress, ixlazaAmount, pricePerIxlaza);
+
             var order = new SellOrder
             {
                 OrderId = orderId,
@@ -95,12 +96,6 @@ namespace MelleVo.Core.Services
                 CreatedAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
                 Status = SwapOrderStatus.Active
             };
-
-            // Lock IXLAZA in daemon escrow
-            if (!await LockIxlazaInDaemonAsync(sellerAddress, ixlazaAmount, pricePerIxlaza))
-            {
-                throw new InvalidOperationException("Failed to lock IXLAZA in daemon escrow");
-            }
 
             _sellOrders[orderId] = order;
             OnOrderCreated?.Invoke(orderId, order);
@@ -125,8 +120,11 @@ namespace MelleVo.Core.Services
 
             try
             {
-                // Unlock IXLAZA
-                await UnlockIxlazaInDaemonAsync(sellerAddress, order.IxlazaAmount, orderId);
+                // Unlock IXLAZA (what is on offer and what pending escrows reserved)
+                if (!await UnlockIxlazaInDaemonAsync(sellerAddress, order.IxlazaAmount, orderId))
+                {
+                    throw new InvalidOperationException("Failed to unlock IXLAZA in daemon escrow");
+                }
 
                 order.Active = false;
                 order.Status = SwapOrderStatus.Cancelled;
@@ -175,6 +173,11 @@ namespace MelleVo.Core.Services
                 throw new InvalidOperationException("Order is not active");
             }
 
+            if (ixlazaAmount <= 0)
+            {
+                throw new ArgumentException("IXLAZA amount must be above zero");
+            }
+
             if (ixlazaAmount > order.IxlazaAmount)
             {
                 throw new ArgumentException("Requested amount exceeds available");
@@ -184,7 +187,23 @@ namespace MelleVo.Core.Services
             var escrowId = Interlocked.Increment(ref _nextEscrowId);
             
             // Generate 7 unique deposit addresses
-            var depositAddresses = await GenerateDepositAddressesAsync(DEPOSIT_ADDRESS_COUNT);
+            var depositAddresses = await GenerateDepositAddressesAsync(orderId, buyerAddress, ixlazaAmount, DEPOSIT_ADDRESS_COUNT);
+
+            // Reserve the amount, so that several escrows cannot sell it twice
+            var orderLock = _orderLocks.GetOrAdd(orderId, _ => new SemaphoreSlim(1, 1));
+            await orderLock.WaitAsync(cancellationToken);
+            try
+            {
+                if (!order.Active || ixlazaAmount > order.IxlazaAmount)
+                {
+                    throw new ArgumentException("Requested amount exceeds available");
+                }
+                order.IxlazaAmount -= ixlazaAmount;
+            }
+            finally
+            {
+                orderLock.Release();
+            }
 
             // Calculate USDC amount
             var usdcAmount = ixlazaAmount * order.PricePerIxlaza;
@@ -242,11 +261,28 @@ namespace MelleVo.Core.Services
                     return false;
                 }
 
+                // The USDC must have arrived at the escrow's deposit addresses
+                var deposit = await _daemonService.GetEscrowDepositAsync(escrow.DepositAddresses[0]);
+                if (deposit == null || deposit.Received < escrow.UsdcAmount)
+                {
+                    return false;
+                }
+
                 escrow.Status = EscrowStatus.DepositConfirmed;
                 _buyEscrows[escrowId] = escrow;
+                TransactionSoundEvents.RaiseDepositVerified(escrow.UsdcAmount);
 
-                // Immediately trigger swap execution
-                return await ExecuteSwapAsync(escrowId, cancellationToken);
+                // Immediately trigger swap execution, under the order's lock
+                var orderLock = _orderLocks.GetOrAdd(escrow.OrderId, _ => new SemaphoreSlim(1, 1));
+                await orderLock.WaitAsync(cancellationToken);
+                try
+                {
+                    return await ExecuteSwapAsync(escrowId, cancellationToken);
+                }
+                finally
+                {
+                    orderLock.Release();
+                }
             }
             finally
             {
@@ -264,8 +300,15 @@ namespace MelleVo.Core.Services
                 return false;
             }
 
+            // A cancelled order's escrow does not complete: its coins went back to the seller
+            if (!_sellOrders.TryGetValue(escrow.OrderId, out var current) || !current.Active)
+            {
+                escrow.Status = EscrowStatus.Cancelled;
+                return false;
+            }
+
             // Transfer IXLAZA to buyer
-            var txHash = await TransferIxlazaFromEscrowAsync(escrow.SellerAddress, escrow.BuyerAddress, escrow.IxlazaAmount);
+            var txHash = await TransferIxlazaFromEscrowAsync(escrow.DepositAddresses[0]);
 
             if (string.IsNullOrEmpty(txHash))
             {
@@ -280,11 +323,10 @@ namespace MelleVo.Core.Services
             escrow.TransactionHash = txHash;
             _buyEscrows[escrowId] = escrow;
 
-            // Update sell order
+            // Update sell order (the amount was reserved when the escrow was created)
             if (_sellOrders.TryGetValue(escrow.OrderId, out var order))
             {
-                order.IxlazaAmount -= escrow.IxlazaAmount;
-                if (order.IxlazaAmount <= 0)
+                if (order.IxlazaAmount <= 0 && !_buyEscrows.Values.Any(e => e.OrderId == order.OrderId && e.Status is EscrowStatus.AwaitingDeposit or EscrowStatus.DepositConfirmed))
                 {
                     order.Active = false;
                     order.Status = SwapOrderStatus.Filled;
@@ -306,43 +348,67 @@ namespace MelleVo.Core.Services
             return true;
         }
 
+        /// <summary>
+        /// Checks the escrow's deposit every <paramref name="interval"/> until the swap completes or
+        /// the escrow ends otherwise (expired, cancelled, failed); returns its last status.
+        /// </summary>
+        public async Task<EscrowStatus> WaitForDepositAsync(uint escrowId, TimeSpan interval, CancellationToken cancellationToken = default)
+        {
+            while (_buyEscrows.TryGetValue(escrowId, out var escrow) && escrow.Status == EscrowStatus.AwaitingDeposit)
+            {
+                if (!await ConfirmDepositAsync(escrowId, cancellationToken))
+                {
+                    await Task.Delay(interval, cancellationToken);
+                }
+            }
+            return _buyEscrows.TryGetValue(escrowId, out var last) ? last.Status : EscrowStatus.Failed;
+        }
+
         #endregion
 
         #region Daemon Blockchain Integration
 
         /// <summary>
-        /// Lock IXLAZA in daemon escrow
+        /// Lock IXLAZA in daemon escrow; returns the order id the daemon gives it
         /// </summary>
-        private async Task<bool> LockIxlazaInDaemonAsync(string address, decimal amount, decimal pricePerIxlaza)
+        private async Task<uint> LockIxlazaInDaemonAsync(string address, decimal amount, decimal pricePerIxlaza)
         {
-            await Task.CompletedTask;
-            return true;
+            long ticks = DateTimeOffset.UtcNow.Ticks;
+            var (signature, runes) = await SignAsync(address, DaemonHttpService.EscrowLockText(address, amount, pricePerIxlaza, ticks));
+            var reply = await _daemonService.LockEscrowAsync(address, amount, pricePerIxlaza, ticks, signature, runes);
+            if (reply?.Success != true)
+            {
+                throw new InvalidOperationException($"Failed to lock IXLAZA in daemon escrow: {reply?.Error ?? "the daemon can't be reached"}");
+            }
+            return reply.OrderId;
         }
 
         /// <summary>
-        /// Unlock IXLAZA in daemon escrow
+        /// Unlock IXLAZA in daemon escrow (all the order still holds)
         /// </summary>
-        private async Task UnlockIxlazaInDaemonAsync(string address, decimal amount, uint orderId)
+        private async Task<bool> UnlockIxlazaInDaemonAsync(string address, decimal amount, uint orderId)
         {
-            await Task.CompletedTask;
+            long ticks = DateTimeOffset.UtcNow.Ticks;
+            var (signature, runes) = await SignAsync(address, DaemonHttpService.EscrowUnlockText(address, orderId, ticks));
+            return (await _daemonService.UnlockEscrowAsync(orderId, address, ticks, signature, runes))?.Success == true;
         }
 
         /// <summary>
-        /// Generate deposit addresses
+        /// Generate deposit addresses: the daemon hands them out for this part of the order
         /// </summary>
-        private async Task<string[]> GenerateDepositAddressesAsync(int count)
+        private async Task<string[]> GenerateDepositAddressesAsync(uint orderId, string buyerAddress, decimal ixlazaAmount, int count)
         {
             // Wait for lock to prevent race conditions in address generation
             await _addressGenLock.WaitAsync();
             
             try
             {
-                var addresses = new string[count];
-                for (int i = 0; i < count; i++)
+                var reply = await _daemonService.OpenEscrowDepositAsync(orderId, buyerAddress, ixlazaAmount, count);
+                if (reply?.Success != true || reply.Addresses.Length == 0)
                 {
-                    addresses[i] = $"DEPOSIT_{Guid.NewGuid():N}".Substring(0, 40);
+                    throw new InvalidOperationException($"No deposit address: {reply?.Error ?? "the daemon can't be reached"}");
                 }
-                return addresses;
+                return reply.Addresses;
             }
             finally
             {
@@ -351,12 +417,56 @@ namespace MelleVo.Core.Services
         }
 
         /// <summary>
-        /// Transfer IXLAZA from escrow to buyer
+        /// Transfer IXLAZA from escrow to buyer: the daemon releases it once the deposit arrived
         /// </summary>
-        private async Task<string> TransferIxlazaFromEscrowAsync(string from, string to, decimal amount)
+        private async Task<string> TransferIxlazaFromEscrowAsync(string depositAddress)
         {
-            await Task.CompletedTask;
-            return $"TX_{Guid.NewGuid():N}";
+            var reply = await _daemonService.ReleaseEscrowAsync(depositAddress);
+            return reply?.Success == true ? reply.TxHash ?? "" : "";
+        }
+
+        /// <summary>
+        /// Signs a text with the address's SPHINCS+ key (registered with the daemon first)
+        /// </summary>
+        private async Task<(string Signature, string Runes)> SignAsync(string address, string text)
+        {
+            await _walletService.EnsureSphincsKeyAsync(address);
+            await _walletService.EnsureWalletRegisteredAsync(address);
+            return _walletService.SignTxWithRunes(Encoding.UTF8.GetBytes(text), address);
+        }
+
+        /// <summary>
+        /// Adds the open orders the daemon holds that this service does not know yet (other
+        /// wallets' orders, and this wallet's from an earlier run)
+        /// </summary>
+        public async Task LoadOrdersAsync()
+        {
+            var reply = await _daemonService.GetEscrowOrdersAsync();
+            foreach (var entry in reply?.Orders ?? new List<EscrowOrderEntry>())
+            {
+                _sellOrders.TryAdd(entry.OrderId, new SellOrder
+                {
+                    OrderId = entry.OrderId,
+                    SellerAddress = entry.Seller,
+                    IxlazaAmount = entry.Amount,
+                    OriginalIxlazaAmount = entry.Amount,
+                    PricePerIxlaza = entry.Price,
+                    Active = true,
+                    CreatedAt = entry.CreatedAt,
+                    Status = SwapOrderStatus.Active
+                });
+            }
+        }
+
+        /// <summary>
+        /// Sends USDC the wallet received for its sales to another USDC address; null, or why not
+        /// </summary>
+        public async Task<string?> WithdrawUsdcAsync(string fromAddress, string toAddress, decimal amount)
+        {
+            long ticks = DateTimeOffset.UtcNow.Ticks;
+            var (signature, runes) = await SignAsync(fromAddress, DaemonHttpService.UsdcWithdrawText(fromAddress, toAddress, amount, ticks));
+            var reply = await _daemonService.WithdrawUsdcAsync(fromAddress, toAddress, amount, ticks, signature, runes);
+            return reply?.Success == true ? null : reply?.Error ?? "The daemon can't be reached";
         }
 
         #endregion
@@ -380,24 +490,7 @@ namespace MelleVo.Core.Services
                 {
                     await Task.Delay(TimeSpan.FromMinutes(1), cancellationToken);
 
-                    var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-                    var expiredEscrows = _buyEscrows.Values
-                        .Where(e => e.Status == EscrowStatus.AwaitingDeposit && e.ExpiresAt < now)
-                        .ToList();
-
-                    foreach (var escrow in expiredEscrows)
-                    {
-                        escrow.Status = EscrowStatus.Expired;
-                        _buyEscrows[escrow.EscrowId] = escrow;
-                        
-                        // Clean up deposit address tracking
-                        foreach (var addr in escrow.DepositAddresses)
-                        {
-                            _activeDepositAddresses.TryRemove(addr, out _);
-                        }
-                        
-                        OnEscrowExpired?.Invoke(escrow.EscrowId);
-                    }
+                    await ExpireOverdueEscrowsAsync(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
                 }
                 catch (OperationCanceledException)
                 {
@@ -407,6 +500,52 @@ namespace MelleVo.Core.Services
                 catch
                 {
                     // Continue monitoring
+                }
+            }
+        }
+
+        /// <summary>
+        /// Expires the escrows still awaiting a deposit at <paramref name="now"/> (Unix seconds)
+        /// and gives their reserved IXLAZA back to the order
+        /// </summary>
+        public async Task ExpireOverdueEscrowsAsync(long now)
+        {
+            var expiredEscrows = _buyEscrows.Values
+                .Where(e => e.Status == EscrowStatus.AwaitingDeposit && e.ExpiresAt < now)
+                .ToList();
+
+            foreach (var escrow in expiredEscrows)
+            {
+                var escrowLock = _escrowLocks.GetOrAdd(escrow.EscrowId, _ => new SemaphoreSlim(1, 1));
+                await escrowLock.WaitAsync();
+                try
+                {
+                    if (escrow.Status != EscrowStatus.AwaitingDeposit)
+                    {
+                        continue;
+                    }
+                    escrow.Status = EscrowStatus.Expired;
+                    _buyEscrows[escrow.EscrowId] = escrow;
+
+                    var orderLock = _orderLocks.GetOrAdd(escrow.OrderId, _ => new SemaphoreSlim(1, 1));
+                    await orderLock.WaitAsync();
+                    if (_sellOrders.TryGetValue(escrow.OrderId, out var order))
+                    {
+                        order.IxlazaAmount += escrow.IxlazaAmount;
+                    }
+                    orderLock.Release();
+
+                    // Clean up deposit address tracking
+                    foreach (var addr in escrow.DepositAddresses)
+                    {
+                        _activeDepositAddresses.TryRemove(addr, out _);
+                    }
+
+                    OnEscrowExpired?.Invoke(escrow.EscrowId);
+                }
+                finally
+                {
+                    escrowLock.Release();
                 }
             }
         }
