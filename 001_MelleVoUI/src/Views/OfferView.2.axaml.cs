@@ -11,7 +11,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Microsoft.Extensions.DependencyInjection;
 using MelleVo.Core;
-using MelleVo.Core.Abstractions;
 using MelleVo.Core.Services;
 using Avalonia.Threading;
 using MelleVo.UI.Services;
@@ -144,19 +143,19 @@ public partial class OfferView : UserControl
             // only between cycles, so a second cycle starts at 2.8s and finishes unless the
             // deposit wait ends. The inner loops test only IsDepositWaiting, so a cycle that has
             // started is never cut off by the time limit.
-            while ((DateTime.UtcNow - start).TotalSeconds < 3.5 && VM.IsDepositWaiting)
+            while ((DateTime.UtcNow - start).TotalSeconds < 3.5 && _viewModel.IsDepositWaiting)
             {
                 var segmentStart = DateTime.UtcNow;
 
                 // Phase 0: wait 0.5s
-                while ((DateTime.UtcNow - segmentStart).TotalSeconds < 0.5 && VM.IsDepositWaiting)
+                while ((DateTime.UtcNow - segmentStart).TotalSeconds < 0.5 && _viewModel.IsDepositWaiting)
                 {
                     await Task.Delay(30);
                 }
 
                 // Phase 1: scale 0 -> 1.2 (ease-out cubic, 0.4s)
                 segmentStart = DateTime.UtcNow;
-                while ((DateTime.UtcNow - segmentStart).TotalSeconds < 0.4 && VM.IsDepositWaiting)
+                while ((DateTime.UtcNow - segmentStart).TotalSeconds < 0.4 && _viewModel.IsDepositWaiting)
                 {
                     var elapsed = (DateTime.UtcNow - segmentStart).TotalSeconds;
                     var t = elapsed / 0.4;
@@ -182,7 +181,7 @@ public partial class OfferView : UserControl
 
                 // Phase 2: scale 1.2 -> 1.0 (ease-out elastic, 0.3s)
                 segmentStart = DateTime.UtcNow;
-                while ((DateTime.UtcNow - segmentStart).TotalSeconds < 0.3 && VM.IsDepositWaiting)
+                while ((DateTime.UtcNow - segmentStart).TotalSeconds < 0.3 && _viewModel.IsDepositWaiting)
                 {
                     var elapsed = (DateTime.UtcNow - segmentStart).TotalSeconds;
                     var t = elapsed / 0.3;
@@ -204,14 +203,14 @@ public partial class OfferView : UserControl
 
                 // Phase 3: hold 1.2s
                 segmentStart = DateTime.UtcNow;
-                while ((DateTime.UtcNow - segmentStart).TotalSeconds < 1.2 && VM.IsDepositWaiting)
+                while ((DateTime.UtcNow - segmentStart).TotalSeconds < 1.2 && _viewModel.IsDepositWaiting)
                 {
                     await Task.Delay(30);
                 }
 
                 // Phase 4: shrink and fade 0.4s
                 segmentStart = DateTime.UtcNow;
-                while ((DateTime.UtcNow - segmentStart).TotalSeconds < 0.4 && VM.IsDepositWaiting)
+                while ((DateTime.UtcNow - segmentStart).TotalSeconds < 0.4 && _viewModel.IsDepositWaiting)
                 {
                     var elapsed = (DateTime.UtcNow - segmentStart).TotalSeconds;
                     var t = elapsed / 0.4;
@@ -269,133 +268,4 @@ public partial class OfferView : UserControl
     }
 
     #endregion
-
-    // --- Quantum Swap Animation ---
-    private async void RunQuantumSwapAnimation()
-    {
-        var host = QuantumSwapAnimationHost;
-        if (host == null) return;
-
-        const int gridSize = 3;
-        const double squareSize = 120;
-        const double gap = 8;
-
-        var sq0 = CreateSquare(host);
-        var sq1 = CreateSquare(host);
-        var sq2 = CreateSquare(host);
-
-        var XP = "#38bdf8"; var BP = "#818cf8"; var USDY = "#4ade80"; var XS = "#fb7185";
-        var c0 = new[] { XP, BP, USDY };
-        var c1 = new[] { BP, XP, XS };
-        var c2 = new[] { USDY, XS, BP };
-
-        UpdateSquare(sq0, c0, gridSize, squareSize, gap, 0);
-        UpdateSquare(sq1, c1, gridSize, squareSize, gap, 0);
-        UpdateSquare(sq2, c2, gridSize, squareSize, gap, 0);
-
-        // The swap sequence is computed once before the loop. Every pass replays the same steps,
-        // so each pass is identical.
-        double[] puzzle = { 1, 3, -5, 0, 2, 4, -3, -1, 5, -4, 0, 3, 2, -2, 1, -1, 4, -5, 5, -3, 1, 2, -4, 0 };
-        var steps = new System.Collections.Generic.List<double[]>();
-        var current = copyMap(puzzle);
-        double prevVal = 0;
-
-        for (int i = 0; i < 5; i++)
-        {
-            // The value swapped out in one step is passed in as prevVal for the next, so each step
-            // depends on the one before it.
-            var nextState = swap(current, prevVal, 0.5, out double swapped);
-            steps.Add(copyMap(nextState));
-            current = nextState;
-            prevVal = swapped;
-        }
-
-        const double fadeIn = 0.4;
-        const double hold = 0.8;
-        const double fade = 1.0;
-        const double delayShort = 0.05;
-        const double delayLong = 0.15;
-        // Both arrays are indexed by the step index si. delays gives the pause after each step,
-        // and squares picks which square shows that step.
-        double[] delays = { 0, delayShort, 0, delayLong, 0, delayShort };
-        double[] squares = { 0, 1, 0, 2, 0, 1 };
-
-        while (true)
-        {
-            // The host is made visible and opaque again at the start of every pass, because the
-            // end of a pass hides the cells.
-            host.IsVisible = true;
-            host.Opacity = 1;
-
-            double first = delays[0];
-            // delays[0] is 0, so no initial pause happens unless this value changes.
-            if (first > 0) await Task.Delay((int)(first * 1000));
-
-            for (int si = 0; si < steps.Count; si++)
-            {
-                // 0 selects sq0, 1 selects sq1, and any other value selects sq2.
-                Square? sq = squares[si] == 0 ? sq0 : squares[si] == 1 ? sq1 : sq2;
-                // The cells are rebuilt with this step's values before they are animated in.
-                UpdateSquare(sq, steps[si], gridSize, squareSize, gap, 0);
-
-                var elapsed1 = DateTime.UtcNow;
-                while ((DateTime.UtcNow - elapsed1).TotalSeconds < fadeIn)
-                {
-                    double t = (DateTime.UtcNow - elapsed1).TotalSeconds / fadeIn;
-                    // Same pop-in curve as the deposit animation: it overshoots to 1.2 over fadeIn
-                    // seconds.
-                    double s = EaseOutCubic(t) * 1.2;
-                    double o = t;
-                    foreach (var cell in sq.Cells)
-                    {
-                        cell.RenderTransform = new ScaleTransform(s, s);
-                        cell.Opacity = o;
-                    }
-                    await Task.Delay(30);
-                }
-
-                var elapsed2 = DateTime.UtcNow;
-                while ((DateTime.UtcNow - elapsed2).TotalSeconds < 0.3)
-                {
-                    double t = (DateTime.UtcNow - elapsed2).TotalSeconds / 0.3;
-                    double s = 1.2 + (1.0 - 1.2) * EaseOutElastic(t);
-                    foreach (var cell in sq.Cells)
-                    {
-                        cell.RenderTransform = new ScaleTransform(s, s);
-                    }
-                    await Task.Delay(30);
-                }
-
-                var elapsed3 = DateTime.UtcNow;
-                while ((DateTime.UtcNow - elapsed3).TotalSeconds < hold)
-                {
-                    await Task.Delay(30);
-                }
-
-                var elapsed4 = DateTime.UtcNow;
-                // The fade takes 1.0s here, compared with 0.4s in the deposit animation, so each
-                // square lingers while it fades out.
-                while ((DateTime.UtcNow - elapsed4).TotalSeconds < fade)
-                {
-                    double t = (DateTime.UtcNow - elapsed4).TotalSeconds / fade;
-                    double s = 1.0 + (0.0 - 1.0) * t;
-                    double o = 1.0 + (0.0 - 1.0) * t;
-                    foreach (var cell in sq.Cells)
-                    {
-                        cell.RenderTransform = new ScaleTransform(s, s);
-                        cell.Opacity = o;
-                    }
-                    await Task.Delay(30);
-                }
-
-                if (delays[si] > 0) await Task.Delay((int)(delays[si] * 1000));
-            }
-
-            // All cells are hidden at the end of a pass, so the next pass starts from an empty
-            // grid.
-            foreach (var cell in sq0.Cells) cell.IsVisible = false;
-            foreach (var cell in sq1.Cells) cell.IsVisible = false;
-            foreach (var cell in sq2.Cells) cell.IsVisible = false;
-        }
-    }
 }

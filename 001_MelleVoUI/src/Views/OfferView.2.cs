@@ -361,11 +361,11 @@ public partial class OfferView : UserControl
                 }
             };
 
-            // The view is hidden first, so it disappears even when the wallet refresh is slow. The
+            // The card is hidden first, so it disappears even when the wallet refresh is slow. The
             // host is cleared only after the refresh finishes.
             okButton.Click += async (s, ev) =>
             {
-                this.IsVisible = false;
+                container.IsVisible = false;
                 if (_viewModel != null)
                 {
                     _viewModel.ShowQuantumSwapNotification = false;

@@ -8,7 +8,9 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
 using MelleVo.Core.ViewModels;
 using System;
+using System.Threading.Tasks;
 using MelleVo.UI.Services;
+using MelleVo.UI.Views.Dialogs;
 
 namespace MelleVo.UI.Views
 {
@@ -76,6 +78,34 @@ namespace MelleVo.UI.Views
                 _depositDialogBorder = this.FindControl<Border>("DepositDialogBorder");
 
                 ApplyThemeStyles();
+
+                // Set parent window reference for custom dialogs
+                if (this.FindControl<ConfirmationDialog>("DepositConfirmationDialog") is ConfirmationDialog depositDialog)
+                {
+                    var parentWindow = TopLevel.GetTopLevel(this) as Window;
+                    depositDialog.ParentWindow = parentWindow;
+                }
+
+                // The view model calls back into the view through this delegate to confirm a deposit;
+                // it is assigned on every attach, replacing any earlier value.
+                _viewModel!.RequestDepositConfirm = ApplyFirstOrderCommissionChoice;
+
+                if (_viewModel.IsWalletPickerCollapsed == false)
+                {
+                    PlayWalletStripReveal();
+                    // The 190 ms wait is meant to let the strip reveal run before the view model is
+                    // told that the picker is expanded.
+                    await System.Threading.Tasks.Task.Delay(190);
+                    // By the time this runs the view may have been detached or the picker collapsed
+                    // again, so both are checked before the callback.
+                    Dispatcher.UIThread.Post(() =>
+                    {
+                        // Stale-callback guard: skip if detached or picker re-collapsed.
+                        if (TopLevel.GetTopLevel(this) is null) return;
+                        if (_viewModel?.IsWalletPickerCollapsed == false)
+                            _viewModel.OnWalletPickerExpanded();
+                    }, DispatcherPriority.Render);
+                }
                 
                 // Nothing is loaded unless DataContext is an OfferViewModel.
                 if (DataContext is OfferViewModel vm)
@@ -87,6 +117,40 @@ namespace MelleVo.UI.Views
             {
                 Console.WriteLine($"[OFFERVIEW] Attach failed (page degraded, app kept alive): {ex}");
             }
+        }
+
+        /// <summary>
+        /// Asks the user in the page's confirmation dialog to confirm a buy before its USDC deposit
+        /// address is reserved; the view model's RequestDepositConfirm.
+        /// </summary>
+        private Task<bool> ApplyFirstOrderCommissionChoice(string title, string message)
+        {
+            var dialog = DepositConfirmationDialog;
+            var answer = new TaskCompletionSource<bool>();
+            EventHandler? confirmed = null, cancelled = null;
+            void Close(bool ok)
+            {
+                dialog.Confirmed -= confirmed;
+                dialog.Cancelled -= cancelled;
+                dialog.IsVisible = false;
+                answer.TrySetResult(ok);
+            }
+            confirmed = (_, _) => Close(true);
+            cancelled = (_, _) => Close(false);
+            dialog.Confirmed += confirmed;
+            dialog.Cancelled += cancelled;
+            dialog.Title = title;
+            dialog.Message = message;
+            dialog.IsVisible = true;
+            return answer.Task;
+        }
+
+        /// <summary>What OfferViewBuilder's templates ask of the XAML loader: the view they belong to.</summary>
+        private sealed class BuilderContext(OfferView root) : IServiceProvider, IRootObjectProvider
+        {
+            public object RootObject => root;
+            public object IntermediateRootObject => root;
+            public object? GetService(Type serviceType) => serviceType == typeof(IRootObjectProvider) ? this : null;
         }
     }
 }

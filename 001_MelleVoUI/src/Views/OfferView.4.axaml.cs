@@ -8,7 +8,7 @@ namespace MelleVo.UI.Views
 {
     public partial class OfferView : UserControl
     {
-        private static class OfferViewBuilder
+        private static partial class OfferViewBuilder
         {
             public static object CreateGreaterThanZeroConverter(IServiceProvider serviceProvider)
             {

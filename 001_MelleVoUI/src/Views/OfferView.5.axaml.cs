@@ -9,26 +9,11 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
-using Paths = MelleVo.Core.Paths;
 
 namespace MelleVo.UI.Views;
 
 public partial class OfferView : UserControl
 {
-    public OfferView()
-    {
-        this.InitializeComponent();
-        this.DataContext = App.Vm;
-    }
-
-    private void WalletCard_Click(object? sender, RoutedEventArgs e)
-    {
-        // Cards whose DataContext is not a string are ignored, so a null or non-string item never
-        // changes the selection.
-        if ((sender as Button)?.DataContext is not string kp) return;
-        App.Vm.SelectedOfferKyanite = kp;
-    }
-
     // Item template for a wallet card in the offer wallet list.
     private partial class OfferViewBuilder
     {
@@ -53,9 +38,8 @@ public partial class OfferView : UserControl
             // An empty Binding passes the card's own DataContext, the wallet item, as the command
             // parameter.
             card.Bind(Button.CommandParameterProperty, new Binding());
-            // Click is handled in addition to SelectCommand; the handler only acts when the
-            // DataContext is a string, so for any other item type the command alone does the
-            // selecting.
+            // Click is handled in addition to SelectCommand: the command selects the wallet, the
+            // handler plays the ripple on the card's "puddle" ellipse.
             card.AddHandler(Button.ClickEvent, root.WalletCard_Click,
                 RoutingStrategies.Direct | RoutingStrategies.Bubble, false);
 

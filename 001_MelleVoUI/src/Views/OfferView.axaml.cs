@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media.Imaging;
@@ -81,6 +82,12 @@ namespace MelleVo.UI.Views
             
             _viewModel = new OfferViewModel();
             DataContext = _viewModel;
+
+            // Wallet cards and offer rows are built by OfferViewBuilder, with this view as their root.
+            var builderContext = new BuilderContext(this);
+            WalletStrip.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)OfferViewBuilder.CreateWrapPanel(builderContext));
+            WalletStrip.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)OfferViewBuilder.BuildOfferTree(builderContext), true);
+            OffersList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)OfferViewBuilder.BuildContent(builderContext), true);
             
             // Attach Esc-to-close once the visual tree is live (TopLevel.GetTopLevel is null in the ctor).
             Loaded += OnLoadedAttachEsc;
@@ -284,7 +291,7 @@ namespace MelleVo.UI.Views
                         Console.WriteLine($"[DEPOSIT-ANIM] Could not bring window to front: {ex.Message}");
                     }
 
-                    RunQuantumDepositAnimation();
+                    RunDepositConfirmQuantumAnimation();
                 });
                 return;
             }
@@ -296,7 +303,7 @@ namespace MelleVo.UI.Views
             {
                 Dispatcher.UIThread.InvokeAsync(() =>
                 {
-                    RunQuantumSwapAnimation();
+                    _ = PlayQuantumSwapAnimationAsync();
                 });
                 return;
             }
@@ -336,55 +343,6 @@ namespace MelleVo.UI.Views
             {
                 // A failure leaves the old QR image in place and is only logged.
                 Console.WriteLine($"[QR] Generation failed: {ex.Message}");
-            }
-        }
-        
-        /// <summary>
-        /// async void: nothing awaits this override, so code after the delay runs on a later
-        /// dispatcher turn, possibly after detach.
-        /// </summary>
-        protected override async void OnAttachedToVisualTree(VisualTreeAttachmentEventArgs e)
-        {
-            base.OnAttachedToVisualTree(e);
-            
-            // Set parent window reference for custom dialogs
-            if (this.FindControl<MelleVo.UI.Views.ConfirmationDialog>("DepositConfirmationDialog") is MelleVo.UI.Views.ConfirmationDialog depositDialog)
-            {
-                var parentWindow = TopLevel.GetTopLevel(this) as Window;
-                depositDialog.ParentWindow = parentWindow;
-            }
-            
-            // The current theme is applied before subscribing, so the first paint matches even if
-            // no change event arrives.
-            ApplyThemeStyles();
-            
-            // Subscribe to theme changes
-            ThemeService.OnThemeChanged += OnThemeChanged;
-
-            // The view model calls back into the view through this delegate to confirm a deposit;
-            // it is assigned on every attach, replacing any earlier value.
-            _viewModel.RequestDepositConfirm = ApplyFirstOrderCommissionChoice;
-            
-            // Subscribe to clipboard copy requests
-            OfferViewModel.OnCopyToClipboard += OnCopyToClipboardRequested;
-            // Subscribe to VM property changes (held in a field so we can unsubscribe on detach).
-            _viewModel.PropertyChanged += ViewModel_PropertyChanged;
-
-            if (_viewModel.IsWalletPickerCollapsed == false)
-            {
-                PlayWalletStripReveal();
-                // The 190 ms wait is meant to let the strip reveal run before the view model is
-                // told that the picker is expanded.
-                await System.Threading.Tasks.Task.Delay(190);
-                // By the time this runs the view may have been detached or the picker collapsed
-                // again, so both are checked before the callback.
-                Dispatcher.UIThread.Post(() =>
-                {
-                    // Stale-callback guard: skip if detached or picker re-collapsed.
-                    if (TopLevel.GetTopLevel(this) is null) return;
-                    if (_viewModel?.IsWalletPickerCollapsed == false)
-                        _viewModel.OnWalletPickerExpanded();
-                }, DispatcherPriority.Render);
             }
         }
         

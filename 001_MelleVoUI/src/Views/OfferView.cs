@@ -7,7 +7,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform;
-using MelleVo.UI.ViewModels;
+using MelleVo.Core.ViewModels;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -444,10 +444,9 @@ public partial class OfferView : UserControl
 
                 await System.Threading.Tasks.Task.Delay(150);
 
-                // The panel is not removed here. Only a HomeViewModel data context is told that
-                // the confirmation is done, and any other context leaves the faded panel in the
-                // host.
-                if (DataContext is HomeViewModel context)
+                // The panel is not removed here (the next run clears the host); the view model is
+                // told that the confirmation is done.
+                if (DataContext is OfferViewModel context)
                 {
                     context.CompleteDepositConfirmation();
                 }

@@ -437,12 +437,21 @@ namespace MelleVo.Core.Services
 
         /// <summary>
         /// Adds the open orders the daemon holds that this service does not know yet (other
-        /// wallets' orders, and this wallet's from an earlier run)
+        /// wallets' orders, and this wallet's from an earlier run); an order the daemon no longer
+        /// holds was closed elsewhere and is no longer active here
         /// </summary>
         public async Task LoadOrdersAsync()
         {
             var reply = await _daemonService.GetEscrowOrdersAsync();
-            foreach (var entry in reply?.Orders ?? new List<EscrowOrderEntry>())
+            if (reply == null)
+            {
+                return;
+            }
+            foreach (var order in _sellOrders.Values.Where(o => o.Active && reply.Orders.All(e => e.OrderId != o.OrderId)))
+            {
+                order.Active = false;
+            }
+            foreach (var entry in reply.Orders)
             {
                 _sellOrders.TryAdd(entry.OrderId, new SellOrder
                 {

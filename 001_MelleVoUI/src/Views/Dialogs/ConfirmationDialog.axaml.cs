@@ -40,6 +40,9 @@ public partial class ConfirmationDialog : UserControl
         set => IconText.Text = value;
     }
 
+    /// <summary>The window the dialog is shown in when it sits inside a page (OfferView sets it).</summary>
+    public Window? ParentWindow { get; set; }
+
     public ConfirmationDialog()
     {
         InitializeComponent();
