@@ -88,7 +88,7 @@ namespace MelleVo.UI.Views
 
                 // The view model calls back into the view through this delegate to confirm a deposit;
                 // it is assigned on every attach, replacing any earlier value.
-                _viewModel!.RequestDepositConfirm = ApplyFirstOrderCommissionChoice;
+                _viewModel.RequestDepositConfirm = ApplyFirstOrderCommissionChoice;
 
                 if (_viewModel.IsWalletPickerCollapsed == false)
                 {
