@@ -24,13 +24,12 @@ public class OfferViewTests
     private static WalletService Wallets => WalletService.Instance;
 
     /// <summary>
-    /// The stand-in with 500 IXLAZA for the address, started and stopped off the UI thread: its
-    /// host blocks on tasks that would otherwise wait for the blocked UI thread.
+    /// The stand-in with 500 IXLAZA for the address, stopped off the UI thread: the stop blocks on
+    /// tasks that would wait for this thread.
     /// </summary>
-    private static async Task<OffThread> StartDaemonAsync(string address) =>
-        new(await Task.Run(() => StandInDaemon.Start((address, 500m))));
+    private static Daemon StartDaemon(string address) => new(StandInDaemon.Start((address, 500m)));
 
-    private sealed class OffThread(StandInDaemon daemon) : IAsyncDisposable
+    private sealed class Daemon(StandInDaemon daemon) : IAsyncDisposable
     {
         public IxlazaDaemon.Ledger Ledger => daemon.Ledger;
         public async ValueTask DisposeAsync() => await Task.Run(daemon.Dispose);
@@ -79,7 +78,7 @@ public class OfferViewTests
     {
         await TestWallets.StartFreshAsync();
         var seller = await TestWallets.CreateAsync("Seller");
-        await using var daemon = await StartDaemonAsync(seller.Address);
+        await using var daemon = StartDaemon(seller.Address);
         var view = new OfferView();
         var window = Show(view);
         var vm = Assert.IsType<OfferViewModel>(view.DataContext);
@@ -113,7 +112,7 @@ public class OfferViewTests
         await TestWallets.StartFreshAsync();
         var buyer = await TestWallets.CreateAsync("Buyer");
         var seller = await Wallets.CreateWalletAsync("Seller", TestWallets.Password);
-        await using var daemon = await StartDaemonAsync(seller.Address);
+        await using var daemon = StartDaemon(seller.Address);
         await SwapEscrowService.Instance.CreateSellOrderAsync(seller.Address, 200m, 0.05m);
         var view = new OfferView();
         var window = Show(view);
@@ -153,7 +152,7 @@ public class OfferViewTests
         await TestWallets.StartFreshAsync();
         var maker = await TestWallets.CreateAsync("Maker");
         var taker = await Wallets.CreateWalletAsync("Taker", TestWallets.Password);
-        await using var daemon = await StartDaemonAsync(maker.Address);
+        await using var daemon = StartDaemon(maker.Address);
         var view = new SwapView();
         var window = Show(view);
         var vm = Assert.IsType<SwapViewModel>(view.DataContext);
