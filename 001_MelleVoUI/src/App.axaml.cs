@@ -66,8 +66,8 @@ public partial class App : Application
         // BuildServiceProvider call, and ServiceLocator is given that same provider.
         var services = ServiceLocator.ConfigureServices();
         services.AddSingleton<INavigationService, NavigationService>();
-        services.AddSingleton<IDialogService, DialogService>();
-        services.AddSingleton<IThemeService, ThemeService>();
+        services.AddSingleton<IDialogService>(_ => DialogService.Instance);
+        services.AddSingleton<IThemeService>(_ => ThemeService.Instance);
         services.AddSingleton<IToastService, ToastService>();
         
         Services = services.BuildServiceProvider();

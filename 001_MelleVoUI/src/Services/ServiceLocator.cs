@@ -42,31 +42,19 @@ public static class ServiceLocator
         var services = new ServiceCollection();
 
         // Register Services
-        services.AddSingleton<WalletService>();
+        services.AddSingleton(_ => WalletService.Instance);
         // Services are singletons, so every view model shares one instance of each for the
         // provider's lifetime.
-        services.AddSingleton<DaemonHttpService>();
-        services.AddSingleton<StakingService>();
-        services.AddSingleton<SettingsService>();
-        services.AddSingleton<BalanceCacheService>();
-        services.AddSingleton<PersistentDataService>();
-        services.AddSingleton<NotificationService>();
-        services.AddSingleton<PrivacyModeService>();
-        services.AddSingleton<SyncStatusService>();
-        services.AddSingleton<LanguageService>();
-        services.AddSingleton<UpdateService>();
-        services.AddSingleton<TransactionBuilder>();
-        services.AddSingleton<SwapEscrowService>();
-        
-        // High-Performance Sync Engine
-        services.AddSingleton<AdaptiveSyncEngine>();
-        services.AddSingleton<BlockchainScannerService>();
-        services.AddSingleton<StakeInfoPoller>();
-        services.AddSingleton<SmartRpcCacheService>();
-        services.AddSingleton<ErrorLogAggregator>();
+        services.AddSingleton(_ => DaemonHttpService.Instance);
+        services.AddSingleton(_ => SettingsService.Instance);
+        services.AddSingleton(_ => PersistentDataService.Instance);
+        services.AddSingleton(_ => NotificationService.Instance);
+        services.AddSingleton(_ => PrivacyModeService.Instance);
+        services.AddSingleton(_ => LanguageService.Instance);
+        services.AddSingleton(_ => UpdateService.Instance);
+        services.AddSingleton(_ => SwapEscrowService.Instance);
         
         // Register ViewModels
-        services.AddTransient<MelleVo.Core.ViewModels.MainViewModel>();
         services.AddTransient<MelleVo.Core.ViewModels.DashboardViewModel>();
         services.AddTransient<MelleVo.Core.ViewModels.SendViewModel>();
         services.AddTransient<MelleVo.Core.ViewModels.ReceiveViewModel>();
