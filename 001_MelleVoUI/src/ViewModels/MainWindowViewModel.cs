@@ -1457,10 +1457,10 @@ namespace MelleVo.UI.ViewModels
             {
                 TotalBalance = totalText;
                 UsdValue = usdText;
-            });
 
-            // Refresh the USD figure from a live price once it lands
-            _ = WarmPriceAsync();
+                // Refresh the USD figure from a live price once it lands
+                _ = WarmPriceAsync();
+            });
         }
 
         /// <summary>
@@ -1646,6 +1646,9 @@ namespace MelleVo.UI.ViewModels
             TotalBalance = "0.00000000";
             UsdValue = "≈ $0.00 USD";
             BlockHeight = 0;
+            // The new wallet is open: watch its balance, as an unlock does
+            IdleTimerService.Instance.SetLocked(false);
+            _ = LoadActiveWalletAsync();
             // Navigate to dashboard
             Console.WriteLine("[STARTUP] About to navigate to Dashboard...");
             NavigateTo("Dashboard");
