@@ -12,9 +12,9 @@ public sealed class CrossPlatformFileSystemService : IFileSystemService
 
     private const string AppFolder = "MelleVo";
 
-    public string GetAppDataPath() => Ensure(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), AppFolder));
+    public string GetAppDataPath() => Ensure(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), AppFolder));
 
-    public string GetLocalAppDataPath() => Ensure(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), AppFolder));
+    public string GetLocalAppDataPath() => Ensure(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), AppFolder));
 
     public string GetLogsPath() => Ensure(Path.Combine(GetAppDataPath(), "logs"));
 

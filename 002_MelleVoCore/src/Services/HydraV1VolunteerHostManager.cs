@@ -54,14 +54,23 @@ public sealed class HydraV1VolunteerHostManager
 
     public HydraV1VolunteerSnapshot GetSnapshot()
     {
+        Process? process;
+        HydraV1VolunteerState state;
+        string reason;
         lock (_sync)
         {
-            bool running = _process is { HasExited: false };
-            var state = !HasConsent && !running ? HydraV1VolunteerState.Disabled : _state;
-            string reason = state == HydraV1VolunteerState.Disabled ? "No consent given." : _reason;
-            return new HydraV1VolunteerSnapshot(state, reason, running,
-                state == HydraV1VolunteerState.Healthy && running, HasConsent);
+            process = _process;
+            state = _state;
+            reason = _reason;
         }
+        // HasExited is read outside the lock: the process's exit callback (OnExited) takes it too.
+        bool running;
+        try { running = process is { HasExited: false }; }
+        catch (InvalidOperationException) { running = false; }
+        if (!HasConsent && !running) state = HydraV1VolunteerState.Disabled;
+        if (state == HydraV1VolunteerState.Disabled) reason = "No consent given.";
+        return new HydraV1VolunteerSnapshot(state, reason, running,
+            state == HydraV1VolunteerState.Healthy && running, HasConsent);
     }
 
     /// <summary>Starts the host and waits until it reports ready (Ok "healthy").</summary>
