@@ -8,7 +8,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using System;
-using MelleVo.UI.Views.Desktop;
 
 namespace MelleVo.UI.Views.Mobile
 {

@@ -57,11 +57,15 @@ public partial class MobileSwapView : UserControl, IMobileOverlayPage
         await SafeLifecycle.Init("MobileSwapView", 3000, (ct) =>
         {
             base.OnAttachedToVisualTree(e);
+            // The detach unhooks the static copy event, so every attach hooks it again (once).
+            OfferViewModel.OnCopyToClipboard -= OnCopyToClipboardRequested;
+            OfferViewModel.OnCopyToClipboard += OnCopyToClipboardRequested;
             // Attachment can happen more than once, and the flag keeps offers loading only on the
             // first attach.
             if (_initialized || _vm == null) return;
             _initialized = true;
-            _vm.LoadOffersCommand.Execute(null);
+            // The trading wallet is picked first (as on the desktop page), then the offers load.
+            _ = _vm.InitializeAsync();
             UpdateEmptyState();
         });
     }
@@ -100,6 +104,11 @@ public partial class MobileSwapView : UserControl, IMobileOverlayPage
             else if (e.PropertyName == nameof(OfferViewModel.IsLoading))
             {
                 UpdateEmptyState();
+            }
+            else if (e.PropertyName == nameof(OfferViewModel.ShowDepositConfirmation))
+            {
+                // This page has no "deposit verified" card: a verified deposit goes on to the success card.
+                if (_vm?.ShowDepositConfirmation == true) _vm.CompleteDepositConfirmation();
             }
             else
             {

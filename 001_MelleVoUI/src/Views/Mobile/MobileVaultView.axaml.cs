@@ -190,9 +190,11 @@ namespace MelleVo.UI.Views.Mobile
             catch (Exception ex) { LogService.Instance.LogError("VAULT", "Back-button overlay close failed", ex); return false; }
         }
 
+#if DUPLICATE // Left out: MobileVaultView.cs holds the fuller copy built, which also loads the vault.
         protected override async void OnAttachedToVisualTree(VisualTreeAttachmentEventArgs e)
         {
             base.OnAttachedToVisualTree(e);
         }
+#endif
     }
 }

@@ -5,10 +5,8 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-using MelleVo.Core.Wallet;
 using System;
 using MelleVo.UI.ViewModels;
-using MelleVo.UI.Components;
 using MelleVo.Core.Services;
 
 namespace MelleVo.UI.Views.Mobile;
