@@ -52,8 +52,14 @@ namespace MelleVo.UI.Views.Mobile
             _current = this;
 
             DataContextChanged += (_, _) => HookViewModel();
+            // The TextBox handles TextInput itself, so the caps-lock hint listens on the way down.
+            UnlockPasswordBox.AddHandler(TextInputEvent, UnlockPasswordTextInput, RoutingStrategies.Tunnel);
+            // A shell taken off the screen (its window closed) is no longer the one the statics
+            // act on; attached again, it is.
+            DetachedFromVisualTree += (_, _) => { if (_current == this) _current = null; };
             AttachedToVisualTree += (_, _) =>
             {
+                _current = this;
                 ApplySafeArea();
                 if (string.IsNullOrEmpty(_activeTab))
                     SwitchTab("Home"); // Open on Home, not Send.
@@ -436,7 +442,18 @@ namespace MelleVo.UI.Views.Mobile
         private void OnTabClick(object? sender, RoutedEventArgs e)
         {
             if (sender is Button btn && btn.Tag is string tag)
-                SwitchTab(tag);
+                Navigate(tag);
+        }
+
+        /// <summary>
+        /// Tabs, More and back go through the view model's NavigateTo, as every other page change
+        /// does: it refuses while the wallet setup runs or a vault lock is under way, keeps
+        /// CurrentPageName, and hands the page back through MobileNavigationRequested.
+        /// </summary>
+        private void Navigate(string tab)
+        {
+            if (_vm != null) _vm.NavigateCommand.Execute(tab);
+            else SwitchTab(tab);
         }
 
         private void SwitchTab(string tab)
@@ -493,7 +510,7 @@ namespace MelleVo.UI.Views.Mobile
                 "Send" => new MobileSendView(),
                 "Receive" => new MobileReceiveView(),
                 "Swap" => new MobileSwapView(),
-                "More" => new MobileMoreView(n => SwitchTab(n)),
+                "More" => new MobileMoreView(n => Navigate(n)),
                 "History" => new MobileHistoryView(),
                 "AddressBook" => new MobileAddressBookView(),
                 "StakeVault" => new MobileVaultView(),
@@ -511,13 +528,15 @@ namespace MelleVo.UI.Views.Mobile
 
             if (!isNative)
             {
+                bool fitted = false;
                 page.AttachedToVisualTree += (s, _) =>
                 {
                     // Clamp the page and stack wide master/detail columns.
-                    if (s is Control c)
+                    if (s is Control c && !fitted)
                     {
-                        // The fit pass runs on every attach. Switching back to a cached page
-                        // re-applies it to the same control.
+                        // The fit pass runs on the first attach only: the page is cached, and a
+                        // second pass would shrink it again.
+                        fitted = true;
                         MobileFit.StackWideColumns(c, 411);
                         MobileFit.Apply(c, 0.66, 400);
                         // Scrolling pages keep their scroll contexts.
@@ -577,7 +596,7 @@ namespace MelleVo.UI.Views.Mobile
                 case "Settings":
                     // Posted because back may be handled off the UI thread. The true result is
                     // returned before the switch actually runs.
-                    Avalonia.Threading.Dispatcher.UIThread.Post(() => shell.SwitchTab("More"));
+                    Avalonia.Threading.Dispatcher.UIThread.Post(() => shell.Navigate("More"));
                     return true;
                 case "Home":
                 // An empty tab means nothing has opened yet. This is treated like Home so the
@@ -585,7 +604,7 @@ namespace MelleVo.UI.Views.Mobile
                 case "":
                     return false;
                 default:
-                    Avalonia.Threading.Dispatcher.UIThread.Post(() => shell.SwitchTab("Home"));
+                    Avalonia.Threading.Dispatcher.UIThread.Post(() => shell.Navigate("Home"));
                     return true;
             }
         }
