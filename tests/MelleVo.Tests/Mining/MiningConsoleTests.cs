@@ -44,11 +44,11 @@ public class MiningConsoleTests
         {
             await WaitUntilAsync(() => vm.Wallets.Count == 1);
             var root = view.FindControl<Grid>("RootGrid")!;
-            Click(window, view.GetVisualDescendants().OfType<Button>().Single(b => b.Command == vm.StartMiningCommand));
+            Eventually.Click(window, view.GetVisualDescendants().OfType<Button>().Single(b => b.Command == vm.StartMiningCommand));
 
             var faith = await WaitForAsync(() => root.Children.OfType<FaithProofDialog>().SingleOrDefault());
             await WaitUntilAsync(() => faith.FindControl<TextBlock>("BurnButtonText")!.Text!.Contains("SACRIFICE"));
-            Click(window, faith.FindControl<Button>("BurnButton")!);
+            Eventually.Click(window, faith.FindControl<Button>("BurnButton")!);
             await WaitUntilAsync(() => daemon.Ledger.BalanceOf(wallet.Address) == 95m);
             Assert.False(vm.IsMining);
 
@@ -56,10 +56,10 @@ public class MiningConsoleTests
             var consent = await WaitForAsync(() =>
             {
                 if (root.Children.OfType<HardwareWarningDialog>().SingleOrDefault() is { } warning)
-                    Click(window, warning.FindControl<Button>("ProceedButton")!);
+                    Eventually.Click(window, warning.FindControl<Button>("ProceedButton")!);
                 return root.Children.OfType<HydraConsentDialog>().SingleOrDefault();
             });
-            Click(window, consent.FindControl<Button>("AgreeButton")!);
+            Eventually.Click(window, consent.FindControl<Button>("AgreeButton")!);
 
             await WaitUntilAsync(() => vm.BlocksMined > 0);
             Assert.True(vm.IsMining);
@@ -227,14 +227,6 @@ public class MiningConsoleTests
         var result = await DaemonHttpService.Instance.SendTransactionAsync(from, pyre, 5.0m, signature, false, ticks,
             runes, wallets.GetSphincsPublicKey(from) ?? "", true);
         return result?.Success == true;
-    }
-
-    private static void Click(Window window, Control target)
-    {
-        var centre = target.TranslatePoint(new Point(target.Bounds.Width / 2, target.Bounds.Height / 2), window)!.Value;
-        window.MouseDown(centre, MouseButton.Left);
-        window.MouseUp(centre, MouseButton.Left);
-        Dispatcher.UIThread.RunJobs();
     }
 
     private static async Task<T> WaitForAsync<T>(Func<T?> probe, double seconds = 30) where T : class

@@ -9,7 +9,6 @@ using Avalonia.VisualTree;
 using MelleVo.Core.Helpers;
 using MelleVo.Core.Services;
 using MelleVo.Core.ViewModels;
-using MelleVo.Tests.Pages;
 using MelleVo.Tests.Support;
 using MelleVo.UI;
 using MelleVo.UI.ViewModels;

@@ -14,20 +14,6 @@ namespace MelleVo.Tests.Setup;
 /// <summary>The setup view as MainWindowViewModel builds it, used with the headless mouse and keyboard.</summary>
 public class WalletSetupViewTests
 {
-    private static void Click(Window window, Control target)
-    {
-        var centre = target.TranslatePoint(new Point(target.Bounds.Width / 2, target.Bounds.Height / 2), window)!.Value;
-        window.MouseDown(centre, MouseButton.Left);
-        window.MouseUp(centre, MouseButton.Left);
-        Dispatcher.UIThread.RunJobs();
-    }
-
-    private static void Type(Window window, TextBox box, string text)
-    {
-        box.Focus();
-        window.KeyTextInput(text);
-        Dispatcher.UIThread.RunJobs();
-    }
 
     private static Window? _opened;
     private static readonly IDisposable _watch =
@@ -43,13 +29,13 @@ public class WalletSetupViewTests
         window.Show();
         Dispatcher.UIThread.RunJobs();
 
-        Click(window, (Control)view.FindControl<Border>("WelcomeBtn1")!.Child!);
+        Eventually.Click(window, (Control)view.FindControl<Border>("WelcomeBtn1")!.Child!);
         Assert.Equal(SetupMode.CreatePassword, vm.CurrentMode);
-        Type(window, view.FindControl<TextBox>("PasswordBox")!, TestWallets.Password);
-        Type(window, view.FindControl<TextBox>("ConfirmPasswordBox")!, TestWallets.Password);
-        Click(window, view.FindControl<CheckBox>("TosCheckBox")!);
+        Eventually.Type(window, view.FindControl<TextBox>("PasswordBox")!, TestWallets.Password);
+        Eventually.Type(window, view.FindControl<TextBox>("ConfirmPasswordBox")!, TestWallets.Password);
+        Eventually.Click(window, view.FindControl<CheckBox>("TosCheckBox")!);
         Assert.True(vm.TosAccepted);
-        Click(window, view.FindControl<Button>("CreateWalletButton")!);
+        Eventually.Click(window, view.FindControl<Button>("CreateWalletButton")!);
 
         for (int i = 0; i < 200 && vm.CurrentMode != SetupMode.ShowMnemonic; i++)
         {
@@ -86,14 +72,14 @@ public class WalletSetupViewTests
             var words = vm.Mnemonic!.Split(' ');
 
             _opened = null;
-            Click(window, view.FindControl<Button>("VerifyWordsButton")!);
+            Eventually.Click(window, view.FindControl<Button>("VerifyWordsButton")!);
             var host = Assert.IsType<Window>(_opened);
             var dialog = Assert.IsType<MelleVo.UI.Views.Dialogs.VerifyWordsDialog>(host.Content);
-            Type(host, dialog.FindControl<TextBox>("Word3Input")!, words[2]);
-            Type(host, dialog.FindControl<TextBox>("Word6Input")!, words[5]);
-            Type(host, dialog.FindControl<TextBox>("Word9Input")!, words[8].ToUpperInvariant() + " ");
+            Eventually.Type(host, dialog.FindControl<TextBox>("Word3Input")!, words[2]);
+            Eventually.Type(host, dialog.FindControl<TextBox>("Word6Input")!, words[5]);
+            Eventually.Type(host, dialog.FindControl<TextBox>("Word9Input")!, words[8].ToUpperInvariant() + " ");
             _opened = null;
-            Click(host, dialog.FindControl<Button>("VerifyButton")!);
+            Eventually.Click(host, dialog.FindControl<Button>("VerifyButton")!);
             var notice = Assert.IsType<Window>(_opened);
             notice.Close();
             Dispatcher.UIThread.RunJobs();
@@ -101,7 +87,7 @@ public class WalletSetupViewTests
             Assert.False(host.IsVisible);
             Assert.Same(view, window.Content);
 
-            Click(window, view.FindControl<Button>("SavedItButton")!);
+            Eventually.Click(window, view.FindControl<Button>("SavedItButton")!);
             for (int i = 0; i < 200 && !completed; i++)
             {
                 await Task.Delay(25);

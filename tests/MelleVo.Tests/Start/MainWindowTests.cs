@@ -6,7 +6,6 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using MelleVo.Core.Services;
 using MelleVo.Core.ViewModels;
-using MelleVo.Tests.Pages;
 using MelleVo.Tests.Support;
 using MelleVo.UI;
 using MelleVo.UI.ViewModels;

@@ -36,31 +36,12 @@ public class RoundtableTests
 
     private static T Named<T>(RoundtableChatView view, string name) where T : Control => view.FindControl<T>(name)!;
 
-    private static void Click(Window window, Control target)
-    {
-        var centre = target.TranslatePoint(new Point(target.Bounds.Width / 2, target.Bounds.Height / 2), window)!.Value;
-        window.MouseDown(centre, MouseButton.Left);
-        window.MouseUp(centre, MouseButton.Left);
-        Dispatcher.UIThread.RunJobs();
-    }
-
     private static void Type(Window window, TextBox box, string text)
     {
         box.Focus();
         box.Text = "";
         window.KeyTextInput(text);
         Dispatcher.UIThread.RunJobs();
-    }
-
-    private static async Task WaitUntil(Func<bool> condition, string what)
-    {
-        var watch = Stopwatch.StartNew();
-        while (!condition())
-        {
-            if (watch.Elapsed > TimeSpan.FromSeconds(10)) throw new TimeoutException("Waited in vain for " + what);
-            await Task.Delay(20);
-            Dispatcher.UIThread.RunJobs();
-        }
     }
 
     /// <summary>A burn sent the way the wallet sends one; returns its transaction hash.</summary>
@@ -92,17 +73,17 @@ public class RoundtableTests
         using var daemon = StandInDaemon.Start((a.Address, 10m));
         var (window, view) = Open();
         var gate = Named<Border>(view, "EntryGateOverlay");
-        await WaitUntil(() => gate.IsVisible, "the entry gate");
+        await Eventually.True(() => gate.IsVisible, "the entry gate");
 
-        Click(window, Named<Button>(view, "EntryBurnButton"));
+        Eventually.Click(window, Named<Button>(view, "EntryBurnButton"));
         var chat = Named<Border>(view, "ChatLayer");
-        await WaitUntil(() => chat.IsVisible, "the chat");
+        await Eventually.True(() => chat.IsVisible, "the chat");
 
         Assert.Equal(9.9m, daemon.Ledger.BalanceOf(a.Address));
         Assert.Equal(1UL, daemon.Ledger.FlameOf(a.Address));
         Assert.NotNull(daemon.Ledger.RoundtableAccessOf(a.Address));
         Assert.False(gate.IsVisible);
-        await WaitUntil(() => Named<TextBlock>(view, "FlameScoreText").Text == "1 IXLAZA burned", "the flame score");
+        await Eventually.True(() => Named<TextBlock>(view, "FlameScoreText").Text == "1 IXLAZA burned", "the flame score");
         window.Close();
     }
 
@@ -116,12 +97,12 @@ public class RoundtableTests
         await PayEntryAsync(a.Address);
         await Wallets.EnsureWalletRegisteredAsync(b.Address);
         var (window, view) = Open();
-        await WaitUntil(() => Named<Border>(view, "ChatLayer").IsVisible, "the chat");
+        await Eventually.True(() => Named<Border>(view, "ChatLayer").IsVisible, "the chat");
         Assert.False(Named<Border>(view, "EntryGateOverlay").IsVisible);
 
         Type(window, Named<TextBox>(view, "MessageInput"), "the flame remembers");
-        Click(window, Named<Button>(view, "SendButton"));
-        await WaitUntil(() => daemon.Ledger.WhispersSince(0).Count == 1, "the whisper");
+        Eventually.Click(window, Named<Button>(view, "SendButton"));
+        await Eventually.True(() => daemon.Ledger.WhispersSince(0).Count == 1, "the whisper");
 
         var hint = Wallets.GetSphincsPublicKey(b.Address)![..22];
         var polled = await Daemon.GetWhisperMessagesAsync(b.Address, hint, 0);
@@ -140,17 +121,17 @@ public class RoundtableTests
         var (window, view) = Open();
         var chat = Named<Border>(view, "ChatLayer");
         var messages = Named<StackPanel>(view, "MessagesPanel");
-        await WaitUntil(() => chat.IsVisible, "the chat");
+        await Eventually.True(() => chat.IsVisible, "the chat");
         Type(window, Named<TextBox>(view, "MessageInput"), "once only");
-        Click(window, Named<Button>(view, "SendButton"));
-        await WaitUntil(() => daemon.Ledger.WhispersSince(0).Count == 1, "the whisper");
+        Eventually.Click(window, Named<Button>(view, "SendButton"));
+        await Eventually.True(() => daemon.Ledger.WhispersSince(0).Count == 1, "the whisper");
 
         // Each opening reloads the cache and polls the daemon, which returns the whisper's echo.
         for (int i = 0; i < 2; i++)
         {
             view.IsVisible = false;
             view.IsVisible = true;
-            await WaitUntil(() => chat.IsVisible && messages.Children.Count > 0, "the chat again");
+            await Eventually.True(() => chat.IsVisible && messages.Children.Count > 0, "the chat again");
             await Task.Delay(300);
             Dispatcher.UIThread.RunJobs();
         }
@@ -166,7 +147,7 @@ public class RoundtableTests
         using var daemon = StandInDaemon.Start((a.Address, 10m));
         await PayEntryAsync(a.Address);
         var (window, view) = Open();
-        await WaitUntil(() => Named<Border>(view, "ChatLayer").IsVisible, "the chat");
+        await Eventually.True(() => Named<Border>(view, "ChatLayer").IsVisible, "the chat");
         var input = Named<TextBox>(view, "MessageInput");
         var cooldown = Named<TextBlock>(view, "CooldownText");
 
@@ -177,7 +158,7 @@ public class RoundtableTests
 
         Type(window, input, "first words");
         window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
-        await WaitUntil(() => daemon.Ledger.WhispersSince(0).Count == 1, "the first whisper");
+        await Eventually.True(() => daemon.Ledger.WhispersSince(0).Count == 1, "the first whisper");
         Type(window, input, "second words");
         window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
         Dispatcher.UIThread.RunJobs();
@@ -228,17 +209,17 @@ public class RoundtableTests
 
         var denial = Named<Border>(view, "DenialOverlay");
         Console.Error.WriteLine("step 22");
-        await WaitUntil(() => denial.IsVisible, "the denial");
+        await Eventually.True(() => denial.IsVisible, "the denial");
         Console.Error.WriteLine("step 23");
         Assert.False(Named<Border>(view, "ChatLayer").IsVisible);
         Console.Error.WriteLine("step 24");
         Assert.False(Named<Border>(view, "EntryGateOverlay").IsVisible);
         Console.Error.WriteLine("step 25");
         Assert.StartsWith("Your flame: 1 IXLAZA burned.", Named<TextBlock>(view, "DenialFlameTeaseText").Text);
-        await WaitUntil(() => Named<StackPanel>(view, "DenialTextPanel").Opacity == 1, "the denial text");
+        await Eventually.True(() => Named<StackPanel>(view, "DenialTextPanel").Opacity == 1, "the denial text");
         Console.Error.WriteLine("step 26");
 
-        Click(window, denial);
+        Eventually.Click(window, denial);
         Console.Error.WriteLine("step 28");
         Assert.True(back);
         Console.Error.WriteLine("step 29");
@@ -258,12 +239,12 @@ public class RoundtableTests
         var (window, view) = Open();
         bool back = false;
         view.BackToVaultRequested += (_, _) => back = true;
-        await WaitUntil(() => Named<Border>(view, "ChatLayer").IsVisible, "the chat");
+        await Eventually.True(() => Named<Border>(view, "ChatLayer").IsVisible, "the chat");
 
-        Click(window, Named<CheckBox>(view, "LeaveCheckbox"));
-        Click(window, Named<Button>(view, "LeaveButton"));
-        Click(window, Named<Button>(view, "LeaveConfirmButton"));
-        await WaitUntil(() => back, "the way back");
+        Eventually.Click(window, Named<CheckBox>(view, "LeaveCheckbox"));
+        Eventually.Click(window, Named<Button>(view, "LeaveButton"));
+        Eventually.Click(window, Named<Button>(view, "LeaveConfirmButton"));
+        await Eventually.True(() => back, "the way back");
 
         Assert.Equal(4.9m, daemon.Ledger.BalanceOf(a.Address));
         Assert.Equal(0UL, daemon.Ledger.FlameOf(a.Address));

@@ -16,24 +16,6 @@ namespace MelleVo.Tests.Vault;
 /// <summary>The vault page as the user works it, headless, against the daemon stand-in.</summary>
 public class StakeVaultViewTests
 {
-    private static void Click(Window window, Control target)
-    {
-        var centre = target.TranslatePoint(new Point(target.Bounds.Width / 2, target.Bounds.Height / 2), window)!.Value;
-        window.MouseDown(centre, MouseButton.Left);
-        window.MouseUp(centre, MouseButton.Left);
-        Dispatcher.UIThread.RunJobs();
-    }
-
-    private static async Task WaitUntil(Func<bool> condition, string what)
-    {
-        var watch = Stopwatch.StartNew();
-        while (!condition())
-        {
-            if (watch.Elapsed > TimeSpan.FromSeconds(10)) throw new TimeoutException("Waited in vain for " + what);
-            await Task.Delay(20);
-            Dispatcher.UIThread.RunJobs();
-        }
-    }
 
     [AvaloniaFact]
     public async Task LockButton_LocksTheAmount_ShowsItsCard_AndTheThroneRoomOpensTheRoundtable()
@@ -45,11 +27,11 @@ public class StakeVaultViewTests
         var window = new Window { Width = 1200, Height = 900, Content = view };
         window.Show();
         var vm = Assert.IsType<StakeVaultViewModel>(view.DataContext);
-        await WaitUntil(() => vm.UnlockedBalance == 100m, "the balance");
+        await Eventually.True(() => vm.UnlockedBalance == 100m, "the balance");
 
         view.FindControl<TextBox>("LockAmountInput")!.Text = "10";
-        Click(window, view.FindControl<Button>("LockButton")!);
-        await WaitUntil(() => vm.ShowLockSuccess, "the lock");
+        Eventually.Click(window, view.FindControl<Button>("LockButton")!);
+        await Eventually.True(() => vm.ShowLockSuccess, "the lock");
         Assert.Equal(90m, daemon.Ledger.BalanceOf(wallet.Address));
         var card = view.FindControl<ItemsControl>("ActiveLocksList")!.GetVisualDescendants().OfType<TextBlock>()
             .Select(t => t.Text).ToList();
@@ -60,12 +42,12 @@ public class StakeVaultViewTests
 
         var chat = view.FindControl<RoundtableChatView>("RoundtableChat")!;
         var vault = view.FindControl<ScrollViewer>("VaultScrollViewer")!;
-        Click(window, vault.GetVisualDescendants().OfType<Button>().First(b => b.Content is "𓆃 Seraphim Roundtable"));
+        Eventually.Click(window, vault.GetVisualDescendants().OfType<Button>().First(b => b.Content is "𓆃 Seraphim Roundtable"));
         Assert.True(chat.IsVisible);
         Assert.False(vault.IsVisible);
-        await WaitUntil(() => chat.FindControl<Border>("EntryGateOverlay")!.IsVisible, "the entry gate");
+        await Eventually.True(() => chat.FindControl<Border>("EntryGateOverlay")!.IsVisible, "the entry gate");
 
-        Click(window, chat.FindControl<Border>("EntryGateOverlay")!.GetVisualDescendants().OfType<Button>()
+        Eventually.Click(window, chat.FindControl<Border>("EntryGateOverlay")!.GetVisualDescendants().OfType<Button>()
             .First(b => b.Content is TextBlock { Text: "⇇ Return to Vault" }));
         Assert.True(vault.IsVisible);
         Assert.False(chat.IsVisible);

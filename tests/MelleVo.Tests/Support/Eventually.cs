@@ -4,18 +4,19 @@ using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Threading;
 
-namespace MelleVo.Tests.Pages;
+namespace MelleVo.Tests.Support;
 
-/// <summary>Waiting for work the pages start without awaiting it, and the headless user's clicks.</summary>
+/// <summary>Waiting for work the views start without awaiting it, and the headless user's clicks and typing.</summary>
 internal static class Eventually
 {
-    public static async Task True(Func<bool> condition, string what, int seconds = 30)
+    public static async Task True(Func<bool> condition, string what = "the condition", int seconds = 30)
     {
         var until = DateTime.UtcNow.AddSeconds(seconds);
         while (!condition())
         {
             if (DateTime.UtcNow > until) throw new TimeoutException("Still waiting for: " + what);
             await Task.Delay(20);
+            Dispatcher.UIThread.RunJobs();
         }
     }
 
