@@ -15,6 +15,7 @@ public class DashboardViewModel : ViewModelBase
     private const int RecentCount = 5;
 
     private readonly LanguageService _lang = LanguageService.Instance;
+    private readonly SynchronizationContext? _context = SynchronizationContext.Current;
     private decimal _totalBalance;
     private decimal _usdValue;
     private decimal _stakedBalance;
@@ -34,6 +35,7 @@ public class DashboardViewModel : ViewModelBase
         HistoryCommand = new RelayCommand(() => OnNavigateToHistory?.Invoke());
         ViewAllHistoryCommand = new RelayCommand(() => OnNavigateToHistory?.Invoke());
         _lang.OnLanguageChanged += _ => OnPropertyChanged(string.Empty);
+        BalanceMonitorService.OnBalanceUpdated += OnBalanceUpdated;
     }
 
     public ICommand SendCommand { get; }
@@ -105,5 +107,18 @@ public class DashboardViewModel : ViewModelBase
         foreach (var tx in history.Take(RecentCount))
             RecentTransactions.Add(tx);
         OnPropertyChanged(nameof(HasTransactions));
+    }
+
+    /// <summary>The balance monitor's news of the selected wallet, shown while the dashboard is open.</summary>
+    private void OnBalanceUpdated(string address, decimal balance)
+    {
+        if (_context != null && _context != SynchronizationContext.Current)
+        {
+            _context.Post(_ => OnBalanceUpdated(address, balance), null);
+            return;
+        }
+        if (address != WalletService.Instance.CurrentAddress) return;
+        TotalBalance = balance;
+        UsdValue = balance * PriceService.Instance.CurrentPrice;
     }
 }

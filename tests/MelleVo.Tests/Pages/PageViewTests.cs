@@ -39,6 +39,11 @@ public class PageViewTests
         Assert.Contains("3.0000 IXLAZA", texts);
         Assert.Contains("mining-block-7", texts);
         Assert.DoesNotContain(texts, t => t.Contains("125,847") || t.Contains("1,234.56") || t.Contains("8.50%") || t.Contains("25,848"));
+
+        // Coins that arrive while the dashboard is open show there, as in the header.
+        daemon.Ledger.Credit(me, 7.5m);
+        await BalanceMonitorService.Instance.CheckBalancesAsync();
+        await Eventually.True(() => balance.Text == 50m.ToString("N8"), "the new balance");
         window.Close();
     }
 
