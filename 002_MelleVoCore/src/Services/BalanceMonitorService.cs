@@ -2,7 +2,8 @@ namespace MelleVo.Core.Services;
 
 /// <summary>
 /// Polls the daemon for every wallet's balance. Each reading raises OnBalanceUpdated; a rise over
-/// the previous reading also raises OnBalanceIncreased and TransactionSoundEvents.OnBalanceIncreased.
+/// the previous reading also raises OnBalanceIncreased and TransactionSoundEvents.OnBalanceIncreased,
+/// less the credits the program has recorded itself since (<see cref="ExpectCredit"/>).
 /// </summary>
 public class BalanceMonitorService
 {
@@ -17,6 +18,7 @@ public class BalanceMonitorService
     public static event Action<string, decimal, decimal>? OnBalanceIncreased;
 
     private readonly Dictionary<string, decimal> _lastBalances = new();
+    private readonly Dictionary<string, decimal> _recordedCredits = new();
     private readonly SemaphoreSlim _checking = new(1, 1);
     private Timer? _timer;
 
@@ -33,6 +35,16 @@ public class BalanceMonitorService
         _timer = null;
     }
 
+    /// <summary>
+    /// A credit the program has recorded itself (a block reward, a vault return, a send between its own
+    /// wallets): the next reading's rise comes less this amount, so it doesn't come back as a receipt.
+    /// </summary>
+    public void ExpectCredit(string address, decimal amount)
+    {
+        lock (_recordedCredits)
+            _recordedCredits[address] = _recordedCredits.GetValueOrDefault(address) + amount;
+    }
+
     /// <summary>Reads each wallet's balance once and raises the events.</summary>
     public async Task CheckBalancesAsync()
     {
@@ -41,7 +53,9 @@ public class BalanceMonitorService
         {
             foreach (var wallet in WalletService.Instance.Wallets)
             {
-                decimal balance;
+                decimal balance, recorded;
+                // Taken before the reading: a credit is recorded only after the daemon made it.
+                lock (_recordedCredits) _recordedCredits.Remove(wallet.Address, out recorded);
                 try
                 {
                     balance = await WalletService.Instance.GetBalanceAsync(wallet.Address);
@@ -49,9 +63,11 @@ public class BalanceMonitorService
                 catch (HttpRequestException)
                 {
                     // The daemon is down or its circuit open: try again next round.
+                    ExpectCredit(wallet.Address, recorded);
                     return;
                 }
                 bool known = _lastBalances.TryGetValue(wallet.Address, out var previous);
+                previous += recorded;
                 _lastBalances[wallet.Address] = balance;
                 OnBalanceUpdated?.Invoke(wallet.Address, balance);
                 if (known && balance > previous)

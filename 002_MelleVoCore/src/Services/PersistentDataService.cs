@@ -5,7 +5,8 @@ namespace MelleVo.Core.Services;
 
 /// <summary>
 /// The local transaction history, one JSON file a wallet: <c>&lt;AppData&gt;/history/&lt;address&gt;.json</c>.
-/// A transaction goes to each held wallet it comes from or goes to (else to the current wallet).
+/// A transaction goes to each held wallet it comes from or goes to (else to the current wallet); a credit
+/// it records to a held wallet is told to the balance monitor, so that the rise is no receipt.
 /// </summary>
 public class PersistentDataService
 {
@@ -21,9 +22,11 @@ public class PersistentDataService
 
     private static string HistoryFolder => Path.Combine(CrossPlatformFileSystemService.Instance.GetAppDataPath(), "history");
 
-    /// <summary>Records a transaction; one already recorded (same hash or id) is replaced.</summary>
+    /// <summary>Records a transaction; one already recorded (same id, or same hash and type) is replaced. A send's id is the daemon's hash.</summary>
     public async Task AddTransactionAsync(Transaction transaction)
     {
+        if (transaction.Type == TransactionType.Send && !string.IsNullOrEmpty(transaction.TxHash))
+            transaction.TxId = transaction.TxHash;
         var held = WalletService.Instance.Wallets.Select(w => w.Address).ToHashSet();
         var owners = new[] { transaction.FromAddress, transaction.ToAddress }
             .Where(a => a != null && held.Contains(a)).Distinct().ToList();
@@ -37,10 +40,12 @@ public class PersistentDataService
             {
                 var list = await ReadAsync(owner!);
                 list.RemoveAll(t => t.TxId == transaction.TxId
-                    || (!string.IsNullOrEmpty(transaction.TxHash) && t.TxHash == transaction.TxHash));
+                    || (!string.IsNullOrEmpty(transaction.TxHash) && t.TxHash == transaction.TxHash && t.Type == transaction.Type));
                 list.Add(transaction);
                 await WriteAsync(owner!, list);
             }
+            if (transaction.Type != TransactionType.Receive && transaction.ToAddress is { } to && held.Contains(to))
+                BalanceMonitorService.Instance.ExpectCredit(to, transaction.Amount);
         }
         finally
         {

@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Text;
 using System.Windows.Input;
 using MelleVo.Core.Models;
 using MelleVo.Core.Services;
@@ -288,6 +289,7 @@ public class MiningViewModel : ViewModelBase
             {
                 TxHash = block.BlockHash,
                 ToAddress = _miningAddress,
+                Extra = Encoding.UTF8.GetBytes("coinbase"),
                 Amount = block.Reward,
                 Type = TransactionType.Mining,
                 Status = TransactionStatus.Confirmed,

@@ -284,7 +284,10 @@ public class StakeVaultViewModel : ViewModelBase
         return (ticks, signature, runes);
     }
 
-    /// <summary>Puts the lock or unlock in the wallet's history; the daemon already holds it, so a failure here is only logged.</summary>
+    /// <summary>
+    /// Puts the lock (from the wallet) or unlock (back to it) in the wallet's history, marked as a stake; the
+    /// daemon already holds it, so a failure here is only logged.
+    /// </summary>
     private static async Task RecordAsync(string? stakeId, string address, decimal amount, TransactionType type)
     {
         try
@@ -292,8 +295,9 @@ public class StakeVaultViewModel : ViewModelBase
             await PersistentDataService.Instance.AddTransactionAsync(new Transaction
             {
                 TxHash = stakeId,
-                FromAddress = address,
-                ToAddress = address,
+                FromAddress = type == TransactionType.Stake ? address : null,
+                ToAddress = type == TransactionType.Unstake ? address : null,
+                Extra = Encoding.UTF8.GetBytes("stake"),
                 Amount = amount,
                 Type = type,
                 Status = TransactionStatus.Confirmed,

@@ -201,7 +201,7 @@ public class MiningConsoleTests
     }
 
     /// <summary>A console whose gates the test answers: the faith proof burned or declined, Hydra consent given or not.</summary>
-    private static MiningViewModel Answering(bool burn, bool consent)
+    internal static MiningViewModel Answering(bool burn, bool consent)
     {
         var vm = new MiningViewModel();
         vm.FaithProofRequired += _ => burn ? BurnAsFaithProofDialogDoesAsync() : Task.FromResult(false);

@@ -1,7 +1,10 @@
 using System.Text;
+using Avalonia.Headless.XUnit;
+using IxlazaDaemon;
 using MelleVo.Core.Models;
 using MelleVo.Core.Services;
 using MelleVo.Core.ViewModels;
+using MelleVo.Tests.Mining;
 using MelleVo.Tests.Support;
 using Xunit;
 
@@ -55,5 +58,81 @@ public class HistoryTests
         vm.DeleteTransactionCommand.Execute(vm.Transactions.First(t => t.TxHash == "aa11sent"));
         await Eventually.True(() => vm.Transactions.Count == 3, "the deletion");
         Assert.DoesNotContain((await PersistentDataService.Instance.GetTransactionsAsync(me)), t => t.TxHash == "aa11sent");
+    }
+
+    /// <summary>The wallet's history as the history page shows it.</summary>
+    private static async Task<List<TransactionDisplayItem>> RowsOf(string address) =>
+        (await PersistentDataService.Instance.GetTransactionsAsync(address)).Select(t => new TransactionDisplayItem(t, address)).ToList();
+
+    [AvaloniaFact]
+    public async Task CreditsTheProgramRecords_ASendBetweenItsWallets_AVaultLockAndUnlock_AndBlocks_ShowOnceUnderTheirType()
+    {
+        await TestWallets.StartFreshAsync();
+        HydraV1VolunteerHostManager.Instance.SetConsent(false);
+        var main = (await TestWallets.CreateAsync("Main")).Address;
+        var second = (await TestWallets.CreateAsync("Second")).Address;
+        using var daemon = StandInDaemon.Start((main, 100m));
+        daemon.Ledger.MiningDifficulty = 1;
+        var receipts = new List<(string Address, decimal Amount)>();
+        Action<string, decimal, decimal> onReceipt = (address, previous, now) => receipts.Add((address, now - previous));
+        BalanceMonitorService.OnBalanceIncreased += onReceipt;
+        try
+        {
+            await BalanceMonitorService.Instance.CheckBalancesAsync();
+
+            var send = new SendViewModel();
+            await send.InitializeAsync();
+            (send.RecipientAddress, send.Amount) = (second, "12.5");
+            await send.SendTransactionAsync();
+            Assert.True(send.TxHash != null, send.ErrorMessage);
+
+            var vault = new StakeVaultViewModel();
+            await vault.InitializeAsync();
+            (vault.LockAmount, vault.LockDays) = ("5", 7);
+            Assert.True(await vault.LockAsync(), vault.StatusMessage);
+            daemon.Ledger.StakeClockOffset = TimeSpan.FromDays(8);
+            await vault.RefreshAsync();
+            Assert.True(await vault.UnlockAsync(vault.ActiveLocks.Single()), vault.StatusMessage);
+
+            var miner = MiningConsoleTests.Answering(burn: true, consent: true);
+            try
+            {
+                await miner.StartMiningAsync();
+                await Eventually.True(() => miner.BlocksMined > 0, "a block");
+            }
+            finally
+            {
+                await miner.StopMiningAsync();
+            }
+            int blocks = daemon.Ledger.Transactions.Count(t => t.From == Ledger.CoinbaseSender);
+            for (var waited = DateTime.UtcNow; (await RowsOf(main)).Count(r => r.Type == TransactionType.Mining) < blocks;)
+            {
+                Assert.True(DateTime.UtcNow - waited < TimeSpan.FromSeconds(30), "the block rows");
+                await Task.Delay(20);
+            }
+
+            // The program's own credits are no receipts.
+            await BalanceMonitorService.Instance.CheckBalancesAsync();
+            Assert.Empty(receipts);
+
+            var mainRows = await RowsOf(main);
+            var expected = new[]
+            {
+                (TransactionType.Send, 12.5m), (TransactionType.Stake, 5m), (TransactionType.Unstake, vault.LastUnlockReturned),
+            }.Concat(Enumerable.Repeat((TransactionType.Mining, Ledger.BlockReward), blocks));
+            Assert.Equal(expected.Order(), mainRows.Select(r => (r.Type, r.Amount)).Order());
+            Assert.Equal(send.TxHash, mainRows.Single(r => r.Amount == 12.5m).TxId);
+            var received = Assert.Single(await RowsOf(second));
+            Assert.Equal((TransactionType.Receive, 12.5m, send.TxHash), (received.Type, received.Amount, received.TxHash));
+
+            // A payment from outside still is.
+            daemon.Ledger.Credit(main, 7m);
+            await BalanceMonitorService.Instance.CheckBalancesAsync();
+            Assert.Equal((main, 7m), Assert.Single(receipts));
+        }
+        finally
+        {
+            BalanceMonitorService.OnBalanceIncreased -= onReceipt;
+        }
     }
 }
