@@ -701,6 +701,7 @@ namespace MelleVo.UI.Views
                 await AnimateCardRise(_unlockCard4, 100);
                 await Task.Delay(50);
                 
+                await PlayUnlockButtonDigitalGlitch();
                 await AnimateUnlockButtonAppear();
                 
                 Console.WriteLine("[StakeVaultView] Unlock success animation complete!");

@@ -437,8 +437,9 @@ namespace MelleVo.Core.Services
 
         /// <summary>
         /// Adds the open orders the daemon holds that this service does not know yet (other
-        /// wallets' orders, and this wallet's from an earlier run); an order the daemon no longer
-        /// holds was closed elsewhere and is no longer active here
+        /// wallets' orders, and this wallet's from an earlier run), and takes the amount the daemon
+        /// still holds for each; an order the daemon no longer holds was closed elsewhere and is no
+        /// longer active here
         /// </summary>
         public async Task LoadOrdersAsync()
         {
@@ -464,6 +465,7 @@ namespace MelleVo.Core.Services
                     CreatedAt = entry.CreatedAt,
                     Status = SwapOrderStatus.Active
                 });
+                _sellOrders[entry.OrderId].IxlazaAmount = entry.Amount;
             }
         }
 

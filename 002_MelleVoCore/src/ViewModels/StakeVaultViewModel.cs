@@ -57,8 +57,11 @@ public class StakeVaultViewModel : ViewModelBase
         RefreshCommand = new RelayCommand(() => _ = RefreshAsync());
     }
 
-    /// <summary>True while a lock or unlock is under way; MainWindowViewModel keeps the vault page open meanwhile.</summary>
-    public static bool IsStakingInProgress { get; private set; }
+    /// <summary>
+    /// True while a lock or unlock is under way; MainWindowViewModel keeps the vault page open meanwhile.
+    /// A change asks the commands again.
+    /// </summary>
+    public static bool IsStakingInProgress { get; private set { field = value; RelayCommand.Requery(); } }
 
     #region Balances and locks
 

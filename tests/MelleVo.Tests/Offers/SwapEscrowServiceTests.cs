@@ -167,4 +167,21 @@ public class SwapEscrowServiceTests
         Assert.Equal(0m, await Wallets.GetBalanceAsync(buyer));
         Assert.Equal(500m, await Wallets.GetBalanceAsync(seller));
     }
+
+    [Fact]
+    public async Task APartialBuyMadeElsewhere_LeavesTheSellersOrderAtTheDaemonsRemainingAmount()
+    {
+        var (seller, buyer, daemon) = await MarketAsync();
+        using var _ = daemon;
+        uint orderId = await Escrow.CreateSellOrderAsync(seller, 50m, 0.05m);
+        var (addresses, usdc, error) = daemon.Ledger.OpenDeposit(orderId, buyer, 25m, 1);
+        Assert.Null(error);
+        daemon.Ledger.DepositUsdc(addresses![0], usdc);
+        Assert.Null(daemon.Ledger.ReleaseEscrow(addresses[0]).Error);
+
+        var swap = new MelleVo.Core.ViewModels.SwapViewModel();
+        await swap.RefreshOrdersAsync();
+
+        Assert.Equal(25m, Assert.Single(swap.MyOrders).OfferAmount);
+    }
 }

@@ -53,4 +53,40 @@ public class StakeVaultViewTests
         Assert.False(chat.IsVisible);
         window.Close();
     }
+
+    [AvaloniaFact]
+    public async Task ARefusedLock_LeavesLockEnabled_AndAMaturedUnlocksOverlay_ShowsItsConfirmButton_WhichReturnsToTheVault()
+    {
+        await TestWallets.StartFreshAsync();
+        var wallet = await TestWallets.CreateAsync();
+        using var daemon = StandInDaemon.Start((wallet.Address, 100m));
+        var view = new StakeVaultView();
+        var window = new Window { Width = 1200, Height = 900, Content = view };
+        window.Show();
+        var vm = Assert.IsType<StakeVaultViewModel>(view.DataContext);
+        await Eventually.True(() => vm.UnlockedBalance == 100m, "the balance");
+        var amount = view.FindControl<TextBox>("LockAmountInput")!;
+        var lockButton = view.FindControl<Button>("LockButton")!;
+
+        amount.Text = "1000";
+        Eventually.Click(window, lockButton);
+        await Eventually.True(() => vm.StatusMessage != null, "the refusal");
+        Assert.True(lockButton.IsEffectivelyEnabled);
+
+        amount.Text = "10";
+        Eventually.Click(window, lockButton);
+        await Eventually.True(() => vm.ShowLockSuccess, "the lock");
+        vm.CloseLockSuccessCommand.Execute(null);
+        daemon.Ledger.StakeClockOffset = TimeSpan.FromDays(8);
+        await vm.RefreshAsync();
+        Assert.True(await vm.UnlockAsync(vm.ActiveLocks.Single()), vm.StatusMessage);
+
+        var confirm = view.FindControl<Button>("UnlockSuccessButton")!;
+        await Eventually.True(() => confirm.Opacity == 0, "the overlay's animation");
+        await Eventually.True(() => confirm.Opacity == 1, "the overlay's confirm button");
+        Eventually.Click(window, confirm);
+        Assert.False(vm.ShowUnlockSuccess);
+        Assert.True(view.FindControl<ScrollViewer>("VaultScrollViewer")!.IsEffectivelyVisible);
+        window.Close();
+    }
 }
