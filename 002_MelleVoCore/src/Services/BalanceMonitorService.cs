@@ -66,10 +66,19 @@ public class BalanceMonitorService
                     ExpectCredit(wallet.Address, recorded);
                     return;
                 }
+                OnBalanceUpdated?.Invoke(wallet.Address, balance);
+                lock (_recordedCredits)
+                {
+                    // A credit recorded while the balance was read may or may not be in it: the rise waits for the next reading.
+                    if (_recordedCredits.ContainsKey(wallet.Address))
+                    {
+                        _recordedCredits[wallet.Address] += recorded;
+                        continue;
+                    }
+                }
                 bool known = _lastBalances.TryGetValue(wallet.Address, out var previous);
                 previous += recorded;
                 _lastBalances[wallet.Address] = balance;
-                OnBalanceUpdated?.Invoke(wallet.Address, balance);
                 if (known && balance > previous)
                 {
                     OnBalanceIncreased?.Invoke(wallet.Address, previous, balance);
