@@ -4,6 +4,7 @@ using System.ComponentModel;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Documents;
+using Avalonia.Data.Converters;
 using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
 using MelleVo.Core.Helpers;
@@ -153,13 +154,16 @@ namespace MelleVo.UI.Markup
 
         /// <summary>
         /// Binds to a new LocalizedString, which raises PropertyChanged on a language change, so
-        /// this text updates live.
+        /// this text updates live. Avalonia holds a binding's source weakly; the converter, which
+        /// the bound control's binding holds, keeps the string alive as long as that control.
         /// </summary>
         public override object ProvideValue(IServiceProvider serviceProvider)
         {
+            var source = new LocalizedString(Key, Default);
             var binding = new Avalonia.Data.Binding
             {
-                Source = new LocalizedString(Key, Default),
+                Source = source,
+                Converter = new FuncValueConverter<string, string>(_ => source.Value),
                 Path = nameof(LocalizedString.Value),
                 Mode = Avalonia.Data.BindingMode.OneWay
             };

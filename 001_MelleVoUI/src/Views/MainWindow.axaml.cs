@@ -27,6 +27,16 @@ public partial class MainWindow : Window
         AddHandler(PointerPressedEvent, OnActivity, RoutingStrategies.Tunnel, handledEventsToo: true);
         AddHandler(KeyDownEvent, OnActivity, RoutingStrategies.Tunnel, handledEventsToo: true);
 
+        // The password box is disabled while an attempt runs; after a refusal it takes the keyboard again.
+        UnlockPasswordBox.PropertyChanged += (_, e) =>
+        {
+            if (e.Property == IsEnabledProperty && UnlockPasswordBox.IsEnabled && DataContext is MainWindowViewModel { IsWalletLocked: true })
+            {
+                UnlockPasswordBox.Focus();
+                UnlockPasswordBox.SelectAll();
+            }
+        };
+
         NotificationService.Instance.NotificationRaised += OnNotificationRaised;
         _toasts = App.Services?.GetService(typeof(IToastService)) as IToastService;
         if (_toasts != null)

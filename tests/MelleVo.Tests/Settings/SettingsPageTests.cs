@@ -73,9 +73,13 @@ public class SettingsPageTests
         var themes = ThemeService.Instance;
 
         var languages = page.View.FindControl<ListBox>("LanguageList")!;
+        var title = page.View.GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == "Settings");
+        // A LocalizedBinding's string lives as long as its control, not only until the next collection.
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
         page.Click(ItemOf(languages, "sk"));
         Assert.Equal("sk", LanguageService.Instance.CurrentLanguage);
-        Assert.Equal("Nastavenia", LanguageService.Instance.Get("settings"));
+        Assert.Equal("Nastavenia", title.Text);
         page.Click(ItemOf(languages, "en"));
         Assert.Equal("en", SettingsService.Instance.Language);
 

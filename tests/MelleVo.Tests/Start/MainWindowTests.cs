@@ -7,7 +7,9 @@ using Avalonia.VisualTree;
 using MelleVo.Core.Services;
 using MelleVo.Core.ViewModels;
 using MelleVo.Tests.Support;
+using Avalonia.Media;
 using MelleVo.UI;
+using MelleVo.UI.Services;
 using MelleVo.UI.ViewModels;
 using MelleVo.UI.Views;
 using Microsoft.Extensions.DependencyInjection;
@@ -99,6 +101,7 @@ public class MainWindowTests
         await UnlockAsync(window, "not the password");
         Assert.Equal(lang.Get("unlock_err_incorrect_attempts", WalletService.MaxPasswordAttempts - 1), vm.UnlockError);
         Assert.True(Shown(window, "UnlockErrorText"));
+        Assert.True(window.FindControl<TextBox>("UnlockPasswordBox")!.IsFocused);
         await UnlockAsync(window, "still not it");
         Assert.Equal(lang.Get("unlock_err_incorrect_attempts", WalletService.MaxPasswordAttempts - 2), vm.UnlockError);
         Assert.True(Shown(window, "UnlockScreen"));
@@ -146,6 +149,29 @@ public class MainWindowTests
             Assert.Equal(name, Vm(window).CurrentPageName);
             Assert.Equal(new[] { entry }, entries.Where(b => b.Classes.Contains("active")));
         }
+        Close(window);
+    }
+
+    [AvaloniaFact]
+    public async Task Glassmorphism_TurnsTheSidebarAndHeaderToGlass_AndBack()
+    {
+        await TestWallets.StartFreshAsync();
+        var wallet = await TestWallets.CreateAsync("Ark");
+        using var daemon = StandInDaemon.Start((wallet.Address, 5m));
+        var window = Open();
+        await UnlockAsync(window, TestWallets.Password);
+        var sidebar = window.FindControl<Border>("Sidebar")!;
+        var header = window.FindControl<Border>("Header")!;
+        var solid = (sidebar.Background, header.Background);
+
+        ThemeService.Instance.ApplyGlassmorphism(true);
+        await Eventually.True(() => Vm(window).IsGlassmorphismEnabled, "the theme news");
+        Assert.NotEqual(solid, (sidebar.Background, header.Background));
+        Assert.True(((ISolidColorBrush)sidebar.Background!).Color.A < 0xFF);
+
+        ThemeService.Instance.ApplyGlassmorphism(false);
+        await Eventually.True(() => !Vm(window).IsGlassmorphismEnabled, "the theme news");
+        Assert.Equal(solid, (sidebar.Background, header.Background));
         Close(window);
     }
 }
