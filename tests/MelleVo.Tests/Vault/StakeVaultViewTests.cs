@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using MelleVo.Core.Services;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -16,18 +17,31 @@ namespace MelleVo.Tests.Vault;
 /// <summary>The vault page as the user works it, headless, against the daemon stand-in.</summary>
 public class StakeVaultViewTests
 {
-
-    [AvaloniaFact]
-    public async Task LockButton_LocksTheAmount_ShowsItsCard_AndTheThroneRoomOpensTheRoundtable()
+    /// <summary>A fresh wallet the daemon stand-in holds 100 IXLAZA for.</summary>
+    private static async Task<(CreatedWallet Wallet, StandInDaemon Daemon)> FundedWalletAsync()
     {
         await TestWallets.StartFreshAsync();
         var wallet = await TestWallets.CreateAsync();
-        using var daemon = StandInDaemon.Start((wallet.Address, 100m));
+        return (wallet, StandInDaemon.Start((wallet.Address, 100m)));
+    }
+
+    /// <summary>The vault page in a window, once it shows the wallet's balance.</summary>
+    private static async Task<(StakeVaultView View, Window Window, StakeVaultViewModel Vm)> OpenAsync()
+    {
         var view = new StakeVaultView();
         var window = new Window { Width = 1200, Height = 900, Content = view };
         window.Show();
         var vm = Assert.IsType<StakeVaultViewModel>(view.DataContext);
         await Eventually.True(() => vm.UnlockedBalance == 100m, "the balance");
+        return (view, window, vm);
+    }
+
+    [AvaloniaFact]
+    public async Task LockButton_LocksTheAmount_ShowsItsCard_AndTheThroneRoomOpensTheRoundtable()
+    {
+        var (wallet, daemon) = await FundedWalletAsync();
+        using var _ = daemon;
+        var (view, window, vm) = await OpenAsync();
 
         view.FindControl<TextBox>("LockAmountInput")!.Text = "10";
         Eventually.Click(window, view.FindControl<Button>("LockButton")!);
@@ -57,14 +71,8 @@ public class StakeVaultViewTests
     [AvaloniaFact]
     public async Task ARefusedLock_LeavesLockEnabled_AndAMaturedUnlocksOverlay_ShowsItsConfirmButton_WhichReturnsToTheVault()
     {
-        await TestWallets.StartFreshAsync();
-        var wallet = await TestWallets.CreateAsync();
-        using var daemon = StandInDaemon.Start((wallet.Address, 100m));
-        var view = new StakeVaultView();
-        var window = new Window { Width = 1200, Height = 900, Content = view };
-        window.Show();
-        var vm = Assert.IsType<StakeVaultViewModel>(view.DataContext);
-        await Eventually.True(() => vm.UnlockedBalance == 100m, "the balance");
+        using var daemon = (await FundedWalletAsync()).Daemon;
+        var (view, window, vm) = await OpenAsync();
         var amount = view.FindControl<TextBox>("LockAmountInput")!;
         var lockButton = view.FindControl<Button>("LockButton")!;
 
