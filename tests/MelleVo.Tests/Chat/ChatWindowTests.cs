@@ -28,7 +28,7 @@ public class ChatWindowTests
     /// <summary>No chat history, and no Oracle prompt count, burn or decline (wallet_state.json).</summary>
     private static void StartOver()
     {
-        File.Delete(HistoryPath);
+        if (File.Exists(HistoryPath)) File.Delete(HistoryPath); // its folder is made with the first save
         File.Delete(Path.Combine(CrossPlatformFileSystemService.Instance.GetWalletDataPath(), "wallet_state.json"));
     }
 
