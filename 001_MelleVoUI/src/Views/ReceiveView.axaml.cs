@@ -174,7 +174,7 @@ namespace MelleVo.UI.Views
             }
         }
 
-        private async Task AnimateWalletBalanceAsync(WalletDisplayInfo wallet)
+        internal static async Task AnimateWalletBalanceAsync(WalletDisplayInfo wallet)
         {
             // Capture the real balance once
             var finalText = wallet.BalanceDisplay;

@@ -14,10 +14,6 @@ namespace MelleVo.UI.Views.Mobile;
 
 public partial class MobileReceiveView : UserControl, IMobileOverlayPage
 {
-    /// <summary>Glyphs a digit of a balance shows while it materialises.</summary>
-    private static readonly string[] QuantumChars = { "Ψ", "Φ", "Ω", "∆", "∇", "∑", "λ", "π", "0", "1" };
-    private static readonly Random _random = new();
-
     private readonly ReceiveViewModel? _vm;
     private bool _qrTouchAttached;
     private byte[]? _currentQrBytes;
@@ -90,41 +86,8 @@ public partial class MobileReceiveView : UserControl, IMobileOverlayPage
         }
     }
 
-    /// <summary>The balance's digits scramble and settle left to right, fading in.</summary>
-    private async Task AnimateWalletBalanceAsync(WalletDisplayInfo wallet)
-    {
-        var finalText = wallet.BalanceDisplay;
-        var revealed = new bool[finalText.Length];
-        await Dispatcher.UIThread.InvokeAsync(() => wallet.BalanceOpacity = 0.5);
-
-        const int totalFrames = 20;
-        for (int frame = 0; frame < totalFrames; frame++)
-        {
-            double progress = (double)frame / totalFrames;
-            var sb = new System.Text.StringBuilder();
-            for (int i = 0; i < finalText.Length; i++)
-            {
-                if (progress > (double)i / finalText.Length && !revealed[i] && _random.NextDouble() < 0.3)
-                    revealed[i] = true;
-                sb.Append(revealed[i] || !char.IsDigit(finalText[i]) ? finalText[i] : QuantumChars[_random.Next(QuantumChars.Length)][0]);
-            }
-            var text = sb.ToString();
-            var opacity = 0.5 + progress * 0.5;
-            await Dispatcher.UIThread.InvokeAsync(() =>
-            {
-                wallet.AnimatedBalanceText = text;
-                wallet.BalanceOpacity = opacity;
-            });
-            await Task.Delay(25);
-        }
-
-        await Dispatcher.UIThread.InvokeAsync(() =>
-        {
-            wallet.AnimatedBalanceText = finalText;
-            wallet.BalanceOpacity = 1.0;
-            wallet.IsLoadingBalance = false;
-        });
-    }
+    /// <summary>The balance's digits scramble and settle left to right, fading in, as on the desktop page.</summary>
+    private static Task AnimateWalletBalanceAsync(WalletDisplayInfo wallet) => ReceiveView.AnimateWalletBalanceAsync(wallet);
 
     /// <summary>The copy button's command copies the address; this shows that it did.</summary>
     private void OnCopyClick(object? sender, RoutedEventArgs e) => AnimateCopyFeedback();
