@@ -45,7 +45,8 @@ public class PersistentDataService
                 await WriteAsync(owner!, list);
             }
             if (transaction.Type != TransactionType.Receive && transaction.ToAddress is { } to && held.Contains(to))
-                BalanceMonitorService.Instance.ExpectCredit(to, transaction.Amount);
+                BalanceMonitorService.Instance.ExpectCredit(to, transaction.Type == TransactionType.Unstake
+                    ? transaction.Amount + transaction.Fee : transaction.Amount);
         }
         finally
         {

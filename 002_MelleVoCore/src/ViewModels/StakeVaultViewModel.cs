@@ -259,7 +259,7 @@ public class StakeVaultViewModel : ViewModelBase
                 StatusMessage = reply?.Error ?? "The daemon can't be reached.";
                 return false;
             }
-            await RecordAsync(item.Id, address, reply.Returned, TransactionType.Unstake);
+            await RecordAsync(item.Id, address, item.Amount, TransactionType.Unstake, reply.Returned - item.Amount);
             await RefreshAsync();
             LastUnlockReturned = reply.Returned;
             ShowUnlockSuccess = true;
@@ -288,10 +288,10 @@ public class StakeVaultViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Puts the lock (from the wallet) or unlock (back to it) in the wallet's history, marked as a stake; the
-    /// daemon already holds it, so a failure here is only logged.
+    /// Puts the lock (from the wallet) or unlock (back to it, its incentive as Fee) in the wallet's history, marked
+    /// as a stake; the daemon already holds it, so a failure here is only logged.
     /// </summary>
-    private static async Task RecordAsync(string? stakeId, string address, decimal amount, TransactionType type)
+    private static async Task RecordAsync(string? stakeId, string address, decimal amount, TransactionType type, decimal reward = 0)
     {
         try
         {
@@ -302,6 +302,7 @@ public class StakeVaultViewModel : ViewModelBase
                 ToAddress = type == TransactionType.Unstake ? address : null,
                 Extra = Encoding.UTF8.GetBytes("stake"),
                 Amount = amount,
+                Fee = reward,
                 Type = type,
                 Status = TransactionStatus.Confirmed,
                 Privacy = PrivacyMode.Visible,

@@ -65,7 +65,7 @@ public class HistoryTests
         (await PersistentDataService.Instance.GetTransactionsAsync(address)).Select(t => new TransactionDisplayItem(t, address)).ToList();
 
     [AvaloniaFact]
-    public async Task CreditsTheProgramRecords_ASendBetweenItsWallets_AVaultLockAndUnlock_AndBlocks_ShowOnceUnderTheirType()
+    public async Task CreditsTheProgramRecords_ASendBetweenItsWallets_AVaultLockAndUnlockWithItsReward_AndBlocks_ShowOnceUnderTheirType()
     {
         await TestWallets.StartFreshAsync();
         HydraV1VolunteerHostManager.Instance.SetConsent(false);
@@ -118,10 +118,16 @@ public class HistoryTests
             var mainRows = await RowsOf(main);
             var expected = new[]
             {
-                (TransactionType.Send, 12.5m), (TransactionType.Stake, 5m), (TransactionType.Unstake, vault.LastUnlockReturned),
+                (TransactionType.Send, 12.5m), (TransactionType.Stake, 5m), (TransactionType.Unstake, 5m),
             }.Concat(Enumerable.Repeat((TransactionType.Mining, Ledger.BlockReward), blocks));
             Assert.Equal(expected.Order(), mainRows.Select(r => (r.Type, r.Amount)).Order());
             Assert.Equal(send.TxHash, mainRows.Single(r => r.Amount == 12.5m).TxId);
+            var reward = vault.LastUnlockReturned - 5m;
+            Assert.True(reward > 0);
+            Assert.Equal($"+{reward:N2} IXLAZA", mainRows.Single(r => r.Type == TransactionType.Unstake).FeeDisplay);
+            var dashboard = new DashboardViewModel();
+            await dashboard.InitializeAsync();
+            Assert.Equal((0m, reward, reward / 5m * 100), (dashboard.StakedBalance, dashboard.StakingRewards, dashboard.StakingApy));
             var received = Assert.Single(await RowsOf(second));
             Assert.Equal((TransactionType.Receive, 12.5m, send.TxHash), (received.Type, received.Amount, received.TxHash));
 
