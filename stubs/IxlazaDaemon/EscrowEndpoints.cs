@@ -19,7 +19,7 @@ public static class EscrowEndpoints
 
         app.MapGet("/escrow/orders", () => Results.Json(new
         {
-            Orders = ledger.OpenOrders().Select(o => new { o.OrderId, o.Seller, Amount = o.Remaining, o.Price, o.CreatedAt })
+            Orders = ledger.OpenOrders().Select(o => new { o.OrderId, o.Seller, Amount = o.Remaining, OriginalAmount = o.Amount, o.Price, o.CreatedAt })
         }));
 
         app.MapPost("/escrow/deposit", (DepositPost body) =>

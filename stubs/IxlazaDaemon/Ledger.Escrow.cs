@@ -40,7 +40,7 @@ public partial class Ledger
             // The order is known by its locking transaction, so ids do not repeat across daemons.
             uint id = BitConverter.ToUInt32(Convert.FromHexString(txHash[..8])) & 0x7FFFFFFF;
             while (id == 0 || _orders.ContainsKey(id)) id++;
-            _orders[id] = new EscrowOrder(id, seller, price, DateTimeOffset.UtcNow.ToUnixTimeSeconds()) { Remaining = amount };
+            _orders[id] = new EscrowOrder(id, seller, price, DateTimeOffset.UtcNow.ToUnixTimeSeconds()) { Amount = amount, Remaining = amount };
             return (id, null);
         }
     }
@@ -179,6 +179,8 @@ public partial class Ledger
 
 public record EscrowOrder(uint OrderId, string Seller, decimal Price, long CreatedAt)
 {
+    /// <summary>What was first locked for it.</summary>
+    public decimal Amount { get; init; }
     public decimal Remaining { get; set; }
     public bool Open { get; set; } = true;
 }

@@ -73,6 +73,8 @@ public class EscrowOrderEntry
     public string Seller { get; set; } = "";
     /// <summary>IXLAZA still locked for it.</summary>
     public decimal Amount { get; set; }
+    /// <summary>IXLAZA first locked for it: what is not left has been sold.</summary>
+    public decimal OriginalAmount { get; set; }
     public decimal Price { get; set; }
     /// <summary>Unix seconds.</summary>
     public long CreatedAt { get; set; }

@@ -438,7 +438,7 @@ namespace MelleVo.Core.Services
         /// <summary>
         /// Adds the open orders the daemon holds that this service does not know yet (other
         /// wallets' orders, and this wallet's from an earlier run), and takes the amount the daemon
-        /// still holds for each; an order the daemon no longer holds was closed elsewhere and is no
+        /// still holds for each and its first amount (partly filled once some was sold); an order the daemon no longer holds was closed elsewhere and is no
         /// longer active here
         /// </summary>
         public async Task LoadOrdersAsync()
@@ -459,13 +459,18 @@ namespace MelleVo.Core.Services
                     OrderId = entry.OrderId,
                     SellerAddress = entry.Seller,
                     IxlazaAmount = entry.Amount,
-                    OriginalIxlazaAmount = entry.Amount,
                     PricePerIxlaza = entry.Price,
                     Active = true,
                     CreatedAt = entry.CreatedAt,
                     Status = SwapOrderStatus.Active
                 });
-                _sellOrders[entry.OrderId].IxlazaAmount = entry.Amount;
+                var order = _sellOrders[entry.OrderId];
+                order.IxlazaAmount = entry.Amount;
+                order.OriginalIxlazaAmount = entry.OriginalAmount;
+                if (entry.Amount < entry.OriginalAmount)
+                {
+                    order.Status = SwapOrderStatus.PartiallyFilled;
+                }
             }
         }
 

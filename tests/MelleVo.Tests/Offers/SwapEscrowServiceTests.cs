@@ -169,7 +169,7 @@ public class SwapEscrowServiceTests
     }
 
     [Fact]
-    public async Task APartialBuyMadeElsewhere_LeavesTheSellersOrderAtTheDaemonsRemainingAmount()
+    public async Task APartialBuyMadeElsewhere_LeavesTheSellersOrderAtTheDaemonsRemainingAmount_AndCountsAsTheSellersTrade()
     {
         var (seller, buyer, daemon) = await MarketAsync();
         using var _ = daemon;
@@ -183,5 +183,11 @@ public class SwapEscrowServiceTests
         await swap.RefreshOrdersAsync();
 
         Assert.Equal(25m, Assert.Single(swap.MyOrders).OfferAmount);
+        var order = Escrow.GetOrdersBySeller(seller).Single();
+        Assert.Equal((50m, SwapOrderStatus.PartiallyFilled), (order.OriginalIxlazaAmount, order.Status));
+        var offers = new MelleVo.Core.ViewModels.OfferViewModel { VerifiedOnly = true };
+        await offers.LoadOffersAsync();
+        var row = Assert.Single(offers.Offers);
+        Assert.Equal((1, true), (row.TradeCount, row.IsVerified));
     }
 }
