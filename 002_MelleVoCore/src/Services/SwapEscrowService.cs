@@ -438,8 +438,8 @@ namespace MelleVo.Core.Services
         /// <summary>
         /// Adds the open orders the daemon holds that this service does not know yet (other
         /// wallets' orders, and this wallet's from an earlier run), and takes the amount the daemon
-        /// still holds for each and its first amount (partly filled once some was sold); an order the daemon no longer holds was closed elsewhere and is no
-        /// longer active here
+        /// still holds for each and its first amount (partly filled once some was sold); an order
+        /// the daemon no longer holds was closed elsewhere and is no longer active here
         /// </summary>
         public async Task LoadOrdersAsync()
         {
@@ -454,17 +454,15 @@ namespace MelleVo.Core.Services
             }
             foreach (var entry in reply.Orders)
             {
-                _sellOrders.TryAdd(entry.OrderId, new SellOrder
+                var order = _sellOrders.GetOrAdd(entry.OrderId, _ => new SellOrder
                 {
                     OrderId = entry.OrderId,
                     SellerAddress = entry.Seller,
-                    IxlazaAmount = entry.Amount,
                     PricePerIxlaza = entry.Price,
                     Active = true,
                     CreatedAt = entry.CreatedAt,
                     Status = SwapOrderStatus.Active
                 });
-                var order = _sellOrders[entry.OrderId];
                 order.IxlazaAmount = entry.Amount;
                 order.OriginalIxlazaAmount = entry.OriginalAmount;
                 if (entry.Amount < entry.OriginalAmount)
