@@ -126,7 +126,8 @@ public class NetworkNodesAnimation
                 paint.Color = new SKColor(0, 212, 255, 50);
                 // The blur is cleared right after the halo so the solid core and the next node
                 // draw sharp.
-                paint.MaskFilter = SKMaskFilter.CreateBlur(SKBlurStyle.Normal, 8);
+                using var blur = SKMaskFilter.CreateBlur(SKBlurStyle.Normal, 8);
+                paint.MaskFilter = blur;
                 canvas.DrawCircle(node.X, node.Y, radius * 2, paint);
                 paint.MaskFilter = null;
                 
