@@ -132,7 +132,8 @@ public class ShardCollapseAnimation
             // The blurred outer halo fades to 70% of its alpha when collapsed, and the solid shard
             // is then drawn over it without blur.
             paint.Color = shard.Color.WithAlpha((byte)(200 * (1 - easedProgress * 0.3f)));
-            paint.MaskFilter = SKMaskFilter.CreateBlur(SKBlurStyle.Outer, 8);
+            using var blur = SKMaskFilter.CreateBlur(SKBlurStyle.Outer, 8);
+            paint.MaskFilter = blur;
             canvas.DrawPath(path, paint);
             
             paint.MaskFilter = null;
@@ -149,7 +150,8 @@ public class ShardCollapseAnimation
             // 0.5, so intensity grows smoothly from 0 to 1 at full collapse.
             var glowIntensity = (easedProgress - 0.5f) * 2f;
             paint.Color = new SKColor(0, 212, 255, (byte)(150 * glowIntensity));
-            paint.MaskFilter = SKMaskFilter.CreateBlur(SKBlurStyle.Normal, 30 * glowIntensity);
+            using var glow = SKMaskFilter.CreateBlur(SKBlurStyle.Normal, 30 * glowIntensity);
+            paint.MaskFilter = glow;
             canvas.DrawCircle(_centerX, _centerY, 50 * glowIntensity, paint);
         }
     }
