@@ -7,6 +7,7 @@ using Avalonia.Threading;
 using Avalonia.Interactivity;
 using Avalonia.Input;
 using System;
+using System.Collections.Generic;
 using MelleVo.Core.ViewModels;
 using MelleVo.Core.Models;
 using MelleVo.UI.Services;
@@ -41,6 +42,7 @@ namespace MelleVo.UI.Views
         private Border? _transactionHistoryCard;
         private TextBlock? _recentActivityLabel;
         private TextBlock? _viewAllLink;
+        private readonly List<(AvaloniaObject Target, AvaloniaProperty Property, bool WasSet, object? Value)> _defaultColours = new();
 
         /// <summary>
         /// The view creates its own DashboardViewModel, so any DataContext set by a parent before
@@ -67,6 +69,7 @@ namespace MelleVo.UI.Views
             
             // Find controls AFTER InitializeComponent() has run
             FindNamedControls();
+            CaptureDefaultColours();
             
             // Small delay to ensure everything is ready
             await System.Threading.Tasks.Task.Delay(50);
@@ -389,6 +392,32 @@ namespace MelleVo.UI.Views
             // starts from before applying the pearl wash.
             SetImageSource(_coinLogoImage, "avares://MelleVo.UI/Assets/Images/Sx.png");
             ClearLogoGlow();
+            RestoreDefaultColours();
+        }
+
+        // Records the colours the controls had before any theme restyled them.
+        private void CaptureDefaultColours()
+        {
+            if (_defaultColours.Count > 0) return;
+            void Keep(AvaloniaObject? o, AvaloniaProperty p) { if (o != null) _defaultColours.Add((o, p, o.IsSet(p), o.GetValue(p))); }
+            foreach (var t in new[] { _subtitleText, _balanceLabel, _balanceValue, _ixlazaLabel, _usdValue, _sendIcon, _receiveIcon, _vaultIcon, _historyIcon,
+                                      _selfCustodialLabel, _walletsMaxText, _rewardsValue, _yieldValue, _p2pLabel, _p2pInstant, _recentActivityLabel, _viewAllLink })
+                Keep(t, TextBlock.ForegroundProperty);
+            foreach (var b in new[] { _balanceCard, _selfCustodialCard, _lockingCard, _p2pCard, _transactionHistoryCard })
+            { Keep(b, Border.BorderBrushProperty); Keep(b, Border.BackgroundProperty); }
+            foreach (var b in new[] { _sendButton, _receiveButton, _vaultButton, _historyButton })
+            { Keep(b, Button.BorderBrushProperty); Keep(b, Button.ForegroundProperty); }
+            Keep(_cardDivider, Shape.FillProperty);
+        }
+
+        // Puts back the colours recorded by CaptureDefaultColours.
+        private void RestoreDefaultColours()
+        {
+            foreach (var (target, property, wasSet, value) in _defaultColours)
+            {
+                if (wasSet) target.SetValue(property, value);
+                else target.ClearValue(property);
+            }
         }
         
         /// <summary>

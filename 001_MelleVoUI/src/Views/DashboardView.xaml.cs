@@ -22,6 +22,7 @@ public partial class DashboardView : UserControl
             base.OnAttachedToVisualTree(e);
 
             FindNamedControls();
+            CaptureDefaultColours();
             ApplyCurrentTheme();
 
             // Ensure services are ready
