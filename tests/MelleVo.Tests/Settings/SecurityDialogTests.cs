@@ -2,7 +2,9 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using MelleVo.Core.Security;
@@ -40,6 +42,13 @@ public class SecurityDialogTests
         var status = dialog.FindControl<TextBlock>("StatusText")!;
         SettingsPage.WaitFor(() => status.Text == T("cpw_err_incorrect"));
         Assert.True(await WalletService.Instance.VerifyPasswordAsync(newPassword));
+
+        // Enter in the form asks for the change as the button does; the dialog stays open.
+        status.Text = "";
+        dialog.FindControl<TextBox>("ConfirmPasswordBox")!.Focus();
+        page.Window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        SettingsPage.WaitFor(() => status.Text == T("cpw_err_incorrect"));
+        Assert.Same(dialog, Assert.Single(page.DialogHost.Children));
     }
 
     [AvaloniaFact]

@@ -28,9 +28,10 @@ namespace MelleVo.UI.Views.Dialogs
             {
                 if (_e.Key == Avalonia.Input.Key.Enter)
                 {
-                    RequestClose();
+                    _e.Handled = true;
+                    ChangeButton_Click(ChangeButton, new RoutedEventArgs());
                 }
-            }, Avalonia.Interactivity.RoutingStrategies.Tunnel | Avalonia.Interactivity.RoutingStrategies.Bubble, true);
+            }, Avalonia.Interactivity.RoutingStrategies.Tunnel, true);
         }
 
         private async void ChangeButton_Click(object sender, RoutedEventArgs e)
