@@ -96,6 +96,14 @@ public class SecurityDialogTests
             .SelectMany(column => dialog.FindControl<StackPanel>(column)!.Children)
             .Select(row => ((TextBlock)((StackPanel)row).Children[1]).Text);
         Assert.Equal(created.Words, shown);
+
+        // A copied phrase is wiped after its minute even when the dialog was closed before.
+        var clipboard = page.Window.Clipboard!;
+        page.Click(dialog.FindControl<Button>("CopyButton")!);
+        SettingsPage.WaitFor(() => clipboard.GetTextAsync().Result == string.Join(" ", created.Words));
+        page.Click(SettingsPageTests.CloseButtonOf(dialog));
+        Assert.Empty(page.DialogHost.Children);
+        SettingsPage.WaitFor(() => clipboard.GetTextAsync().Result == "", 75);
     }
 
     [AvaloniaFact]

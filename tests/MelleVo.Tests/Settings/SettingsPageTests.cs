@@ -125,7 +125,7 @@ public class SettingsPageTests
         }
     }
 
-    private static Button CloseButtonOf(Control dialog)
+    internal static Button CloseButtonOf(Control dialog)
     {
         Dispatcher.UIThread.RunJobs();
         return dialog.GetVisualDescendants().OfType<Button>().First(b => b.Classes.Contains("qClose"));

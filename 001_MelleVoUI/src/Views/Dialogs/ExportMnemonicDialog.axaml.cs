@@ -257,7 +257,8 @@ public partial class ExportMnemonicDialog : UserControl
             
             if (clipboard != null)
             {
-                await clipboard.SetTextAsync(_seedPhrase);
+                var copiedPhrase = _seedPhrase;
+                await clipboard.SetTextAsync(copiedPhrase);
                 CopyButton.Content = LanguageService.Instance.Get("expm_copied");
                 
                 // Clear clipboard after 60s
@@ -266,15 +267,15 @@ public partial class ExportMnemonicDialog : UserControl
                     await Task.Delay(60000);
                     try
                     {
-                        // The wait runs on a pool thread, but the clipboard is reached through the
-                        // TopLevel, so the check and the wipe are marshalled back to the UI
-                        // thread.
+                        // The wait runs on a pool thread, but the clipboard captured at copy time
+                        // is used only on the UI thread, so the check and the wipe are marshalled
+                        // back to the UI thread.
                         await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(async () =>
                         {
-                            var clip = TopLevel.GetTopLevel(this)?.Clipboard;
+                            var clip = clipboard;
                             // Only wipe the clipboard if it still holds the phrase, so text the
                             // user copied during the minute is left alone.
-                            if (clip != null && await clip.GetTextAsync() == _seedPhrase)
+                            if (clip != null && await clip.GetTextAsync() == copiedPhrase)
                                 await clip.SetTextAsync("");
                         });
                     }
