@@ -313,6 +313,12 @@ namespace MelleVo.UI.Views.Dialogs
                 var anyPrivacyEnabled = _walletModels.Any(w => w.IsPrivacyEnabled);
                 PrivacyModeService.Instance.SetEnabled(anyPrivacyEnabled);
 
+                if (failCount > 0)
+                {
+                    await ShowNotificationAsync($"Privacy settings could not be applied for {failCount} wallet(s) ({successCount} succeeded).", false);
+                    return;
+                }
+
                 // Show success message
                 await ShowNotificationAsync("Privacy settings applied successfully!", true);
 
