@@ -54,8 +54,8 @@ public partial class HistoryView : UserControl
     private Border _tableFooter;
 
     /// <summary>
-    /// Only the copy event is unsubscribed here; the theme PropertyChanged handler added on attach
-    /// stays attached after detach.
+    /// Both the copy event and the theme handler added on attach are unsubscribed here; the attach
+    /// adds them again.
     /// </summary>
     protected override void OnDetachedFromVisualTree(Avalonia.VisualTreeAttachmentEventArgs e)
     {
@@ -63,6 +63,7 @@ public partial class HistoryView : UserControl
         
         // Unsubscribe from copy to clipboard event
         HistoryViewModel.OnCopyToClipboard -= CopyToClipboard;
+        ThemeService.OnThemeChanged -= ApplyThemeStyles;
     }
 
     private void ApplyThemeStyles()
