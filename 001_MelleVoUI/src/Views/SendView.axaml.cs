@@ -84,12 +84,14 @@ public partial class SendView : UserControl
 
         if (qrContent.Contains(":"))
         {
-            // Only the text between the first and second colon is examined, and any query after
-            // '?' is removed; for "ixlaza:SX…?amount=1" the address part is the text before '?'.
+            // The text after the first colon is examined, any query after '?' is removed and only
+            // the last path segment is kept; for "ixlaza:SX…?amount=1" the address part is the
+            // text before '?'.
             var parts = qrContent.Split(':');
             if (parts.Length >= 2)
             {
-                var addressPart = parts[1].Split('?')[0];
+                var addressPart = qrContent.Substring(qrContent.IndexOf(':') + 1).Split('?')[0].TrimEnd('/');
+                addressPart = addressPart.Substring(addressPart.LastIndexOf('/') + 1);
                 if (addressPart.StartsWith("SX") && addressPart.Length >= 35)
                 {
                     return addressPart.Substring(0, 35);
