@@ -93,6 +93,10 @@ public partial class StakeVaultView : UserControl
         _activeLocksBorder = this.FindControl<Border>("ActiveLocksBorder");
         _vaultStatsBorder = this.FindControl<Border>("VaultStatsBorder");
         
+        // Re-subscribe to theme changes on every attach, without duplicating an existing subscription
+        MelleVo.UI.Services.ThemeService.OnThemeChanged -= ApplyThemeStyles;
+        MelleVo.UI.Services.ThemeService.OnThemeChanged += ApplyThemeStyles;
+        
         // Apply theme AFTER controls are found
         ApplyThemeStyles();
         
@@ -200,6 +204,9 @@ public partial class StakeVaultView : UserControl
         // Cancel all running animations
         _securingVaultCts?.Cancel();
         _glowCts?.Cancel();
+        
+        // Unsubscribe from theme changes while detached
+        MelleVo.UI.Services.ThemeService.OnThemeChanged -= ApplyThemeStyles;
         
         // Unsubscribe from ViewModel PropertyChanged
         if (this.DataContext is StakeVaultViewModel vm && _vmPropertyChangedHandler != null)
