@@ -33,6 +33,7 @@ namespace MelleVo.Core.ViewModels
         /// </summary>
         private string _addError = null!;
         private string _newAddressNotes = "";
+        private bool _loadFailed;
 
         public ObservableCollection<SavedAddress> Addresses { get; } = new();
         /// <summary>
@@ -158,10 +159,10 @@ namespace MelleVo.Core.ViewModels
             catch (Exception ex)
             {
                 Console.WriteLine($"[ADDRESSBOOK] Error loading addresses: {ex.Message}");
+                _loadFailed = true;
                 
-                // A read or parse failure leaves the file untouched and nothing is saved here, so
-                // the default entry exists only in memory until the next add or delete overwrites
-                // the file with the current list.
+                // A read or parse failure leaves the file untouched; the next add or delete copies
+                // it to addressbook.dat.unreadable before writing the current list.
                 if (Addresses.Count == 0)
                 {
                     Addresses.Add(new SavedAddress
@@ -178,6 +179,11 @@ namespace MelleVo.Core.ViewModels
         {
             try
             {
+                // The file that could not be read is kept aside rather than overwritten by the list
+                // shown, so the addresses it holds are not lost.
+                if (_loadFailed && File.Exists(_addressBookPath))
+                    File.Copy(_addressBookPath, _addressBookPath + ".unreadable", true);
+                _loadFailed = false;
                 var directory = Path.GetDirectoryName(_addressBookPath);
                 if (!string.IsNullOrEmpty(directory) && !Directory.Exists(directory))
                 {

@@ -59,4 +59,19 @@ public class AddressBookTests
         book.DeleteCommand.Execute(book.Addresses.Last());
         Assert.Equal("Genesis", new AddressBookViewModel().Addresses.Single().Name);
     }
+
+    [Fact]
+    public void AnUnreadableAddressBook_IsKeptAside_WhenTheNextAddressIsSaved()
+    {
+        var path = Path.Combine(CrossPlatformFileSystemService.Instance.GetAppDataPath(), "addressbook.dat");
+        File.WriteAllText(path, "[{\"Name\":\"Bob\",");
+        var book = new AddressBookViewModel();
+        book.ShowAddDialogCommand.Execute(null);
+        book.NewAddressName = "Alice";
+        book.NewAddress = Alice;
+        book.ConfirmAddCommand.Execute(null);
+
+        Assert.Equal("[{\"Name\":\"Bob\",", File.ReadAllText(path + ".unreadable"));
+        Assert.Equal(Alice, new AddressBookViewModel().Addresses.Last().Address);
+    }
 }
