@@ -356,6 +356,7 @@ namespace MelleVo.Desktop
             catch (Exception ex)
             {
                 LogService.Instance.LogCrash("Main", ex);
+                Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
                 Console.WriteLine("A fatal error occurred. Check logs for details.");
                 Console.WriteLine("\nPress Enter to exit...");
                 Console.ReadLine();
