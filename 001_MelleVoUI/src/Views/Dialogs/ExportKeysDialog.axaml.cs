@@ -164,10 +164,11 @@ namespace MelleVo.UI.Views.Dialogs
                     _ = Task.Run(async () => {
                         await Task.Delay(60000);
                         try {
-                            // Clipboard access is marshalled back to the UI thread. Nothing awaits
-                            // this task, so any failure is swallowed here rather than surfacing.
+                            // The clipboard taken at copy time is used (a closed dialog has no
+                            // TopLevel), on the UI thread. Nothing awaits this task, so any
+                            // failure is swallowed here rather than surfacing.
                             await Dispatcher.UIThread.InvokeAsync(async () => {
-                                var clip = Avalonia.Controls.TopLevel.GetTopLevel(this)?.Clipboard;
+                                var clip = clipboard;
                                 if (clip != null && (await clip.GetTextAsync())?.Contains(copiedKey) == true) {
                                     await clip.SetTextAsync("");
                                 }
