@@ -19,7 +19,7 @@ public partial class HistoryView : UserControl
         DataContext = new HistoryViewModel();
     }
 
-#if DUPLICATE // Left out: HistoryView.3.axaml.cs holds the fuller copy built, which also loads the view model.
+#if DUPLICATE // Left out: HistoryView.Attach.cs holds the fuller copy built, which also loads the view model.
     /// <summary>
     /// async void: the delay and theme application run after base attach returns; exceptions here
     /// are not observable by callers. Subscriptions added here run on every attach, so a reattach

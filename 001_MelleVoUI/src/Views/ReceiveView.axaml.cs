@@ -126,7 +126,7 @@ namespace MelleVo.UI.Views
             }
         }
 
-#if DUPLICATE // Left out: ReceiveView.3.axaml.cs holds the fuller copy built, which also loads the view model.
+#if DUPLICATE // Left out: ReceiveView.Interaction.cs holds the fuller copy built, which also loads the view model.
         protected override async void OnAttachedToVisualTree(VisualTreeAttachmentEventArgs e)
         {
             base.OnAttachedToVisualTree(e);

@@ -4,7 +4,7 @@ using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Threading;
-#if VAULT_GATE // Left out: the send's password step is the overlay of SendView.2 (WalletService.VerifyPasswordAsync); this one needs a native vault gate that does not exist.
+#if VAULT_GATE // Left out: the send's password step is the overlay of SendView.ConfirmSend.cs (WalletService.VerifyPasswordAsync); this one needs a native vault gate that does not exist.
 using MelleVo.Core.Interop;
 #endif
 using MelleVo.Core.Services;
@@ -134,7 +134,7 @@ public partial class SendView : UserControl
         }
     }
 
-#if VAULT_GATE // Left out: the send's password step is the overlay of SendView.2 (WalletService.VerifyPasswordAsync); this one needs a native vault gate that does not exist.
+#if VAULT_GATE // Left out: the send's password step is the overlay of SendView.ConfirmSend.cs (WalletService.VerifyPasswordAsync); this one needs a native vault gate that does not exist.
     /// <summary>
     /// Demands the live wallet password before any signing. Shows the inline
     /// overlay inside this view; when the overlay is unavailable, falls back
@@ -211,7 +211,7 @@ public partial class SendView : UserControl
         else if (e.Key == Key.Escape) _pwTcs?.TrySetResult(false);
     }
 
-#if VAULT_GATE // Left out: the send's password step is the overlay of SendView.2 (WalletService.VerifyPasswordAsync); this one needs a native vault gate that does not exist.
+#if VAULT_GATE // Left out: the send's password step is the overlay of SendView.ConfirmSend.cs (WalletService.VerifyPasswordAsync); this one needs a native vault gate that does not exist.
     // Authorizes by running the native vault re-authentication,
     // not merely "non-empty ⇒ Success".
     private async void OverlayAuthorize_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)

@@ -17,7 +17,7 @@ namespace MelleVo.UI.Views;
 
 public partial class HistoryView : UserControl
 {
-#if DUPLICATE // Left out: HistoryView.3.axaml.cs holds the copy built; this one asks for services that exist nowhere.
+#if DUPLICATE // Left out: HistoryView.Attach.cs holds the copy built; this one asks for services that exist nowhere.
     /// <summary>
     /// Runs on every attach to the visual tree, so detaching and reattaching the view repeats this
     /// method; the type check below keeps an existing view model instead of replacing it.
