@@ -33,10 +33,10 @@ namespace MelleVo.UI.Views
 
             if (denialFlameTeaseLabel != null)
             {
-                string lang2 = LanguageService.Instance.CurrentLanguage;
+                string language = LanguageService.Instance.CurrentLanguage;
                 // Languages with no entry fall back to the "en" pair, so that key must always be
                 // present.
-                if (!localizedMessages.TryGetValue(lang2, out var r)) r = localizedMessages["en"];
+                if (!localizedMessages.TryGetValue(language, out var r)) r = localizedMessages["en"];
                 denialFlameTeaseLabel.Text = score > 0 ? string.Format(r.Item1, score) : r.Item2;
                 denialFlameTeaseLabel.Foreground = new SolidColorBrush(Color.Parse("#DC143C"));
             }
@@ -69,24 +69,24 @@ namespace MelleVo.UI.Views
             }
 
             if (denialEmberGlowBorder != null) { denialEmberGlowBorder.Opacity = 0; denialEmberGlowBorder.Width = 6; denialEmberGlowBorder.Height = 6; }
-            if (contentPanel != null) contentPanel.Opacity = 0;
+            if (denialTextPanel != null) denialTextPanel.Opacity = 0;
             if (denialYetLabel != null) denialYetLabel.Opacity = 0.3;
             if (denialBackHintLabel != null) denialBackHintLabel.Opacity = 0;
 
-            if (!isEmberActive)
+            if (!whisperPlayed)
             {
-                isEmberActive = true;
+                whisperPlayed = true;
                 PlayWhisper();
             }
-            emberFrame = 0;
+            denialIntroFrame = 0;
 
             var tcs = new TaskCompletionSource();
             // Stopping the previous timer keeps a repeated denial from running two tick handlers
             // on the same frame counter.
-            animationTimer5?.Stop();
-            animationTimer5 = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(25) };
-            animationTimer5.Tick += (__s, _) => DenialIntroTick(tcs);
-            animationTimer5.Start();
+            denialIntroTimer?.Stop();
+            denialIntroTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(25) };
+            denialIntroTimer.Tick += (__s, _) => DenialIntroTick(tcs);
+            denialIntroTimer.Start();
             // Ambient start and the final fade wait until the intro has faded the denial text in.
             await tcs.Task;
             StartDenialAmbient();
@@ -107,10 +107,10 @@ namespace MelleVo.UI.Views
                 {
                     // The clear runs only at flame level 1; at other levels the command is
                     // swallowed and the box is emptied anyway.
-                    if (activeFlameLevel == 1)
+                    if (ownSeatRank == 1)
                     {
                         messageList?.Children.Clear();
-                        badgeTier = 0;
+                        renderedBubbleCount = 0;
                     }
                     messageInputBox.Text = "";
                     return;
@@ -127,7 +127,7 @@ namespace MelleVo.UI.Views
                 }
 
                 // TIMER BLOCKING
-                var elapsed = DateTime.Now - lastLeaveAttempt;
+                var elapsed = DateTime.Now - lastWhisperSentAt;
                 if (elapsed.TotalSeconds < SendCooldownSeconds)
                 {
                    // Truncating elapsed seconds means remaining counts 6 down to 1 and never shows
@@ -144,11 +144,11 @@ namespace MelleVo.UI.Views
 
                 // The timestamp updates only on an accepted send, so blocked attempts do not
                 // extend the wait.
-                lastLeaveAttempt = DateTime.Now;
+                lastWhisperSentAt = DateTime.Now;
 
                 sendButton.IsEnabled = false;
-                animationTimer7?.Start();
-                RenderMessage(text, true, currentAddress, activeFlameLevel);
+                cooldownTimer?.Start();
+                RenderMessage(text, true, currentAddress, ownSeatRank);
                 messageInputBox.Text = "";
                 await SendWhisperAsync(text);
             }

@@ -140,7 +140,7 @@ namespace MelleVo.UI.Views
                     new TextBlock
                     {
                         Text = "SERAPHIM ROUNDTABLE",
-                        FontSize = RevealDelay,
+                        FontSize = TitleSize,
                         FontWeight = FontWeight.Bold,
                         [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("WarningYellow"),
                         FontFamily = riseInside
@@ -212,7 +212,7 @@ namespace MelleVo.UI.Views
                 Content = new TextBlock
                 {
                     Text = "⇇",
-                    FontSize = RevealDelay,
+                    FontSize = TitleSize,
                     FontWeight = FontWeight.Bold,
                     [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("WarningYellow"),
                     HorizontalAlignment = HorizontalAlignment.Center,
@@ -460,7 +460,7 @@ namespace MelleVo.UI.Views
                 FontWeight = FontWeight.Bold,
                 FontFamily = riseInside,
                 CornerRadius = new CornerRadius(8),
-                Padding = new Thickness(RevealDelay, 10, RevealDelay, 10),
+                Padding = new Thickness(TitleSize, 10, TitleSize, 10),
                 HorizontalAlignment = HorizontalAlignment.Center,
                 Opacity = 0.85,
                 Cursor = new Cursor(StandardCursorType.Hand),
@@ -661,7 +661,7 @@ namespace MelleVo.UI.Views
                 FontWeight = FontWeight.Bold,
                 FontFamily = riseInside,
                 CornerRadius = new CornerRadius(8),
-                Padding = new Thickness(RevealDelay, 10, RevealDelay, 10),
+                Padding = new Thickness(TitleSize, 10, TitleSize, 10),
                 HorizontalAlignment = HorizontalAlignment.Center,
                 Cursor = new Cursor(StandardCursorType.Hand),
                 Content = new TextBlock

@@ -132,8 +132,8 @@ namespace MelleVo.UI.Views { public partial class RoundtableChatView : UserContr
             // after the navigation event fires.
             StopWhisperPolling();
             StopHeartbeatSound();
-            animationTimer8?.Stop();
-            chatMessages.Clear();
+            emberTimer?.Stop();
+            embers.Clear();
             emberCanvas?.Children.Clear();
             BackToVaultRequested?.Invoke(this, EventArgs.Empty);
         }
@@ -148,63 +148,63 @@ namespace MelleVo.UI.Views { public partial class RoundtableChatView : UserContr
         }
         private void FlareEyes()
         {
-            if (burnImage == null) return;
+            if (tigerEyesImage == null) return;
             // The flare plays at most once while the entry gate is shown; the flag is cleared
             // elsewhere.
-            if (isEntryGateShown) return;
-            isEntryGateShown = true;
-            cooldownSeconds = 0;
+            if (eyesFlared) return;
+            eyesFlared = true;
+            eyeFlareProgress = 0;
             // The timer and its handler are created once; later calls just restart it, so the Tick
             // handler is never attached twice.
-            if (animationTimer2 == null)
+            if (eyeFlareTimer == null)
             {
                 // At 25 ms per tick and 0.04 per tick, the flare runs 25 ticks, about 0.6 s of
-                // wall time, before cooldownSeconds reaches 1.0.
-                animationTimer2 = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(25) };
-                animationTimer2.Tick += (s, e) =>
+                // wall time, before eyeFlareProgress reaches 1.0.
+                eyeFlareTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(25) };
+                eyeFlareTimer.Tick += (s, e) =>
                 {
-                    if (burnImage == null) return;
-                    cooldownSeconds += 0.04;
-                    if (cooldownSeconds >= 1.0)
+                    if (tigerEyesImage == null) return;
+                    eyeFlareProgress += 0.04;
+                    if (eyeFlareProgress >= 1.0)
                     {
-                        burnImage.Opacity = 0;
-                        animationTimer2?.Stop();
+                        tigerEyesImage.Opacity = 0;
+                        eyeFlareTimer?.Stop();
                         return;
                     }
                     // Ramps up to 0.55 over the first 0.08, holds until 0.25, then falls linearly
                     // to 0 at 1.0; for example at 0.625 opacity is 0.55 × 0.5 = 0.275.
-                    var opacity = cooldownSeconds < 0.08
-                        ? cooldownSeconds / 0.08 * 0.55
-                        : cooldownSeconds < 0.25
+                    var opacity = eyeFlareProgress < 0.08
+                        ? eyeFlareProgress / 0.08 * 0.55
+                        : eyeFlareProgress < 0.25
                             ? 0.55
-                            : 0.55 * (1.0 - (cooldownSeconds - 0.25) / 0.75);
-                    burnImage.Opacity = Math.Clamp(opacity, 0, 0.55);
+                            : 0.55 * (1.0 - (eyeFlareProgress - 0.25) / 0.75);
+                    tigerEyesImage.Opacity = Math.Clamp(opacity, 0, 0.55);
                 };
             }
             else
             {
-                animationTimer2.Stop();
+                eyeFlareTimer.Stop();
             }
-            burnImage.Opacity = 0;
-            animationTimer2.Start();
+            tigerEyesImage.Opacity = 0;
+            eyeFlareTimer.Start();
         }
         private void StartGlitch()
         {
             if (entryStatusLabel == null) return;
             entryStatusLabel.IsVisible = true;
             entryStatusLabel.Foreground = new SolidColorBrush(Color.Parse("#FFA500"));
-            burnTickCount = 0;
-            if (animationTimer3 == null)
+            flickerTick = 0;
+            if (flickerTimer == null)
             {
-                animationTimer3 = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(80) };
-                animationTimer3.Tick += (s, e) =>
+                flickerTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(80) };
+                flickerTimer.Tick += (s, e) =>
                 {
                     if (entryStatusLabel == null) return;
-                    burnTickCount++;
+                    flickerTick++;
                     var fragments = flickerFragments;
                     // The modulo wraps the tick count through the fragments in order; an empty
                     // flickerFragments array would throw here.
-                    var fragment = fragments[burnTickCount % fragments.Length];
+                    var fragment = fragments[flickerTick % fragments.Length];
                     entryStatusLabel.Text = fragment;
                     // Fragments mentioning the irreversible warning, including the leetspeak form,
                     // flash red; all others stay orange.
@@ -216,13 +216,13 @@ namespace MelleVo.UI.Views { public partial class RoundtableChatView : UserContr
             }
             else
             {
-                animationTimer3.Stop();
+                flickerTimer.Stop();
             }
-            animationTimer3.Start();
+            flickerTimer.Start();
         }
         private void StopGlitch()
         {
-            animationTimer3?.Stop();
+            flickerTimer?.Stop();
             if (entryStatusLabel != null)
             {
                 entryStatusLabel.Opacity = 1;
@@ -249,30 +249,30 @@ namespace MelleVo.UI.Views { public partial class RoundtableChatView : UserContr
                 {
                     SpawnEmber(width, height);
                 }
-                foreach (var ember in chatMessages)
+                foreach (var ember in embers)
                 {
                     ember.SpeedY = 2.0 + random.NextDouble() * 3.0;
                     ember.Decay = ember.Decay * 0.5;
                 }
             }
-            if (burnImage != null)
+            if (tigerEyesImage != null)
             {
-                burnImage.Opacity = 0.85;
+                tigerEyesImage.Opacity = 0.85;
             }
             // A new timer is built on every call so the Tick lambda captures this call's
             // completion source; reusing the old timer would complete an earlier task.
-            if (accessTimer == null)
+            if (thresholdTimer == null)
             {
-                accessTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(25) };
-                accessTimer.Tick += (s, e) => ThresholdTick(completion);
+                thresholdTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(25) };
+                thresholdTimer.Tick += (s, e) => ThresholdTick(completion);
             }
             else
             {
-                accessTimer.Stop();
-                accessTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(25) };
-                accessTimer.Tick += (s, e) => ThresholdTick(completion);
+                thresholdTimer.Stop();
+                thresholdTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(25) };
+                thresholdTimer.Tick += (s, e) => ThresholdTick(completion);
             }
-            accessTimer.Start();
+            thresholdTimer.Start();
             return completion.Task;
         }
         private async void ThresholdTick(TaskCompletionSource completion)
@@ -282,7 +282,7 @@ namespace MelleVo.UI.Views { public partial class RoundtableChatView : UserContr
             double progress = accessTick / 40.0;
             if (progress >= 1.0)
             {
-                accessTimer?.Stop();
+                thresholdTimer?.Stop();
                 HideEntryGate();
                 await LoadTopFlameAsync();
                 RefreshBurnScore();
@@ -290,12 +290,12 @@ namespace MelleVo.UI.Views { public partial class RoundtableChatView : UserContr
                 completion.TrySetResult();
                 return;
             }
-            if (burnImage != null)
+            if (tigerEyesImage != null)
             {
                 // Holds at 0.85 for the first 15% of progress, then fades linearly to 0 at the
                 // end.
                 double opacity = progress < 0.15 ? 0.85 : 0.85 * (1.0 - (progress - 0.15) / 0.85);
-                burnImage.Opacity = Math.Max(0, opacity);
+                tigerEyesImage.Opacity = Math.Max(0, opacity);
             }
             if (progress < 0.5 && entryGateBorder != null)
             {
@@ -322,15 +322,15 @@ namespace MelleVo.UI.Views { public partial class RoundtableChatView : UserContr
                 if (!OperatingSystem.IsWindows()) return;
                 // The WAV is written to the temp folder once and reused while the file still
                 // exists.
-                if (pendingBurnMessage == null || !File.Exists(pendingBurnMessage))
+                if (rumbleWavPath == null || !File.Exists(rumbleWavPath))
                 {
-                    pendingBurnMessage = Path.Combine(Path.GetTempPath(), "MelleVo", "burn_rumble.wav");
-                    Directory.CreateDirectory(Path.GetDirectoryName(pendingBurnMessage)!);
-                    File.WriteAllBytes(pendingBurnMessage, GenerateRumble());
+                    rumbleWavPath = Path.Combine(Path.GetTempPath(), "MelleVo", "burn_rumble.wav");
+                    Directory.CreateDirectory(Path.GetDirectoryName(rumbleWavPath)!);
+                    File.WriteAllBytes(rumbleWavPath, GenerateRumble());
                 }
                 // Single quotes are doubled because the path is placed inside a single-quoted
                 // PowerShell string.
-                var filePath = pendingBurnMessage.Replace("\\", "/").Replace("'", "''");
+                var filePath = rumbleWavPath.Replace("\\", "/").Replace("'", "''");
                 var script = "Add-Type -AssemblyName presentationCore; $p = New-Object System.Windows.Media.MediaPlayer; $p.Open('" + filePath + "'); $p.Volume = 0.12; $p.Play(); Start-Sleep 3; $p.Close()";
                 // -EncodedCommand expects Base64 of UTF-16LE text, which is what Encoding.Unicode
                 // produces.
@@ -402,14 +402,14 @@ namespace MelleVo.UI.Views { public partial class RoundtableChatView : UserContr
         }
         private void DenialIntroTick(TaskCompletionSource completion)
         {
-            emberFrame++;
+            denialIntroFrame++;
             // The intro lasts 120 ticks; the end state is set explicitly so the final opacities do
             // not depend on the last partial step.
-            double progress = emberFrame / 120.0;
+            double progress = denialIntroFrame / 120.0;
             if (progress >= 1.0)
             {
-                animationTimer5?.Stop();
-                if (contentPanel != null) contentPanel.Opacity = 1.0;
+                denialIntroTimer?.Stop();
+                if (denialTextPanel != null) denialTextPanel.Opacity = 1.0;
                 if (denialEmberGlowBorder != null) denialEmberGlowBorder.Opacity = 0.3;
                 if (denialBackHintLabel != null) denialBackHintLabel.Opacity = 1.0;
                 completion.TrySetResult();
@@ -421,7 +421,7 @@ namespace MelleVo.UI.Views { public partial class RoundtableChatView : UserContr
                 {
                     // During the first 10%, every third frame flashes a dim shade to give a
                     // flicker.
-                    byte shade = (byte)(emberFrame % 3 == 0 ? 15 : 0);
+                    byte shade = (byte)(denialIntroFrame % 3 == 0 ? 15 : 0);
                     denialOverlayBorder.Background = new SolidColorBrush(Color.FromArgb(255, shade, shade, (byte)(shade / 2)));
                 }
             }
@@ -440,10 +440,10 @@ namespace MelleVo.UI.Views { public partial class RoundtableChatView : UserContr
                 denialEmberGlowBorder.Height = size;
                 denialEmberGlowBorder.CornerRadius = new CornerRadius(size / 2);
             }
-            if (progress >= 0.3 && progress < 0.7 && contentPanel != null)
+            if (progress >= 0.3 && progress < 0.7 && denialTextPanel != null)
             {
                 double fadeIn = (progress - 0.3) / 0.40;
-                contentPanel.Opacity = fadeIn;
+                denialTextPanel.Opacity = fadeIn;
                 if (denialEmberGlowBorder != null) denialEmberGlowBorder.Opacity = 0.6 * (1.0 - fadeIn * 0.5);
             }
             if (progress >= 0.7 && denialBackHintLabel != null)
@@ -455,15 +455,15 @@ namespace MelleVo.UI.Views { public partial class RoundtableChatView : UserContr
         private void StartDenialAmbient()
         {
             pulseStep = 0;
-            animationTimer6?.Stop();
-            animationTimer6 = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(25) };
-            animationTimer6.Tick += (s, e) => DenialAmbientTick();
-            animationTimer6.Start();
+            denialAmbientTimer?.Stop();
+            denialAmbientTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(25) };
+            denialAmbientTimer.Tick += (s, e) => DenialAmbientTick();
+            denialAmbientTimer.Start();
         }
         private void StopDenialAmbient()
         {
-            animationTimer6?.Stop();
-            animationTimer6 = null;
+            denialAmbientTimer?.Stop();
+            denialAmbientTimer = null;
         }
         private void DenialAmbientTick()
         {
@@ -484,7 +484,7 @@ namespace MelleVo.UI.Views { public partial class RoundtableChatView : UserContr
             if (denialEmberGlowBorder != null)
             {
                 denialEmberGlowBorder.Opacity = 0.15 + alpha * 0.40;
-                double size = RevealDelay + alpha * 12.0;
+                double size = TitleSize + alpha * 12.0;
                 denialEmberGlowBorder.Width = size;
                 denialEmberGlowBorder.Height = size;
                 denialEmberGlowBorder.CornerRadius = new CornerRadius(size / 2);
@@ -530,7 +530,7 @@ namespace MelleVo.UI.Views { public partial class RoundtableChatView : UserContr
             if (!isDenialActive) return;
             isDenialActive = false;
             StopDenialAmbient();
-            animationTimer5?.Stop();
+            denialIntroTimer?.Stop();
             if (denialOverlayBorder != null)
             {
                 denialOverlayBorder.IsVisible = false;
@@ -545,13 +545,13 @@ namespace MelleVo.UI.Views { public partial class RoundtableChatView : UserContr
                 if (!OperatingSystem.IsWindows()) return;
                 // The whisper WAV is cached in the temp folder just like the rumble, but under its
                 // own file name.
-                if (lastRoomId == null || !File.Exists(lastRoomId))
+                if (whisperWavPath == null || !File.Exists(whisperWavPath))
                 {
-                    lastRoomId = Path.Combine(Path.GetTempPath(), "MelleVo", "denial_whisper.wav");
-                    Directory.CreateDirectory(Path.GetDirectoryName(lastRoomId)!);
-                    File.WriteAllBytes(lastRoomId, GenerateWhisper());
+                    whisperWavPath = Path.Combine(Path.GetTempPath(), "MelleVo", "denial_whisper.wav");
+                    Directory.CreateDirectory(Path.GetDirectoryName(whisperWavPath)!);
+                    File.WriteAllBytes(whisperWavPath, GenerateWhisper());
                 }
-                var filePath = lastRoomId.Replace("\\", "/").Replace("'", "''");
+                var filePath = whisperWavPath.Replace("\\", "/").Replace("'", "''");
                 var script = "Add-Type -AssemblyName presentationCore; $p = New-Object System.Windows.Media.MediaPlayer; $p.Open('" + filePath + "'); $p.Volume = 0.08; $p.Play(); Start-Sleep 4; $p.Close()";
                 var encodedScript = Convert.ToBase64String(Encoding.Unicode.GetBytes(script));
                 System.Diagnostics.ProcessStartInfo startInfo = new()

@@ -117,22 +117,22 @@ public partial class RoundtableChatView : UserControl
                 flameEntries = response.TopFlame;
                 // The seat is reset before scanning, so an address missing from the list ends with
                 // no seat (-1). An empty or failed response leaves the previous values untouched.
-                activeFlameLevel = -1;
-                activeBadgeId = 0;
+                ownSeatRank = -1;
+                ownFlameScore = 0;
                 for (int i = 0; i < flameEntries.Count; i++)
                 {
                     if (!string.IsNullOrEmpty(currentAddress) && flameEntries[i].Address.Equals(currentAddress, StringComparison.OrdinalIgnoreCase))
                     {
-                        activeFlameLevel = flameEntries[i].Rank;
+                        ownSeatRank = flameEntries[i].Rank;
                         // The badge id takes the entry's FlameScore, not its rank.
-                        activeBadgeId = flameEntries[i].FlameScore;
+                        ownFlameScore = flameEntries[i].FlameScore;
                         break;
                     }
                 }
             }
         }
         catch { }
-        if (TopFlameBadge != null) TopFlameBadge.IsVisible = false;
+        if (badgesLoadingText != null) badgesLoadingText.IsVisible = false;
     }
     private async void RefreshBurnScore()
     {
@@ -144,9 +144,9 @@ public partial class RoundtableChatView : UserControl
     {
         if (flameScoreBorder == null) return;
         // Phase wraps within 0 to 1 in steps of 0.014, about 72 ticks per cycle.
-        flameScore += 0.014;
-        if (flameScore >= 1.0) flameScore -= 1.0;
-        double phase = flameScore;
+        glowPhase += 0.014;
+        if (glowPhase >= 1.0) glowPhase -= 1.0;
+        double phase = glowPhase;
         // Two Gaussian pulses, a sharp one at phase 0.12 and a wider one at 0.28 at 55% height,
         // give a double flicker; alpha peaks at 42 out of 255.
         double primary = Math.Exp(-Math.Pow(phase - 0.12, 2.0) / 0.002);
@@ -169,7 +169,7 @@ public partial class RoundtableChatView : UserControl
             {
                 // The badge image is chosen by rank number. A missing asset throws, and the badge
                 // is then hidden.
-                var uri = new Uri($"avares://MelleVo.UI/Assets/Images/Badges/{activeFlameLevel}.png");
+                var uri = new Uri($"avares://MelleVo.UI/Assets/Images/Badges/{ownSeatRank}.png");
                 using var stream = Avalonia.Platform.AssetLoader.Open(uri);
                 badgeImage.Source = new Avalonia.Media.Imaging.Bitmap(stream);
                 badgeBorder.IsVisible = true;
@@ -205,15 +205,15 @@ public partial class RoundtableChatView : UserControl
             messageList.Children.RemoveAt(0);
         // Bubbles alternate between the two style classes, based on how many have been rendered so
         // far, not on rank.
-        bool useFog = (badgeTier % 2) == 0;
-        badgeTier++;
+        bool useFog = (renderedBubbleCount % 2) == 0;
+        renderedBubbleCount++;
         string rankColor = "#FFD700";
         string rankTitle = "UNKNOWN";
         // Ranks outside 1 to 7 would index past the seven-entry colour and title tables, so they
         // fall back to gold and "UNKNOWN".
         if (seatRank >= 1 && seatRank <= 7)
         {
-            rankColor = emberColors[seatRank - 1];
+            rankColor = seatColors[seatRank - 1];
             rankTitle = rankTitles[seatRank - 1];
         }
         string shortAddress = "";
@@ -228,7 +228,7 @@ public partial class RoundtableChatView : UserControl
             Background = new SolidColorBrush(Color.Parse(isOwnMessage ? "#0A1A0A" : "#1A0D00")),
             Opacity = 0.95,
             BorderBrush = new SolidColorBrush(Color.Parse(isOwnMessage ? 
-                (seatRank >= 1 && seatRank <= 7 ? emberColors[seatRank - 1] : "#FFD700") : rankColor)),
+                (seatRank >= 1 && seatRank <= 7 ? seatColors[seatRank - 1] : "#FFD700") : rankColor)),
             BorderThickness = new Thickness(isOwnMessage ? 2 : 1.5),
             CornerRadius = new CornerRadius(8),
             Padding = new Thickness(12, 8),
@@ -241,7 +241,7 @@ public partial class RoundtableChatView : UserControl
         var header = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 6 };
         if (isOwnMessage)
         {
-            string ownColor = seatRank >= 1 && seatRank <= 7 ? emberColors[seatRank - 1] : "#FFD700";
+            string ownColor = seatRank >= 1 && seatRank <= 7 ? seatColors[seatRank - 1] : "#FFD700";
             string ownTitle = seatRank >= 1 && seatRank <= 7 ? rankTitles[seatRank - 1] : "YOU";
             var ownBadge = new Border
             {
@@ -377,13 +377,13 @@ public partial class RoundtableChatView : UserControl
     }
     private void OnCooldownTick(object sender, EventArgs e)
     {
-        var elapsed = DateTime.Now - lastLeaveAttempt;
+        var elapsed = DateTime.Now - lastWhisperSentAt;
         // Whole seconds are truncated. With 2.7 s elapsed, remaining is 6 − 2 = 4, so the label
         // counts 6 down to 1 before re-enabling send.
         int remaining = SendCooldownSeconds - (int)elapsed.TotalSeconds;
         if (remaining <= 0)
         {
-            animationTimer7?.Stop();
+            cooldownTimer?.Stop();
             if (sendButton != null)
                 sendButton.IsEnabled = true;
             if (cooldownLabel != null)
@@ -423,7 +423,7 @@ public partial class RoundtableChatView : UserControl
                     SenderAddress = senderAddress,
                     Message = message,
                     Timestamp = (ulong)DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
-                    SeatRank = activeFlameLevel
+                    SeatRank = ownSeatRank
                 };
                 // Marking the id as seen before caching keeps a later cache load or poll from
                 // drawing it a second time.
@@ -437,20 +437,20 @@ public partial class RoundtableChatView : UserControl
     private void StartWhisperPolling()
     {
         // Calling this again while polling is running does nothing, so only one timer ever exists.
-        if (idleTimer != null) return;
-        idleTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
-        idleTimer.Tick += async (sender, e) =>
+        if (pollTimer != null) return;
+        pollTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
+        pollTimer.Tick += async (sender, e) =>
         {
             await PollWhispersAsync();
         };
-        idleTimer.Start();
+        pollTimer.Start();
         // Polls once straight away instead of waiting for the first 3-second tick.
         _ = PollWhispersAsync();
     }
     private void StopWhisperPolling()
     {
-        idleTimer?.Stop();
-        idleTimer = null;
+        pollTimer?.Stop();
+        pollTimer = null;
     }
     private async Task PollWhispersAsync()
     {
