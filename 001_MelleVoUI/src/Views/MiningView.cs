@@ -9,7 +9,6 @@ using MelleVo.Core.ViewModels;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using ConsoleLog = System.Console;
 
 namespace MelleVo.UI.Views
 {
@@ -133,7 +132,7 @@ namespace MelleVo.UI.Views
                     {
                         // Any failure while building the overlay resolves the request as declined
                         // (false), so the caller never waits on a dialog that was never shown.
-                        ConsoleLog.WriteLine($"[MINING VIEW] Hydra consent dialog error: {ex.Message}");
+                        Console.WriteLine($"[MINING VIEW] Hydra consent dialog error: {ex.Message}");
                         RemoveHydraConsentOverlay();
                         tcs.TrySetResult(false);
                     }
@@ -143,7 +142,7 @@ namespace MelleVo.UI.Views
             {
                 // This covers InvokeAsync itself failing. The result is the same: the request is
                 // declined.
-                ConsoleLog.WriteLine($"[MINING VIEW] Hydra consent request error: {ex.Message}");
+                Console.WriteLine($"[MINING VIEW] Hydra consent request error: {ex.Message}");
                 RemoveHydraConsentOverlay();
                 tcs.TrySetResult(false);
             }
@@ -226,14 +225,14 @@ namespace MelleVo.UI.Views
                     }
                     catch (Exception ex)
                     {
-                        ConsoleLog.WriteLine($"[MINING VIEW] FaithProofDialog creation error: {ex.Message}");
+                        Console.WriteLine($"[MINING VIEW] FaithProofDialog creation error: {ex.Message}");
                         tcs.TrySetResult(false); // Fail safe
                     }
                 });
             }
             catch (Exception ex)
             {
-                ConsoleLog.WriteLine($"[MINING VIEW] OnFaithProofRequired error: {ex.Message}");
+                Console.WriteLine($"[MINING VIEW] OnFaithProofRequired error: {ex.Message}");
                 tcs.TrySetResult(false);
             }
 
@@ -309,14 +308,14 @@ namespace MelleVo.UI.Views
                     }
                     catch (Exception ex)
                     {
-                        ConsoleLog.WriteLine($"[MINING VIEW] HardwareWarningDialog creation error: {ex.Message}");
+                        Console.WriteLine($"[MINING VIEW] HardwareWarningDialog creation error: {ex.Message}");
                         tcs.TrySetResult(false);
                     }
                 });
             }
             catch (Exception ex)
             {
-                ConsoleLog.WriteLine($"[MINING VIEW] OnHardwareWarningRequired error: {ex.Message}");
+                Console.WriteLine($"[MINING VIEW] OnHardwareWarningRequired error: {ex.Message}");
                 tcs.TrySetResult(false);
             }
 
