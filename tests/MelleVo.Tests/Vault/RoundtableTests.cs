@@ -176,57 +176,35 @@ public class RoundtableTests
     {
         await TestWallets.StartFreshAsync();
         var a = await TestWallets.CreateAsync("A");
-        Console.Error.WriteLine("step 3");
         using var daemon = StandInDaemon.Start((a.Address, 10m));
-        Console.Error.WriteLine("step 4");
         // Seven other wallets burn more than A's entry.
         for (int i = 0; i < 7; i++)
         {
             var keys = WalletKeys.FromMnemonic(BIP39Service.GenerateMnemonic());
-        Console.Error.WriteLine("step 8");
             daemon.Ledger.Credit(keys.Address, 1m);
-        Console.Error.WriteLine("step 9");
             Assert.True(await Daemon.RegisterWalletAsync(keys.Address, keys.SphincsPublicKeyHex));
-        Console.Error.WriteLine("step 10");
             long ticks = DateTimeOffset.UtcNow.Ticks;
-        Console.Error.WriteLine("step 11");
             var signature = keys.Sign(Encoding.UTF8.GetBytes($"{keys.Address}:{BurnAddress}:1:{ticks}"));
-        Console.Error.WriteLine("step 12");
             var burn = await Daemon.SendTransactionAsync(keys.Address, BurnAddress, 1m, signature, false, ticks,
                 WalletKeys.RunesOf(Convert.FromBase64String(signature)), keys.SphincsPublicKeyHex, true);
-        Console.Error.WriteLine("step 14");
             Assert.True(burn!.Success, burn.Error);
-        Console.Error.WriteLine("step 15");
         }
         await PayEntryAsync(a.Address);
-        Console.Error.WriteLine("step 17");
         var (window, view) = Open();
-        Console.Error.WriteLine("step 18");
         bool back = false;
-        Console.Error.WriteLine("step 19");
         view.BackToVaultRequested += (_, _) => back = true;
-        Console.Error.WriteLine("step 20");
 
         var denial = Named<Border>(view, "DenialOverlay");
-        Console.Error.WriteLine("step 22");
         await Eventually.True(() => denial.IsVisible, "the denial");
-        Console.Error.WriteLine("step 23");
         Assert.False(Named<Border>(view, "ChatLayer").IsVisible);
-        Console.Error.WriteLine("step 24");
         Assert.False(Named<Border>(view, "EntryGateOverlay").IsVisible);
-        Console.Error.WriteLine("step 25");
         Assert.StartsWith("Your flame: 1 IXLAZA burned.", Named<TextBlock>(view, "DenialFlameTeaseText").Text);
         await Eventually.True(() => Named<StackPanel>(view, "DenialTextPanel").Opacity == 1, "the denial text");
-        Console.Error.WriteLine("step 26");
 
         Eventually.Click(window, denial);
-        Console.Error.WriteLine("step 28");
         Assert.True(back);
-        Console.Error.WriteLine("step 29");
         Assert.False(denial.IsVisible);
-        Console.Error.WriteLine("step 30");
         window.Close();
-        Console.Error.WriteLine("step 31");
     }
 
     [AvaloniaFact]
