@@ -1224,7 +1224,7 @@ namespace MelleVo.UI.ViewModels
                         // Only flip the spinner to "offline" when we've been
                         // disconnected for DISCONNECT_WARNING_THRESHOLD seconds.
                         // A transient timeout just keeps the spinner up.
-                        _disconnectSeconds += 24;
+                        _disconnectSeconds += DEFAULT_POLL_SECONDS;
                         bool showWarning = _disconnectSeconds >= DISCONNECT_WARNING_THRESHOLD;
                         SetSpinnerActive(!showWarning);
                         Dispatcher.UIThread.Post(() =>
@@ -1247,7 +1247,7 @@ namespace MelleVo.UI.ViewModels
                 catch (Exception ex)
                 {
                     Console.WriteLine($"[STATUS] Error polling daemon: {ex.Message}");
-                    _disconnectSeconds += 24;
+                    _disconnectSeconds += DEFAULT_POLL_SECONDS;
                     bool showWarning = _disconnectSeconds >= DISCONNECT_WARNING_THRESHOLD;
                     SetSpinnerActive(!showWarning);
                     Dispatcher.UIThread.Post(() =>

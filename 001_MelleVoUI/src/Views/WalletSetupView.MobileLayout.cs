@@ -135,14 +135,14 @@ public partial class WalletSetupView : UserControl
             // gutters between the slots.
             SeedRootGrid.RowDefinitions = new RowDefinitions("Auto,*,Auto,Auto");
             SeedActionsGrid.ColumnDefinitions = new ColumnDefinitions("*,*,*");
-            var aci = 0;
+            var slotIndex = 0;
             foreach (var slot in SeedActionsGrid.Children.OfType<Border>())
             {
                 // The first slot has no left gap and the last has no right gap. With three slots
                 // that gives (0,0,4,0), (4,0,4,0), (4,0,0,0), an 8 px gutter between neighbours
                 // and none at the edges.
-                slot.Margin = new Avalonia.Thickness(aci == 0 ? 0 : 4, 0, aci == 2 ? 0 : 4, 0);
-                aci++;
+                slot.Margin = new Avalonia.Thickness(slotIndex == 0 ? 0 : 4, 0, slotIndex == 2 ? 0 : 4, 0);
+                slotIndex++;
             }
             // Flatten the action columns and shrink their labels to one size.
             foreach (var col in SeedActionsGrid.GetLogicalDescendants().OfType<StackPanel>())

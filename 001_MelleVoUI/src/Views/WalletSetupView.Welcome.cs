@@ -454,7 +454,7 @@ namespace MelleVo.UI.Views
                     WordText20.Text = words[19];
                     WordText21.Text = words[20];
                     WordText22.Text = words[21];
-                    WordText23.Text = words[TRINITY_BARS_PER_EDGE];
+                    WordText23.Text = words[22];
                     WordText24.Text = words[23];
                     WordText25.Text = words[24];
 

@@ -342,9 +342,8 @@ public partial class WalletSetupView : UserControl
         {
             // t = (j + 0.5) / 22 places each bar at the midpoint of one of 22 equal slices of the
             // edge, so no bar sits on a corner. Example: j = 0 gives t ≈ 0.023, j = 21 gives t ≈
-            // 0.977. The divisor is a literal, so it only spaces bars evenly while
-            // TRINITY_BARS_PER_EDGE is 22.
-            double t = (j + 0.5) / 22.0;
+            // 0.977.
+            double t = (j + 0.5) / TRINITY_BARS_PER_EDGE;
             double x = 200 + dx1 * t;
             double y = 30 + dy1 * t;
             var bar = new Rectangle
@@ -371,7 +370,7 @@ public partial class WalletSetupView : UserControl
         double tnx2 = dy2 / len2, tny2 = -dx2 / len2;
         for (int j = 0; j < TRINITY_BARS_PER_EDGE; j++)
         {
-            double t = (j + 0.5) / 22.0;
+            double t = (j + 0.5) / TRINITY_BARS_PER_EDGE;
             double x = 200 + dx2 * t;
             double y = 30 + dy2 * t;
             var bar = new Rectangle
@@ -391,7 +390,7 @@ public partial class WalletSetupView : UserControl
         // Edge 3: Bottom — from (20, 330) to (380, 330)
         for (int j = 0; j < TRINITY_BARS_PER_EDGE; j++)
         {
-            double t = (j + 0.5) / 22.0;
+            double t = (j + 0.5) / TRINITY_BARS_PER_EDGE;
             double x = 20 + 360 * t;
             double y = 330;
             var bar = new Rectangle

@@ -13,7 +13,7 @@ public partial class MobileShellView
 {
     /// <summary>
     /// Applies the device safe area to the owning view. OwnerView and insets must both be assigned
-    /// before ApplySafeArea2 runs.
+    /// before Apply runs.
     /// </summary>
     private sealed class SafeAreaHandler
     {
@@ -21,7 +21,7 @@ public partial class MobileShellView
 
         public IInsetsManager insets = null!;
 
-        internal void ApplySafeArea2()
+        internal void Apply()
         {
             var sa = insets.SafeAreaPadding;
             Console.WriteLine($"[MOBILE] safe-area L{sa.Left} T{sa.Top} R{sa.Right} B{sa.Bottom}");
@@ -45,7 +45,7 @@ public partial class MobileShellView
         internal void OnSafeAreaChanged(object sender, SafeAreaChangedArgs e)
         {
             // Posted to the UI thread because the handler sets control margins and paddings.
-            Dispatcher.UIThread.Post(ApplySafeArea2);
+            Dispatcher.UIThread.Post(Apply);
         }
     }
 }
