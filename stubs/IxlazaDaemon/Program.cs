@@ -1,4 +1,4 @@
-// Stand-in for the IxlaZa daemon, the server the wallet talks to over HTTP (DESIGN.md):
+// Stand-in for the IxlaZa daemon, the server the wallet talks to over HTTP:
 //   dotnet run --project stubs/IxlazaDaemon -- --port 18650 --fund SX...=100 [--fund ...] [--price 0.05]
 using System.Globalization;
 
