@@ -190,8 +190,6 @@ namespace MelleVo.UI.Views
         public StakeVaultView()
         {
             InitializeComponent();
-            // Subscribe to ThemeService for theme switching
-            MelleVo.UI.Services.ThemeService.OnThemeChanged += ApplyThemeStyles;
             _viewModel = new StakeVaultViewModel();
             DataContext = _viewModel;
             Focusable = true;

@@ -93,7 +93,7 @@ public partial class StakeVaultView : UserControl
         _activeLocksBorder = this.FindControl<Border>("ActiveLocksBorder");
         _vaultStatsBorder = this.FindControl<Border>("VaultStatsBorder");
         
-        // Re-subscribe to theme changes on every attach, without duplicating an existing subscription
+        // Theme changes are followed while attached (detach unsubscribes); removing first keeps one handler
         MelleVo.UI.Services.ThemeService.OnThemeChanged -= ApplyThemeStyles;
         MelleVo.UI.Services.ThemeService.OnThemeChanged += ApplyThemeStyles;
         

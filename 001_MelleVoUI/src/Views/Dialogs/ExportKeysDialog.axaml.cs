@@ -168,9 +168,8 @@ namespace MelleVo.UI.Views.Dialogs
                             // TopLevel), on the UI thread. Nothing awaits this task, so any
                             // failure is swallowed here rather than surfacing.
                             await Dispatcher.UIThread.InvokeAsync(async () => {
-                                var clip = clipboard;
-                                if (clip != null && (await clip.GetTextAsync())?.Contains(copiedKey) == true) {
-                                    await clip.SetTextAsync("");
+                                if ((await clipboard.GetTextAsync())?.Contains(copiedKey) == true) {
+                                    await clipboard.SetTextAsync("");
                                 }
                             });
                         } catch {}

@@ -272,11 +272,10 @@ public partial class ExportMnemonicDialog : UserControl
                         // back to the UI thread.
                         await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(async () =>
                         {
-                            var clip = clipboard;
                             // Only wipe the clipboard if it still holds the phrase, so text the
                             // user copied during the minute is left alone.
-                            if (clip != null && await clip.GetTextAsync() == copiedPhrase)
-                                await clip.SetTextAsync("");
+                            if (await clipboard.GetTextAsync() == copiedPhrase)
+                                await clipboard.SetTextAsync("");
                         });
                     }
                     catch { /* Ignore if object disposed */ }
