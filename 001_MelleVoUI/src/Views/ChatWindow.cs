@@ -233,7 +233,6 @@ public partial class ChatWindow : Window
             if (Content is Grid existingOverlayGrid &&
                 (existingOverlayGrid.Name == "OracleOverlayWrapper" || existingOverlayGrid.Name == "ClearHistoryOverlayWrapper"))
             {
-                existingOverlayGrid.Name = "ClearHistoryOverlayWrapper";
                 existingOverlayGrid.Children.Add(_clearHistoryOverlay);
             }
             else if (Content is Control origContent)
@@ -295,7 +294,8 @@ public partial class ChatWindow : Window
                 System.Console.WriteLine("[CHAT] Oracle burn 24h countdown expired — chat unblocked");
             };
 
-            if (Content is Grid overlayGrid && overlayGrid.Name == "OracleOverlayWrapper")
+            if (Content is Grid overlayGrid &&
+                (overlayGrid.Name == "OracleOverlayWrapper" || overlayGrid.Name == "ClearHistoryOverlayWrapper"))
             {
                 overlayGrid.Children.Add(_oracleBurnOverlay);
             }
@@ -314,7 +314,8 @@ public partial class ChatWindow : Window
     {
         if (_oracleBurnOverlay == null) return;
 
-        if (Content is Grid overlayGrid && overlayGrid.Name == "OracleOverlayWrapper")
+        if (Content is Grid overlayGrid &&
+            (overlayGrid.Name == "OracleOverlayWrapper" || overlayGrid.Name == "ClearHistoryOverlayWrapper"))
         {
             overlayGrid.Children.Remove(_oracleBurnOverlay);
             if (overlayGrid.Children.Count == 1 && overlayGrid.Children[0] is Control inner)

@@ -171,6 +171,10 @@ public class ChatWindowTests
         Assert.True(chat.IsOracleBurnActive);
         Assert.Equal("Question 10?", chat.InputText);
         Assert.DoesNotContain(chat.Messages, m => m.Content == "Question 10?");
+        chat.ClearHistoryCommand.Execute(null); // its button is still reached with Tab behind the burn
+        Dispatcher.UIThread.RunJobs();
+        var clear = window.GetVisualDescendants().OfType<ClearHistoryDialog>().Single();
+        Click(window, clear.FindControl<Button>("CancelButton")!);
 
         Click(window, burn.FindControl<Button>("BurnButton")!);
         WaitFor(() => BurnDialogOf(window) == null);
@@ -194,9 +198,16 @@ public class ChatWindowTests
         using var oracle = StandInOracle.Start();
         for (int i = 0; i < 9; i++) WalletService.Instance.IncrementOraclePromptCount();
         var (window, chat) = Open();
+        chat.ClearHistoryCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
 
         Ask(window, "One more?");
         var burn = WaitForBurnDialog(window);
+        var clear = window.GetVisualDescendants().OfType<ClearHistoryDialog>().Single();
+        clear.FindControl<Button>("CancelButton")!.Focus(); // under the burn, reached with Tab
+        window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Empty(window.GetVisualDescendants().OfType<ClearHistoryDialog>());
         var burnButton = burn.FindControl<Button>("BurnButton")!;
         Click(window, burnButton);
         WaitFor(() => burnButton.IsEnabled);
