@@ -96,6 +96,7 @@ public class HistoryViewModel : ViewModelBase
         {
             _address = WalletService.Instance.CurrentAddress;
             var history = _address == null ? new List<Transaction>() : await PersistentDataService.Instance.GetTransactionsAsync(_address);
+            _all.ForEach(t => t.Dispose());
             _all = history.Select(t => new TransactionDisplayItem(t, _address!)).ToList();
             _shown = PageSize;
             ApplyFilter();
@@ -115,6 +116,7 @@ public class HistoryViewModel : ViewModelBase
         if (item == null || _address == null) return;
         await PersistentDataService.Instance.DeleteTransactionAsync(_address, item.TxId);
         _all.Remove(item);
+        item.Dispose();
         ApplyFilter();
     }
 

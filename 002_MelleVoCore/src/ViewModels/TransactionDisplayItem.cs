@@ -7,13 +7,14 @@ using MelleVo.Core.Services;
 
 namespace MelleVo.Core.ViewModels;
 
-public class TransactionDisplayItem : ViewModelBase
+public class TransactionDisplayItem : ViewModelBase, IDisposable
 {
     private readonly Transaction _transaction;
     private readonly string _myAddress;
     private bool _isExpanded;
     private readonly LanguageService _languageService = LanguageService.Instance;
     private string? _proofToken;
+    private readonly Action<string> _onLanguageChanged;
 
     // Fonts on Linux/Android may lack the U+1F6E1 glyph, so the plain text mark is used there.
     private static readonly bool _emojiTofus = RuntimeInformation.IsOSPlatform(OSPlatform.Linux)
@@ -38,12 +39,15 @@ public class TransactionDisplayItem : ViewModelBase
         DeriveProofToken();
 
         // Subscribe to language changes — refresh the translated TypeDisplay
-        // when user switches language
-        _languageService.OnLanguageChanged += _ =>
+        // when user switches language; Dispose unsubscribes once the list drops the item
+        _onLanguageChanged = _ =>
         {
             OnPropertyChanged(nameof(TypeDisplay));
         };
+        _languageService.OnLanguageChanged += _onLanguageChanged;
     }
+
+    public void Dispose() => _languageService.OnLanguageChanged -= _onLanguageChanged;
 
     /// <summary>
     /// Derives the ProofToken for an Invisible outgoing TX using the local wallet's
@@ -324,7 +328,8 @@ public class TransactionDisplayItem : ViewModelBase
         }
     }
     
-    public int Confirmations => _transaction.Confirmations > 0 ? _transaction.Confirmations : 10; // Fallback to 10
+    // A settled transaction with no recorded count shows 10; a pending one shows its own count.
+    public int Confirmations => _transaction.Confirmations > 0 || !IsSettled ? _transaction.Confirmations : 10;
     public string ConfirmationsDisplay => Confirmations.ToString();
     
     // Time display

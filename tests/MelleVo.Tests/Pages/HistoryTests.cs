@@ -42,8 +42,10 @@ public class HistoryTests
         var receipt = vm.Transactions.Single();
         Assert.Equal(5m, receipt.Amount);
         Assert.Equal(LanguageService.Instance.Get("tx_status_complete"), receipt.StatusDisplay);
+        Assert.Equal("10", receipt.ConfirmationsDisplay);
         vm.FilterType = LanguageService.Instance.Get("filter_staking");
         Assert.Equal("bb22stake", vm.Transactions.Single().TxHash);
+        Assert.Equal("0", vm.Transactions.Single().ConfirmationsDisplay); // still pending
         vm.FilterType = "Mining";
         Assert.Equal(50m, vm.Transactions.Single().Amount);
 
@@ -55,6 +57,13 @@ public class HistoryTests
         Assert.Equal(LanguageService.Instance.Get("hist_total", 0, 0), vm.TotalTransactionsDisplay);
 
         vm.SearchQuery = "";
+        var dropped = vm.Transactions.First();
+        await vm.InitializeAsync(); // the refresh drops the old rows, which no longer follow the language
+        int raised = 0;
+        dropped.PropertyChanged += (_, _) => raised++;
+        LanguageService.Instance.SetLanguage("sk");
+        LanguageService.Instance.SetLanguage("en");
+        Assert.Equal(0, raised);
         vm.DeleteTransactionCommand.Execute(vm.Transactions.First(t => t.TxHash == "aa11sent"));
         await Eventually.True(() => vm.Transactions.Count == 3, "the deletion");
         Assert.DoesNotContain((await PersistentDataService.Instance.GetTransactionsAsync(me)), t => t.TxHash == "aa11sent");
