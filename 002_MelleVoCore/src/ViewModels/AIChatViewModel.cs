@@ -461,14 +461,16 @@ public class AIChatViewModel : ViewModelBase
         _lastSTTErrorTime = DateTime.Now;
         _lastSTTErrorMessage = error;
         
-        // Add error to chat as a system message
-        Messages.Add(new AIChatMessage 
+        // Add error to chat as a system message, on the UI thread (the event may come from any thread)
+        var message = new AIChatMessage 
         { 
             Sender = "", 
             Content = $"⚠️ {error}", 
             Timestamp = DateTime.Now.ToString("HH:mm"), 
             IsUser = false 
-        });
+        };
+        if (_syncContext != null) _syncContext.Post(_ => Messages.Add(message), null);
+        else Messages.Add(message);
     }
     
     private void AddWelcomeMessage()
@@ -591,6 +593,8 @@ public class AIChatViewModel : ViewModelBase
     public async Task OnClosedAsync()
     {
         Console.WriteLine("[CHAT] Chat window closed - stopping voice engine");
+        // A ready status that never came (or comes after close) would leave the loading timer running
+        StopLoadingAnimation();
         
         // Stop STT
         try
